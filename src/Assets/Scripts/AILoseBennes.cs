@@ -1,0 +1,28 @@
+using UnityEngine;
+
+[ArtifficialPlayer(0, "trivial_ai")]
+public class AILoseBennes : AISimpleBot
+{
+
+	public AILoseBennes(ActorId actorId) : base(actorId, "Trivial AI")
+	{
+		RegisterAction(Move_CaptureSystem, 0);
+		RegisterAction(Move_DestroySystem, 0);
+		RegisterAction(Move_ReturnFleetsToHub, 5);
+		RegisterAction(Move_ProduceFleets, 10);
+		RegisterAction(Move_CaptureSystem, 0);
+		RegisterAction(Move_SendFleetsToCaptureSystem, 10);
+	}
+
+	protected override EFleetType SelectBuildFleetOrder()
+	{
+		return EFleetType.Invasion;
+	}
+
+	protected override float CalculateSystemToCaptureCost(PlanetSystem system)
+	{
+		float num = 1f + AIInterface.GetFleetCountNeededToDestroyDefendersInSystem(system, actorId);
+		num *= AIUtilities.CalculateTravelCostBetweenSystems(actorId, hubSystem, system);
+		return num * (1f + (float)system.armies.Count * 0.3f);
+	}
+}

@@ -1,0 +1,33 @@
+using System.Collections;
+
+public class GameStartedEvent : AnalyticsEventBase
+{
+  public GameStartedEvent()
+  {
+
+  }
+
+  public override JSon GenerateEvent()
+  {
+    var jsonObj = new JSon();
+    jsonObj.Set("Map Name", GalaxyAtWarClient.MapName);
+    jsonObj.Set("Player Name", GalaxyAtWarClient.LocalPlayerName);
+    jsonObj.Set("Multiplayer Games Won", ProfilesManager.GetActiveProfile().MultiplayerGamesWon);
+    jsonObj.Set("Multiplayer Games Lost", ProfilesManager.GetActiveProfile().MultiplayerGamesLost);
+    jsonObj.Set("URL", UnityEngine.Application.absoluteURL);
+    jsonObj.Set("SrcValue", UnityEngine.Application.srcValue);
+
+    var otherPlayers = new ArrayList();
+    var players = GalaxyAtWarClient.GetPlayers();
+    foreach (GalaxyAtWarPlayer player in players)
+    {
+      if (player.Name != GalaxyAtWarClient.LocalPlayerName)
+      {
+        otherPlayers.Add(player.Name);
+      }
+    }
+    jsonObj.Set("Other Players", otherPlayers);
+   
+    return jsonObj;
+  }
+}

@@ -1,0 +1,7 @@
+using UnityEngine;
+
+public class GoalPresentationInfo
+{
+	public string caption;
+	public bool accomplished;
+}

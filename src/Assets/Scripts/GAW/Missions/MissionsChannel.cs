@@ -1,0 +1,8 @@
+public class MissionsChannel : MCDebug.LoggerChannel
+{
+	public MissionsChannel()
+		: base()
+	{
+	}
+
+}

@@ -1,0 +1,43 @@
+public class ConstructBattleStationInSystemObjective : ScenarioObjective
+{
+	protected int systemId;
+	
+	protected bool constructed;
+	
+	public ConstructBattleStationInSystemObjective(string name, int systemId)
+		: base(name)
+	{
+		this.systemId = systemId;
+		constructed = false;
+	}
+	
+	public override void HandleBattleStationProducedInSystem(PlanetSystem system)
+	{
+		if(system.Id == systemId && system.OwnerId == GalaxyAtWarClient.LocalHumanActorID)
+		{
+			constructed = true;
+		}
+	}
+	
+	public override ObjectiveResult Check()
+	{
+		PlanetSystem system = GalaxyAtWarObject.GetById<PlanetSystem>(systemId) as PlanetSystem;
+		if(system == null)
+			return ObjectiveResult.Failure;
+		
+		if(system.OwnerId == GalaxyAtWarClient.LocalHumanActorID)
+		{
+			if(constructed)
+				return ObjectiveResult.Success;
+			if(system.hasBattleStation)
+				return ObjectiveResult.Success;
+		}
+		
+		return ObjectiveResult.InProgress;
+	}
+	
+	public override bool IsPresentInContext(int objectId)
+	{
+		return systemId == objectId;
+	}
+}

@@ -1,0 +1,8 @@
+using UnityEngine;
+
+public class DeleteOnStart : MonoBehaviour {
+
+    void Start() {
+        DestroyObject(this.gameObject);    
+    }
+}

@@ -1,0 +1,9 @@
+using UnityEngine;
+
+[MCDebug.RegisterInDebugMenu]
+public class Sound : MCDebug.LoggerChannel
+{
+  public Sound()
+  {
+  }
+}

@@ -1,0 +1,7 @@
+using MCDebug;
+using MCLib;
+
+[RegisterInDebugMenu]
+public class Multiplayer : LoggerChannel
+{
+}

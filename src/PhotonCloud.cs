@@ -1,0 +1,7 @@
+using ExitGames.Client.Photon;
+
+[MCDebug.RegisterInDebugMenu]
+public class PhotonCloud : MCDebug.LoggerChannel
+{
+
+}

@@ -1,0 +1,5 @@
+using MCDebug;
+
+public class ProfilesChannel : LoggerChannel
+{
+}

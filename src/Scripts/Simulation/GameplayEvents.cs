@@ -1,0 +1,9 @@
+using UnityEngine;
+
+public class GameplayEvents
+{
+    public static void TriggerEvent(PlanetSystemVisualization visualization, string eventString)
+    {
+        visualization.TriggerGameplayEventVisualization(eventString);
+    }
+}

@@ -1,0 +1,9 @@
+using UnityEngine;
+
+public class FeedbackUI {
+
+	public static void PostSystemMessage(string message, Color color) {
+
+	}
+
+}

@@ -1,0 +1,9 @@
+using System;
+
+[AttributeUsage(AttributeTargets.Field, AllowMultiple = false)]
+public class SerializableFieldAttribute : System.Attribute
+{
+    public SerializableFieldAttribute()
+    {
+    }
+}

@@ -1,0 +1,7 @@
+using System;
+using System.Xml.Serialization;
+
+public class NetExportAttribute : Attribute
+{
+    public ulong Id;
+}
