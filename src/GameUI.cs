@@ -1,4 +1,4 @@
-using ElsaRo;
+using ElsaRo = MCDebug;
 using System;
 using UnityEngine;
 public partial class GameUI : MonoBehaviour

@@ -1,5 +1,4 @@
 using MCDebug;
-using MCLib;
 
 [RegisterInDebugMenu]
 public class Multiplayer : LoggerChannel

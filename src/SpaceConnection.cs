@@ -1,5 +1,3 @@
-using FullSerializer;
-using MCLib;
 
 public class SpaceConnection : GalaxyAtWarObject
 {

@@ -1,7 +1,5 @@
 using System;
-using FullSerializer;
 using UnityEngine;
-using MCLib;
 
 public class TransportFleet : GalaxyAtWarObject
 {

@@ -3,9 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using MCDebug;
-using Multiplayer;
 using UnityEngine;
-using Loc = Localization;
 using ELPlayer = ExitGames.Client.Photon.LoadBalancing.Player;
 
 public partial class GameUI : MonoBehaviour

@@ -321,13 +321,13 @@ public class AISimpleBot : AIBotBase
                     switch (fleetType)
                     {
                         case EFleetType.Siege:
-                            availableSystems[i].OrderScheduleProduction((int)EShipType.Siege);
+                            availableSystems[i].OrderScheduleProduction((int)EFleetType.Siege);
                             break;
                         case EFleetType.Battle:
-                            availableSystems[i].OrderScheduleProduction((int)EShipType.Battle);
+                            availableSystems[i].OrderScheduleProduction((int)EFleetType.Battle);
                             break;
                         case EFleetType.Invasion:
-                            availableSystems[i].OrderScheduleProduction((int)EShipType.Invasion);
+                            availableSystems[i].OrderScheduleProduction((int)EFleetType.Invasion);
                             break;
                     }
                 }
@@ -416,13 +416,13 @@ public class AISimpleBot : AIBotBase
 
                     if (!element.hasBattleStation)
                     {
-                        element.OrderScheduleProduction((int)ESystemProductionList.BattleStation);
+                        element.OrderScheduleProduction((int)ProductionTask.ProductionType.ConstructBattleStation);
                         MCDebug.Logger.LogInfo<AI>("[Bot " + this.actorId + "] System " + element.name + " selected to construct battle station.");
                         break;
                     }
                     else if (!element.hasKineticShield)
                     {
-                        element.OrderScheduleProduction((int)ESystemProductionList.KineticShield);
+                        element.OrderScheduleProduction((int)ProductionTask.ProductionType.ConstructKineticShield);
                         MCDebug.Logger.LogInfo<AI>("[Bot " + this.actorId + "] System " + element.name + " selected to construct kinetic shields.");
                         break;
                     }

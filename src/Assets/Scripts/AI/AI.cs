@@ -29,11 +29,11 @@ public static class AIInterface
         if(system.currentProductionTask != null)
         {
             return 
-            system.currentProductionTask.productionType == ProductionType.KineticShield
+            system.currentProductionTask.productionType == (int)ProductionTask.ProductionType.ConstructKineticShield
             ||
-            system.currentProductionTask.productionType == ProductionType.BattleStation
+            system.currentProductionTask.productionType == (int)ProductionTask.ProductionType.ConstructBattleStation
             ||
-            system.currentProductionTask.productionType == ProductionType.Planet;
+            system.currentProductionTask.productionType == (int)ProductionTask.ProductionType.RecruitTroops;
         }
         return false;
     }

@@ -1,4 +1,3 @@
-using DataTypes;
 using Photon;
 using System.Collections.Generic;
 using System.Diagnostics;

@@ -1,8 +1,6 @@
 using UnityEngine;
 using System.Collections.Generic;
-using GalaxyAtWar;
 using System;
-using BuildInfo;
 using System.Linq;
 using ExitGames.Client.Photon;
 using ExitGames.Client.Photon.LoadBalancing;

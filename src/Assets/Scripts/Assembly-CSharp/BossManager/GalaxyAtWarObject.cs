@@ -247,11 +247,11 @@ public class GalaxyAtWarObject
         }
     }
 
-    public static GalaxyAtWarObject GetById<T>(int id)
+    public static T GetById<T>(int id) where T : GalaxyAtWarObject
     {
         Type type = typeof(T);
         List<GalaxyAtWarObject> list = collections[type];
-        GalaxyAtWarObject obj = list.Find(delegate(GalaxyAtWarObject _obj) { return id == _obj.Id; });
+        T obj = (T)list.Find(delegate(GalaxyAtWarObject _obj) { return id == _obj.Id; });
         if (obj != null)
         {
             return obj;

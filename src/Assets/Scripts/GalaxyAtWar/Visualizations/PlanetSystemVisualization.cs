@@ -1408,7 +1408,7 @@ public class PlanetSystemVisualization : Visualization
                 float subphaseProgress = UnityEngine.Mathf.Clamp01((GalaxyAtWarTimer.time-myPlanetSystem.battle.battleSubPhaseSwitchTime)/GalaxyAtWarRules.BattleFinishingDuration);
 
                 // top progress bar
-                if( myPlanetSystem.battle.battleSubPhase == FleetBattle.SubPhase.Firing )
+                if( myPlanetSystem.battle.battleSubPhase == FleetBattle.SubPhase.Fighting )
                 {
                     if( myPlanetSystem.battle.playerRatios.ContainsKey( GalaxyAtWarClient.LocalHumanActorID ) )
                     {
@@ -1768,7 +1768,7 @@ public class PlanetSystemVisualization : Visualization
                 string statusLabel = string.Empty;
 
                 // top bar (progress bar)
-                if( myPlanetSystem.invasion.invasionSubPhase == PlanetInvasion.SubPhase.Firing )
+                if( myPlanetSystem.invasion.invasionSubPhase == PlanetInvasion.SubPhase.Fighting )
                 {
                     if( myPlanetSystem.invasion.playerRatios.ContainsKey( GalaxyAtWarClient.LocalHumanActorID ) )
                     {

@@ -1,4 +1,3 @@
-using MCUtility;
 using System;
 using System.Collections.Generic;
 using System.Linq;

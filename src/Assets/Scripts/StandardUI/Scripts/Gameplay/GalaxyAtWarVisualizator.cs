@@ -265,7 +265,7 @@ public class GalaxyAtWarVisualizator : MonoSingleton<GalaxyAtWarVisualizator>
         FleetBattle.GameplayEvent_StationDestroyed += HandleGameplayEventStationDestroyed;
         FleetBattle.GameplayEvent_ShieldDestroyed += HandleGameplayEventShieldDestroyed;
 
-        if (GalaxyAtWarClient.ConnectionMode == ClientMode.Offline)
+        if (GalaxyAtWarClient.ConnectionMode == EConnectionMode.Offline_SinglePlayer)
         {
             StartCoroutine(PrepareMapCoroutineAndStartGame());
         }

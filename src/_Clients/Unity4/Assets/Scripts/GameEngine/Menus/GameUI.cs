@@ -6,7 +6,6 @@ using ExitGames.Client.Photon.LoadBalancing;
 using MCDebug;
 using UnityEngine;
 using Random = UnityEngine.Random;
-using UnityHotkeys;
 
 public partial class GameUI : MonoBehaviour
 {

@@ -1,0 +1,28 @@
+public enum UIViewState
+{
+    InitialLoadingScreen,
+    TempDeleteProfile,
+    ProfilesScreen,
+    EnteringProfileNameScreen,
+    DeleteProfileScreen,
+    MainMenuScreen,
+    CampaignScreen,
+    SinglePlayerScreen,
+    OptionsScreen,
+    CreditsScreen,
+    ConnectingToMasterServerScreen,
+    LobbyScreen,
+    CreatingRoom,
+    RoomScreen,
+    MasterClientLeftTheRoomScreen,
+    LoadingGameScreen,
+    WaitingForGameStartScreen,
+    MultiShowPlayers,
+    InGameObjectiveScreen,
+    InGameScreen,
+    InGamePauseScreen,
+    InGameOptionScreen,
+    InGameMissionFinishedScreen,
+    GameSummaryScreen,
+    SpectatorLeftScreen
+}

@@ -1,0 +1,158 @@
+// Stand-in for UnityEngine's assets: Resources (files under the resources folder; art comes back as blank placeholders), TextAsset, Texture, Material, PlayerPrefs.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Text.Json;
+using UnityEngine.StandIn;
+
+namespace UnityEngine
+{
+    public class TextAsset : Object
+    {
+        internal string content = "";
+        public string text => content;
+    }
+
+    // Art: a blank texture with a name and a size.
+    public class Texture : Object
+    {
+        public int width { get; internal set; } = 64;
+        public int height { get; internal set; } = 64;
+    }
+
+    public class Texture2D : Texture
+    {
+        public Texture2D(int width, int height) { this.width = width; this.height = height; }
+    }
+
+    public class Shader : Object
+    {
+        public static Shader Find(string name) => new Shader { name = name };
+    }
+
+    public class Material : Object
+    {
+        public Color color = Color.white;
+        public Shader shader;
+        public Material(Shader shader) { this.shader = shader; }
+    }
+
+    public static class Resources
+    {
+        static readonly Dictionary<string, Object> cache = new Dictionary<string, Object>(StringComparer.OrdinalIgnoreCase);
+        internal static readonly Dictionary<string, Object> registered = new Dictionary<string, Object>(StringComparer.OrdinalIgnoreCase);
+
+        static string Norm(string path) => path.Replace('\\', '/').Trim('/');
+
+        // Names are matched without regard to case, as in Unity.
+        static string FileFor(string path)
+        {
+            var parts = Norm(path).Split('/');
+            string dir = Settings.ResourcesFolder;
+            for (int i = 0; i < parts.Length - 1 && dir != null; i++)
+                dir = Directory.Exists(dir) ? Directory.GetDirectories(dir).FirstOrDefault(d => string.Equals(Path.GetFileName(d), parts[i], StringComparison.OrdinalIgnoreCase)) : null;
+            if (dir == null || !Directory.Exists(dir)) return null;
+            return Directory.GetFiles(dir).Where(f => string.Equals(Path.GetFileNameWithoutExtension(f), parts[parts.Length - 1], StringComparison.OrdinalIgnoreCase) && !f.EndsWith(".meta"))
+                .OrderBy(f => f, StringComparer.Ordinal).FirstOrDefault();
+        }
+
+        static TextAsset Text(string file, string name) => new TextAsset { name = name, content = File.ReadAllText(file, Encoding.UTF8) };
+
+        // A text file of any extension is a TextAsset; art with no file is a blank placeholder of the type asked for.
+        public static Object Load(string path) => Load(path, null);
+        public static Object Load(string path, Type type)
+        {
+            path = Norm(path);
+            string key = path + "|" + type?.Name;
+            if (cache.TryGetValue(key, out var hit) && hit) return hit;
+            Object made = null;
+            if (registered.TryGetValue(path, out var reg) && (type == null || type.IsInstanceOfType(reg))) made = reg;
+            else
+            {
+                string file = FileFor(path);
+                string name = Path.GetFileName(path);
+                if (file != null && (type == null || type.IsAssignableFrom(typeof(TextAsset)))) made = Text(file, name);
+                else if (file == null || type != null) made = Placeholder(type ?? typeof(Texture2D), name);
+            }
+            if (made != null) cache[key] = made;
+            return made;
+        }
+
+        internal static Object Placeholder(Type type, string name)
+        {
+            if (type == typeof(Texture2D) || type == typeof(Texture) || type == typeof(Object)) return new Texture2D(64, 64) { name = name };
+            if (type == typeof(AudioClip)) return new AudioClip { name = name };
+            if (type == typeof(Material)) return new Material((Shader)null) { name = name };
+            if (type == typeof(GUISkin)) return new GUISkin { name = name };
+            if (type == typeof(GameObject)) return new GameObject(name) { asset = true };
+            if (type == typeof(TextAsset)) return null;
+            if (typeof(ScriptableObject).IsAssignableFrom(type)) { var s = ScriptableObject.CreateInstance(type); s.name = name; return s; }
+            return null;
+        }
+
+        public static Object[] LoadAll(string path, Type type)
+        {
+            string dir = Path.Combine(Settings.ResourcesFolder, Norm(path));
+            var found = new List<Object>();
+            if (Directory.Exists(dir))
+                foreach (var f in Directory.GetFiles(dir, "*", SearchOption.AllDirectories).Where(f => !f.EndsWith(".meta")).OrderBy(f => f, StringComparer.Ordinal))
+                {
+                    string rel = Norm(Path.GetRelativePath(Settings.ResourcesFolder, f));
+                    rel = rel.Substring(0, rel.Length - Path.GetExtension(rel).Length);
+                    if (Load(rel, type == typeof(Object) ? null : type) is Object o && type.IsInstanceOfType(o)) found.Add(o);
+                }
+            foreach (var kv in registered)
+                if (kv.Key.StartsWith(Norm(path) + "/", StringComparison.OrdinalIgnoreCase) && type.IsInstanceOfType(kv.Value) && !found.Contains(kv.Value))
+                    found.Add(kv.Value);
+            return found.ToArray();
+        }
+
+        public static void UnloadUnusedAssets() { }
+        internal static void Reset() { cache.Clear(); registered.Clear(); }
+    }
+
+    public static class PlayerPrefs
+    {
+        sealed class Store
+        {
+            public Dictionary<string, string> strings { get; set; } = new Dictionary<string, string>();
+            public Dictionary<string, int> ints { get; set; } = new Dictionary<string, int>();
+            public Dictionary<string, float> floats { get; set; } = new Dictionary<string, float>();
+        }
+        static Store store;
+        static string FilePath => Path.Combine(Settings.DataFolder(false), "PlayerPrefs.json");
+
+        static Store S
+        {
+            get
+            {
+                if (store != null) return store;
+                try { store = File.Exists(FilePath) ? JsonSerializer.Deserialize<Store>(File.ReadAllText(FilePath)) : null; }
+                catch (Exception e) { Debug.LogWarning("PlayerPrefs: could not read " + FilePath + ": " + e.Message); }
+                return store ??= new Store();
+            }
+        }
+
+        public static void Save()
+        {
+            Settings.DataFolder(true);
+            File.WriteAllText(FilePath, JsonSerializer.Serialize(S, new JsonSerializerOptions { WriteIndented = true }));
+        }
+        static void Remove(string key) { S.strings.Remove(key); S.ints.Remove(key); S.floats.Remove(key); }
+
+        public static string GetString(string key) => GetString(key, "");
+        public static string GetString(string key, string defaultValue) => S.strings.TryGetValue(key, out var v) ? v : defaultValue;
+        public static void SetString(string key, string value) { Remove(key); S.strings[key] = value ?? ""; Save(); }
+        public static int GetInt(string key) => GetInt(key, 0);
+        public static int GetInt(string key, int defaultValue) => S.ints.TryGetValue(key, out var v) ? v : defaultValue;
+        public static void SetInt(string key, int value) { Remove(key); S.ints[key] = value; Save(); }
+        public static float GetFloat(string key) => GetFloat(key, 0f);
+        public static float GetFloat(string key, float defaultValue) => S.floats.TryGetValue(key, out var v) ? v : defaultValue;
+        public static void SetFloat(string key, float value) { Remove(key); S.floats[key] = value; Save(); }
+        public static bool HasKey(string key) => S.strings.ContainsKey(key) || S.ints.ContainsKey(key) || S.floats.ContainsKey(key);
+        public static void DeleteKey(string key) { Remove(key); Save(); }
+        internal static void Reset() => store = null;
+    }
+}
