@@ -302,7 +302,7 @@ public partial class GameUI : MonoBehaviour
                         Utilities.PHash(ERoomProperties.isGameRunning.ToString(), true,
                         ERoomProperties.isGameStarted.ToString(), false,
                         ERoomProperties.isGameFinished.ToString(), false,
-                        ERoomProperties.aiPlayersCount, currentAiCount));
+                        ERoomProperties.aiPlayersCount.ToString(), currentAiCount));
                 }, 
                     () => GameInstance != null && GameInstance.LocalPlayer != null && (GameInstance.LocalPlayer as GalaxyAtWarPlayer).IsReadyToStart,
                     () => 

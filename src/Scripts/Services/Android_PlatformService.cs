@@ -52,3 +52,7 @@ public class PlatformServiceIOS : PlatformServiceBase
     }
     
 }
+
+public class PlatformServiceAndroid : PlatformServiceIOS
+{
+}

@@ -33,6 +33,9 @@ public class AnalyticsManager : MonoSingleton
 
   void SendEventInternal(AnalyticsEventBase _event)
   {
+    JSon json = _event.GenerateEvent();
+    json.Set("Event Type", _event.GetEventType());
+    StartCoroutine(SendCoroutine(json.ToJson()));
   }
 
   IEnumerator SendCoroutine(string text)

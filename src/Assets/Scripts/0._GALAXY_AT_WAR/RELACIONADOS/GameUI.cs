@@ -323,7 +323,7 @@ public partial class GameUI : MonoBehaviour
     {
         if (GameInstance != null)
         {
-            if (GameInstance.State != GalaxyAtWarClient.LobbyState.none)
+            if (GameInstance.State != ExitGames.Client.Photon.LoadBalancing.ClientState.Uninitialized)
             {
                 GameInstance.Service();
             }
