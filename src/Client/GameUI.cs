@@ -118,6 +118,9 @@ public partial class GameUI : MonoBehaviour
             UIControl.RegisterControl("MENU", new MainMenuVolumeSlider(new Rect(xStart, yStart, buttonSize.x, buttonSize.y), Loc.get("sound_volume"), zStep, SettingsManager.GetSettings().soundVolume, (f) => { newSettings.soundVolume = f; SoundsManager.SetSoundVolume(f); SoundsManager.TriggerOneShotSingleInstanceEvent("Options:SoundVolumeTest"); }));
             yStart += 55;
             zStep += 0.1f;
+            UIControl.RegisterControl("MENU", new MainMenuButton(new Rect(xStart, yStart, buttonSize.x, buttonSize.y), Loc.get("reset_profile"), zStep, () => UIControl.DismissSingleLayerAndPerformAction("MENU", () => stateMachine.SwitchState(state_resetProfiles))));
+            yStart += 55;
+            zStep += 0.1f;
             UIControl.RegisterControl("MENU", new MainMenuButton(new Rect(xStart, yStart, buttonSize.x / 2 - 5, buttonSize.y), Loc.get("back"), zStep, delegate()
             {
                 UIControl.DismissLayerGroup("MENU");

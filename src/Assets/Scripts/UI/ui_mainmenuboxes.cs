@@ -441,6 +441,16 @@ class MainMenuProfileLabel : UIControl
         isOutlined = outline; 
     }
 
+    public MainMenuProfileLabel(Rect rect, string text, string textStyle)
+        : this(rect, text, textStyle, true)
+    {
+    }
+
+    public MainMenuProfileLabel(Rect rect, string text, string textStyle, bool outline)
+        : this(rect, text, textStyle, outline, true, Color.white, false, 0f, 0f)
+    {
+    }
+
     protected override void OnGUIContent()
     {
         GUI.depth = 70;

@@ -161,6 +161,7 @@ public partial class GameUI : UnityEngine.MonoBehaviour
                 {
                     ProfilesManager.GetActiveProfile().MultiplayerRating += ProfilesManager.GetActiveProfile().PoolRank;
                 }
+                ProfilesManager.SaveProfiles();
             }
 
             CollectorAchievements.OnFinish();

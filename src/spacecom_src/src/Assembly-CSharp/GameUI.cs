@@ -590,6 +590,10 @@ public partial class GameUI : MonoBehaviour
                 stateMachine.SwitchState(state_stats);
             }));
 
+            yPos += 55;
+            animStart += 0.1f;
+
+            UIControl.RegisterControl("MENU", new MainMenuButton(new Rect(xPos, yPos, buttonSize.x, buttonSize.y), Loc.get("profiles"), animStart, () => UIControl.DismissSingleLayerAndPerformAction("MENU", () => stateMachine.SwitchState(state_profilesScreen))));
 
 
             yPos += 55;

@@ -1,0 +1,5 @@
+public enum MapSize {
+    Small,
+    Medium,
+    Large,
+}
