@@ -167,7 +167,7 @@ public class GalaxyAtWarTacticalView : MonoSingleton
 			PlanetSystem nextWPObject = (PlanetSystem)GalaxyAtWarObject.GetById<PlanetSystem>(waypoints[0]);
 			List<int> nextPath = new List<int>();
 			nextPath.Add(lastWP);
-			FleetGroupVisualization fgv = Visualization.GetById<FleetGroupVisualization>(fg.Id);
+			FleetGroupVisualization fgv = Visualization.GetById<FleetGroupVisualization>(fg.Id) as FleetGroupVisualization;
 			
 			if (lastWPObject.HasConnectionTo(nextWPObject))
 			{
@@ -630,7 +630,7 @@ public class GalaxyAtWarTacticalView : MonoSingleton
 
                 foreach (FleetGroup fg in localActor.fleetGroups)
                 {
-                    FleetGroupVisualization fgv = Visualization.GetById<FleetGroupVisualization>(fg.Id);
+                    FleetGroupVisualization fgv = Visualization.GetById<FleetGroupVisualization>(fg.Id) as FleetGroupVisualization;
                     if (fgv.myFleetGroupObject.homeSystemId != -1)
                     {
                         PlanetSystem ps = (PlanetSystem)GalaxyAtWarObject.GetById<PlanetSystem>(fgv.myFleetGroupObject.homeSystemId);
@@ -946,6 +946,7 @@ public class GalaxyAtWarTacticalView : MonoSingleton
     #region UPDATE, LATEUPDATE AND RENDERING
 	private void Update()
 	{
+		GalaxyAtWarInput.Update();
 		for (int a = 0; a < gotoTargetsVisualization.Count; a++)
 		{
 			int iter = 0;
