@@ -542,7 +542,7 @@ public class ObjectivesUI : MonoSingleton
 
                 foreach (var obj in objectiveList)
                 {
-                    count += obj.GetCachedResult() ? 1 : 0;
+                    count += obj.GetCachedResult() == ObjectiveResult.Success ? 1 : 0;
                 }
                 
                 Rect captionRect = new Rect(myRect.x + 10, myRect.y + 2, myRect.width - myRect.height, myRect.height);
@@ -605,7 +605,7 @@ public class ObjectivesUI : MonoSingleton
                             GUIStyle podStyle = null;
                             Color captionColor, statusColor;
 
-                            if (objectiveList[i].GetCachedResult())
+                            if (objectiveList[i].GetCachedResult() == ObjectiveResult.Success)
                             {
                                 podStyle = efficiencyBoxPositiveStyle;
                                 captionColor = statusColor = Color.white;

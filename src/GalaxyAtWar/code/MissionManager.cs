@@ -1233,7 +1233,7 @@ public class MissionManager
             PlanetSystem.FleetProductionCompleted -= HandleFleetProductionCompleted;
             PlanetSystem.ArmyProductionCompleted -= HandleArmyProductionCompleted;
             PlanetSystem.BattleStationCreated -= HandleBattleStationCreated;
-            PlanetSystem.KineticShieldCreated -= HandleBattleStationCreated;
+            PlanetSystem.KineticShieldCreated -= HandleKineticShieldCreated;
         }
 
         Cleanup();
@@ -1265,7 +1265,7 @@ public class MissionManager
         PlanetSystem.FleetProductionCompleted += HandleFleetProductionCompleted;
         PlanetSystem.ArmyProductionCompleted += HandleArmyProductionCompleted;
         PlanetSystem.BattleStationCreated += HandleBattleStationCreated;
-        PlanetSystem.KineticShieldCreated += HandleBattleStationCreated;
+        PlanetSystem.KineticShieldCreated += HandleKineticShieldCreated;
     }
 
     public static string[][] ParseScript(string input)

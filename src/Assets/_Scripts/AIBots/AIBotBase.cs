@@ -66,6 +66,7 @@ public abstract class AIBotBase
 
     public void AddBehavior( AIMissionBehavior behavior )
     {
+        behavior.actionTimestamp = GalaxyAtWarTimer.time;
         if( behavior.isActive )
             missionBehaviors.Add( behavior );
     }
@@ -109,7 +110,7 @@ public abstract class AIBotBase
                 }
 
                 behavior.Think();
-                behavior.actionTimestamp += behavior.actionInterval;
+                behavior.actionTimestamp = GalaxyAtWarTimer.time;
             }
         }
     }

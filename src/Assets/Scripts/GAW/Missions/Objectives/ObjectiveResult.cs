@@ -1,0 +1,6 @@
+public enum ObjectiveResult
+{
+	Success,
+	InProgress,
+	Failure
+}

@@ -1,0 +1,6 @@
+public enum CmdResultType
+{
+    InProgress,
+    Finished,
+    Failed
+}

@@ -1,0 +1,8 @@
+public enum CommandState
+{
+    NeverProcessed,
+    Started,
+    InProgress,
+    Completed,
+    Failed
+}
