@@ -63,6 +63,7 @@ public partial class GameUI : MonoBehaviour
                     Loc.get("back"), zStep, delegate()
             {
                 UIControl.DismissLayerGroup("MENU");
+                UIControl.DismissLayerGroup("PROFILE_INFO");
                 stateMachine.SwitchState(state_mainMenu);
             }));
         }
@@ -123,6 +124,8 @@ public partial class GameUI : MonoBehaviour
             zStep += 0.1f;
             UIControl.RegisterControl("MENU", new MainMenuButton(new Rect(xStart, yStart, buttonSize.x / 2 - 5, buttonSize.y), Loc.get("back"), zStep, delegate()
             {
+                SoundsManager.SetMusicVolume(SettingsManager.GetSettings().musicVolume);
+                SoundsManager.SetSoundVolume(SettingsManager.GetSettings().soundVolume);
                 UIControl.DismissLayerGroup("MENU");
                 stateMachine.SwitchState(state_mainMenu);
             }));

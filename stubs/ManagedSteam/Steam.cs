@@ -108,7 +108,6 @@ namespace ManagedSteam
 
     public sealed class Steam
     {
-        static Steam instance;
         readonly List<Action> pending = new List<Action>();
 
         public uint AppID { get { return 480; } }
@@ -125,10 +124,10 @@ namespace ManagedSteam
             Cloud = new Cloud();
         }
 
+        // The game initialises once a run; each run (a new Session too) gets a Steam of its own persona name and data folder.
         public static Steam Initialize()
         {
-            if (instance == null) instance = new Steam();
-            return instance;
+            return new Steam();
         }
 
         // Raises the callbacks of the calls made since the last Update.

@@ -210,6 +210,7 @@ public partial class GameUI : MonoBehaviour
 
             UIControl.RegisterControl("MENU", new MainMenuProfileNameInput(new Rect(xPos, yPos, buttonSize.x, 30), string.Empty, animStart, (text) => { profileNameBeingEntered = text; }, () =>
             {
+                if (profileNameBeingEntered.Length < 2 || profileNameBeingEntered.Length >= 20 || ProfilesManager.HasProfile(profileNameBeingEntered)) return;
                 ProfilesManager.CreateNewProfile(profileNameBeingEntered);
 
                 UIControl.DismissLayerGroup("MENU");
@@ -278,6 +279,7 @@ public partial class GameUI : MonoBehaviour
 					ProfilesManager.ResetProfiles();
 
                     UIControl.DismissLayerGroup("MENU");
+                    UIControl.DismissLayerGroup("PROFILE_INFO");
 
                     
                     stateMachine.SwitchState(state_stats);

@@ -160,6 +160,7 @@ public partial class GameUI : MonoBehaviour
                 else
                 {
                     Debug.Log("str:" + str);
+                    LeaderboardPagination(string.Empty, delay);
                 }
             }
             , friends);
