@@ -80,6 +80,7 @@ namespace SpaceCom.Host
                     Click(control.Rect.center.x, control.Rect.center.y, 0);
                     break;
                 case "rclick" when numbers && n.Length == 2: Click(n[0].Value, n[1].Value, 1); break;
+                case "move" when numbers && n.Length == 2: Engine.MouseMove(n[0].Value, n[1].Value); Frames(3); break;
                 case "drag" when n.Length == 4 && numbers || n.Length == 5 && n.Take(4).All(x => x.HasValue):
                     string button = n.Length == 5 ? rest.Split(' ', StringSplitOptions.RemoveEmptyEntries)[4].ToLowerInvariant() : "left";
                     if (button != "left" && button != "right") return Error("drag: left or right");
@@ -93,10 +94,16 @@ namespace SpaceCom.Host
                     Frames(3);
                     Settle();  // what the key opens (the pause menu) slides in
                     break;
+                // A key held down (e.g. LeftShift) over the commands that follow, until its "key up".
+                case "key" when rest.Split(' ', StringSplitOptions.RemoveEmptyEntries) is [var how, var name]
+                        && (how.ToLowerInvariant() == "down" || how.ToLowerInvariant() == "up") && Enum.TryParse(name, true, out KeyCode held):
+                    if (how.ToLowerInvariant() == "down") Engine.KeyDown(held); else Engine.KeyUp(held);
+                    Frames(1);
+                    break;
                 case "type": Engine.Type(rest); Frames(3); break;
                 case "wait" when numbers && n.Length == 1: Wait(n[0].Value); break;
                 case "quit": quit = true; break;
-                default: return Error("usage: screen | click X Y | click TEXT | rclick X Y | drag X1 Y1 X2 Y2 [left|right] | scroll N | key NAME | type TEXT | wait SECONDS | quit");
+                default: return Error("usage: screen | click X Y | click TEXT | rclick X Y | move X Y | drag X1 Y1 X2 Y2 [left|right] | scroll N | key NAME | key down|up NAME | type TEXT | wait SECONDS | quit");
             }
             return Array.Empty<string>();
         }

@@ -53,9 +53,8 @@ public class GalaxyAtWarCore
     public static void HandleMainSystemChangedOwnership(int systemId, ActorId newOwnership)
     {
         GalaxyAtWarClient.MasterClientAssertion();
-        if (!mainSystems.ContainsKey(((PlanetSystem)GalaxyAtWarObject.GetById<PlanetSystem>(systemId)).OwnerId))
-            return;
-        mainSystems[((PlanetSystem)GalaxyAtWarObject.GetById<PlanetSystem>(systemId)).OwnerId].RemoveAll(i => i == systemId);
+        if (mainSystems.ContainsKey(((PlanetSystem)GalaxyAtWarObject.GetById<PlanetSystem>(systemId)).OwnerId))
+            mainSystems[((PlanetSystem)GalaxyAtWarObject.GetById<PlanetSystem>(systemId)).OwnerId].RemoveAll(i => i == systemId);
         if (newOwnership != ActorId.Neutral)
         {
             if (!mainSystems.ContainsKey(newOwnership))

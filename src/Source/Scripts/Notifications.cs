@@ -303,6 +303,10 @@ public class Notifications : MonoSingleton
 		if( instance.notificationRedButtonStyle == null ) instance.notificationRedButtonStyle = GalaxyAtWarVisualizator.Skin.GetStyle( "Notifications: Red Button" );
 		if( instance.notificationLabelStyle == null ) instance.notificationLabelStyle = GalaxyAtWarVisualizator.Skin.GetStyle( "Notifications: Label" );
 		if( instance.notificationCoverStyle == null ) instance.notificationCoverStyle = GalaxyAtWarVisualizator.Skin.GetStyle( "Notifications: Cover" );
+
+        int index = instance.getFreeNotificationSlotIndex();
+        if (index != -1) instance.notifications[index] =
+            new NotificationMessage( instance.notificationSlots[index], true, text, context);
     }
 	
 	public static void PushRed( string text, Visualization context )
