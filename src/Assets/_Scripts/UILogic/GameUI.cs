@@ -337,7 +337,7 @@ public partial class GameUI : MonoBehaviour
 
             var players = GameInstance.CurrentRoom.Players.Values
                 .OrderBy(p => p.ID)  // ensures same order on all clients
-                .Select(p => p as GalaxyAtWarPlayer).ToList();
+                .Select(p => p as GalaxyAtWarPlayer).Where(p => !p.IsSpectator).ToList();
             int aiPlayerCount = GameInstance.CurrentRoom.GetProperty<int>(ERoomProperties.aiPlayersCount);
             int totalPlayers = players.Count + aiPlayerCount;
 			
@@ -429,7 +429,7 @@ public partial class GameUI : MonoBehaviour
 
             if (GalaxyAtWarClient.ConnectionMode == EConnectionMode.Online_MultiPlayer)
             {
-                if (GameInstance.CurrentRoom != null)
+                if (GameInstance.CurrentRoom != null && !GalaxyAtWarClient.IsSpectator)
                 {
                     //get the ratings of the playing (non-spectator) players, highest first
                     List<int> playerRatings = GameInstance.CurrentRoom.Players
