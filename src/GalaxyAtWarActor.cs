@@ -300,6 +300,7 @@ public class GalaxyAtWarActor
 	{
 		if ( system.OwnerId == ID )
 			allSystems.Add( system );
+		system.systemClassChanged += calcCommandPoints;
 		
 		calcCommandPoints();
 	}

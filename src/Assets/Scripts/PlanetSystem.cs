@@ -809,7 +809,7 @@ public class PlanetSystem : GalaxyAtWarObject
         ArrayList armyIds = new ArrayList();
         int groupId = -1;
         ArrayList fleetIdsToRemoveFromGroup = new ArrayList();
-        if (armies.Count == CurrentSystemClass)
+        if (armies.Count + fleetIds.Count > CurrentSystemClass)
         {
             MCDebug.Logger.LogError("Cannot garrison system " + name + " as it its garrison capacity is exhausted.");
             return;

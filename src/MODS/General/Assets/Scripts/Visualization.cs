@@ -183,7 +183,7 @@ public class Visualization : RecyclableObject {
 		this.selectionRectModified = true;
 	}
 	public bool IsInsideFloatingPopup(UnityEngine.Vector2 position) {
-		return selectionRect.Contains(position);
+		return visible && selectionRect.Contains(position);
 	}	
 	// SELECTION END
 }
