@@ -648,7 +648,7 @@ public class AISimpleBot : AIBotBase
                         planetWithFleets.Add(system, new System.Collections.ArrayList());
                     }
 
-                    if (planetWithFleets[system].Count < (system.CurrentSystemClass + system.armies.Count))
+                    if (planetWithFleets[system].Count < (system.CurrentSystemClass - system.armies.Count))
                     {
                         planetWithFleets[system].Add(availableFleetsToGarrison[i].Id);
                     }
