@@ -63,8 +63,10 @@ public class MultiplayerTests : NetTest
         bob.Do("click MAIN MENU");
         Until(() => ScreenHas("Victories: 1") && ScreenHas("Rating: 1215") && bob.Screen().Contains("Rating: 1185"), "the ratings", bob);
 
-        // The winner's Steam stats got the achievement; both games sent GameStarted to the analytics host.
+        // The winner's Steam stats got the achievement and its rating is on the global leaderboard; both games sent
+        // GameStarted to the analytics host.
         Assert.Contains("achievement not_one_step_back", File.ReadAllLines(Path.Combine(DataFolder, "steam_stats.txt")));
+        Assert.Contains(File.ReadAllLines(Path.Combine(DataFolder, "steam_leaderboard_GLOBAL.txt")), l => l.EndsWith("\t1215\tCommander"));
         string bobStats = Path.Combine(bob.DataFolder, "steam_stats.txt");
         Assert.DoesNotContain("achievement", File.Exists(bobStats) ? File.ReadAllText(bobStats) : "");
         bool Sent(string player, string other) => analytics.Events.Any(e => e.Contains("\"Event Type\":\"GameStartedEvent\"")

@@ -162,6 +162,7 @@ public partial class GameUI : UnityEngine.MonoBehaviour
                     ProfilesManager.GetActiveProfile().MultiplayerRating += ProfilesManager.GetActiveProfile().PoolRank;
                 }
                 ProfilesManager.SaveProfiles();
+                SCServiceManager.Interface.UserRank = ProfilesManager.GetActiveProfile().MultiplayerRating;
             }
 
             CollectorAchievements.OnFinish();
