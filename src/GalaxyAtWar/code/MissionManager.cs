@@ -1272,7 +1272,7 @@ public class MissionManager
     {  
         string[] lines = input.Split(new char[] {'\n'}, System.StringSplitOptions.RemoveEmptyEntries);
 
-        int Size = lines.SkipWhile(l => l.TrimStart(' ').StartsWith("//")).Count();
+        int Size = lines.Select(l => ParseLine(l)).Count(p => p != null && p.Count() > 0);
         string[][] output = new string[Size][];
 
         int i = 0;

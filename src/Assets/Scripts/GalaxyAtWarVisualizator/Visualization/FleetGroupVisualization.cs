@@ -1418,7 +1418,7 @@ public class FleetGroupVisualization : FleetVisualization
         {
             if (Event.current != null)
             {
-                if (Event.current.type == EventType.mouseDown || Event.current.type == EventType.mouseUp)
+                if (Event.current.type == EventType.mouseDown || Event.current.type == EventType.mouseUp || Event.current.type == EventType.Repaint)
                 {
                     foreach (var fleetRect in fleetRects)
                     {

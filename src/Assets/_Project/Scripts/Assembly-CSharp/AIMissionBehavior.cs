@@ -253,6 +253,8 @@ public class AIPatrolBehavior : AIMissionBehavior
 
     private void state_Idle()
     {
+        if (stateMachine.ExitState)
+            return;
         if (stateMachine.EnterState)
         {
             _state = DebugState.Waiting;
