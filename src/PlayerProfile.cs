@@ -112,15 +112,8 @@ public class PlayerProfile
         PlayerProfile profile = new PlayerProfile();
         foreach (FieldInfo field in profile.GetType().GetFields())
         {
-            if (!table.Contains(field.Name))
-                continue;
-            try
-            {
+            if (table.Contains(field.Name))
                 field.SetValue(profile, Convert.ChangeType(table[field.Name], field.FieldType));
-            }
-            catch (Exception) // a damaged value leaves the field as in a new profile
-            {
-            }
         }
         if (table["Missions"] is Hashtable)
             profile.finishedMissions = (Hashtable)table["Missions"];

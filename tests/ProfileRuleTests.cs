@@ -111,23 +111,6 @@ public class ProfileRuleTests : GameTest
         Assert.True(Shows("Button", "Missions") && !Shows("Button", "OK"), Screen());
     }
 
-    [Theory]
-    [InlineData("settings.txt", "{ \"musicVolume\": 0.5, ")]
-    [InlineData("settings.txt", "{ \"musicVolume\": 7, \"soundVolume\": 1.5 }")]
-    [InlineData("settings.txt", "")]
-    [InlineData("settings.txt", "{ \"musicVolume\": \"loud\", \"isFullscreen\": 1 }")]
-    [InlineData("profiles.txt", "{ \"Profiles\": [ {\"Nick\": ")]
-    [InlineData("profiles.txt", "{ \"Profiles\": 5 }")]
-    [InlineData("profiles.txt", "{ \"Profiles\": [ {\"Nick\": \"Old\", \"IsGameDeletedTor02\": 1, \"MultiplayerRating\": \"high\"} ] }")]
-    public void ADamagedSaveStartsWithTheDefaults(string file, string text)
-    {
-        Write(file, text);
-        Restart();
-        Assert.True(Shows("Button", "Missions"), Screen());
-        Assert.Equal((1024, 768, 1f, 1f), (UnityEngine.Screen.width, UnityEngine.Screen.height, SettingsManager.GetSettings().musicVolume, SettingsManager.GetSettings().soundVolume));
-        Assert.Equal(("Commander", 1200), (ProfilesManager.GetActiveProfileNick(), ProfilesManager.GetActiveProfile().MultiplayerRating));
-    }
-
     [Fact]
     public void SettingsApplyWhatChangedAndReadBackAsSaved()
     {

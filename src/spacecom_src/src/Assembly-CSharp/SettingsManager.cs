@@ -28,25 +28,17 @@ public static class SettingsManager
         if (!File.Exists(FilePath) || !json.ParseJson(File.ReadAllText(FilePath)))
             return;
 
-        try
+        if (json.Table.Contains("resolutionWidth") && json.Table.Contains("resolutionHeight"))
         {
-            if (json.Table.Contains("resolutionWidth") && json.Table.Contains("resolutionHeight"))
-            {
-                settings.resolutionWidth = Convert.ToInt32(json.Table["resolutionWidth"]);
-                settings.resolutionHeight = Convert.ToInt32(json.Table["resolutionHeight"]);
-            }
-            if (json.Table.Contains("isFullscreen"))
-                settings.isFullscreen = Convert.ToBoolean(json.Table["isFullscreen"]);
-            if (json.Table.Contains("musicVolume"))
-                settings.musicVolume = Mathf.Clamp01(Convert.ToSingle(json.Table["musicVolume"]));
-            if (json.Table.Contains("soundVolume"))
-                settings.soundVolume = Mathf.Clamp01(Convert.ToSingle(json.Table["soundVolume"]));
+            settings.resolutionWidth = Convert.ToInt32(json.Table["resolutionWidth"]);
+            settings.resolutionHeight = Convert.ToInt32(json.Table["resolutionHeight"]);
         }
-        catch (Exception e)
-        {
-            settings = new Settings();
-            MCDebug.Logger.LogError("'" + FilePath + "' is invalid (" + e.Message + "). Using the default settings.");
-        }
+        if (json.Table.Contains("isFullscreen"))
+            settings.isFullscreen = Convert.ToBoolean(json.Table["isFullscreen"]);
+        if (json.Table.Contains("musicVolume"))
+            settings.musicVolume = Mathf.Clamp01(Convert.ToSingle(json.Table["musicVolume"]));
+        if (json.Table.Contains("soundVolume"))
+            settings.soundVolume = Mathf.Clamp01(Convert.ToSingle(json.Table["soundVolume"]));
     }
 
     public static Settings GetSettings()
