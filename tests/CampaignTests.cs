@@ -80,7 +80,7 @@ public class CampaignTests : CampaignTest
         Assert.Equal(2, optional);
 
         Do("click Continue");
-        Assert.True(UntilShown("Proceed", 10) && Shows("Label", "Border Watch") && Shows("Texture", "m02_splash") && Shows("Button", "Proceed"), Screen());
+        Assert.True(UntilShown("Proceed", 10) && Shows("Label", "Border Watch") && Shows("Label", "Mission 2") && Shows("Texture", "m02_splash") && Shows("Button", "Proceed"), Screen());
         Assert.Contains("Hegemony raiders gather", Screen());
     }
 

@@ -267,26 +267,21 @@ namespace UnityEngine
         {
             int id = NextId();
             Tip(r, content);
+            if (Type == EventType.Repaint) Record("Button", r, content, style, false, id);
+            return Clicked(r, id);
+        }
+
+        // Unity's hot control: a press inside the rect takes the mouse; the release that follows inside it is a click.
+        static bool Clicked(Rect r, int id)
+        {
             var e = Event.current;
-            switch (Type)
+            if (Type == EventType.MouseDown && enabled && Hover(r)) { GUIUtility.hotControl = id; e.Use(); }
+            else if (Type == EventType.MouseDrag && GUIUtility.hotControl == id) e.Use();
+            else if (Type == EventType.MouseUp && GUIUtility.hotControl == id)
             {
-                case EventType.MouseDown:
-                    if (enabled && Hover(r)) { GUIUtility.hotControl = id; e.Use(); }
-                    break;
-                case EventType.MouseDrag:
-                    if (GUIUtility.hotControl == id) e.Use();
-                    break;
-                case EventType.MouseUp:
-                    if (GUIUtility.hotControl == id)
-                    {
-                        GUIUtility.hotControl = 0;
-                        e.Use();
-                        if (Hover(r)) return true;
-                    }
-                    break;
-                case EventType.Repaint:
-                    Record("Button", r, content, style, false, id);
-                    break;
+                GUIUtility.hotControl = 0;
+                e.Use();
+                return Hover(r);
             }
             return false;
         }
@@ -299,28 +294,8 @@ namespace UnityEngine
         {
             int id = NextId();
             Tip(r, content);
-            var e = Event.current;
-            switch (Type)
-            {
-                case EventType.MouseDown:
-                    if (enabled && Hover(r)) { GUIUtility.hotControl = id; e.Use(); }
-                    break;
-                case EventType.MouseDrag:
-                    if (GUIUtility.hotControl == id) e.Use();
-                    break;
-                case EventType.MouseUp:
-                    if (GUIUtility.hotControl == id)
-                    {
-                        GUIUtility.hotControl = 0;
-                        e.Use();
-                        if (Hover(r)) return !value;
-                    }
-                    break;
-                case EventType.Repaint:
-                    Record("Toggle", r, content, style, value, id);
-                    break;
-            }
-            return value;
+            if (Type == EventType.Repaint) Record("Toggle", r, content, style, value, id);
+            return Clicked(r, id) ? !value : value;
         }
 
         public static string TextField(Rect r, string text) => TextField(r, text, -1, skin.textField);

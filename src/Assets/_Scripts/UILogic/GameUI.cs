@@ -504,7 +504,7 @@ public partial class GameUI : MonoBehaviour
 			UIControl.SetLayerOrder("INGAME.BRIEFING_NAME", 3); //on top
 			
 			UIControl.RegisterControl("INGAME.BRIEFING_NAME", new MainMenuLabel(new Rect(407, 196, 350, 20), Loc.@get(thisMission.name), depth));
-			UIControl.RegisterControl("INGAME.BRIEFING_NAME", new MainMenuLabel(new Rect(615, 178, 350, 20), Loc.@get("mission") + " ", "MainMenu: Mission Description", depth));
+			UIControl.RegisterControl("INGAME.BRIEFING_NAME", new MainMenuLabel(new Rect(615, 178, 350, 20), Loc.@get("mission") + " " + (MissionStorage.GetMissionIndex(thisMission.name) + 1), "MainMenu: Mission Description", depth));
 			
             depth += 0.01f;
             UIControl.RegisterControl("INGAME.BRIEFING", new MainMenuTexture(new Rect(337 + 10, 157, 330, 143), mission_briefing_image, depth));
