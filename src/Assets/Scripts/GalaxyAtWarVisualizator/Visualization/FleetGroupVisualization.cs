@@ -482,7 +482,7 @@ public class FleetGroupVisualization : FleetVisualization
                             }
                             else
                             {
-                                parkingLot = -aSystemVisualization.FleetGroupParkingLot;
+                                parkingLot = 2 * aSystemVisualization.transform.position - aSystemVisualization.FleetGroupParkingLot;
                             }
                         }
                     }
