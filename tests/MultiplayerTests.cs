@@ -64,7 +64,7 @@ public class MultiplayerTests : NetTest
         Until(() => ScreenHas("Victories: 1") && ScreenHas("Rating: 1215") && bob.Screen().Contains("Rating: 1185"), "the ratings", bob);
 
         // The winner's Steam stats got the achievement and its rating is on the global leaderboard; both games sent
-        // GameStarted to the analytics host, and the winner GameFinished.
+        // GameStarted to the analytics host.
         Assert.Contains("achievement not_one_step_back", File.ReadAllLines(Path.Combine(DataFolder, "steam_stats.txt")));
         Assert.Contains(File.ReadAllLines(Path.Combine(DataFolder, "steam_leaderboard_GLOBAL.txt")), l => l.EndsWith("\t1215\tCommander"));
         string bobStats = Path.Combine(bob.DataFolder, "steam_stats.txt");
@@ -72,8 +72,6 @@ public class MultiplayerTests : NetTest
         bool Sent(string player, string other) => analytics.Events.Any(e => e.Contains("\"Event Type\":\"GameStartedEvent\"")
             && e.Contains("\"Map Name\":\"Duel\"") && e.Contains("\"Player Name\":\"" + player + "\"") && e.Contains("\"Other Players\":[\"" + other + "\"]"));
         Until(() => Sent("Commander", "Bob") && Sent("Bob", "Commander"), "GameStarted from both games at the analytics host", bob);
-        Until(() => analytics.Events.Any(e => e.Contains("\"Event Type\":\"GameFinishedEvent\"") && e.Contains("\"Winner Name\":\"Commander\"")),
-            "GameFinished from the winner at the analytics host", bob);
     }
 
     // With no server: the connection fails; with a server that goes away: the lobby is lost. Both end at the menu.

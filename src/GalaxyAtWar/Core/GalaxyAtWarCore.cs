@@ -478,7 +478,6 @@ public class GalaxyAtWarCore
             GalaxyAtWarTacticalView.MoveCameraToPosition(system.position, false);
 
         AnalyticsManager.SendEventNow(new GameStartedEvent());
-        GameFinished += () => AnalyticsManager.SendEventNow(new GameFinishedEvent());
         FadeController.FadeFromBlack(null);
 
         ProfilesManager.GetActiveProfile().MultiplayerGamesStarted++;
