@@ -8,8 +8,6 @@ using System.Net.Sockets;
 using System.Threading;
 using ExitGames.Client.Photon.Lite;
 
-namespace Photon { }
-
 namespace ExitGames.Client.Photon
 {
     public enum StatusCode

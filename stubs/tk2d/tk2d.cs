@@ -42,8 +42,3 @@ public class tk2dTextMesh : MonoBehaviour
         return new Bounds(new Vector3(size.x / 2, -size.y / 2, 0), size);
     }
 }
-
-namespace tk2dRuntime.TileMap
-{
-    public static class TileMapUtility { }
-}

@@ -8,6 +8,7 @@ public static class CollectorAchievements
     public const int LandgrabSystemsCaptured = 10;
     public const int ScorchedEarthSystemsDestroyed = 5;
     public const int FortificatorDefencesBuilt = 10;
+    public const int FullServiceHitPointsRepaired = 20;
 
     // The local actor's battles under way: battle id -> the number of its fleets when the battle started.
     public static Dictionary<int, int> battleFleetGroups = new Dictionary<int, int>();
@@ -73,6 +74,8 @@ public static class CollectorAchievements
                 Unlock(PlatformServiceBase.AchivementType.ScorchedEarth);
             if (analytics.BattleStationsBuilt + analytics.KineticShieldsBuilt >= FortificatorDefencesBuilt)
                 Unlock(PlatformServiceBase.AchivementType.Fortificator);
+            if (analytics.FleetHitPointsRepaired >= FullServiceHitPointsRepaired)
+                Unlock(PlatformServiceBase.AchivementType.FullService);
             if (GalaxyAtWarClient.WinnerId == localId && analytics.PlanetSystemsLost == 0)
                 Unlock(PlatformServiceBase.AchivementType.NotOneStepBack);
         }

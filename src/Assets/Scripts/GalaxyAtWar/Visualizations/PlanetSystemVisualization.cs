@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using Vectrosity;
-using tk2dRuntime.TileMap;
 
 public class PlanetSystemVisualization : Visualization
 {

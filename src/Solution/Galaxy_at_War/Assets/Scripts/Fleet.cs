@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using UnityEngine;
-using Photon;
 
 public class Fleet : GalaxyAtWarObject
 {
