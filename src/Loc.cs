@@ -11,9 +11,7 @@ public static class Loc
         if (strings == null)
         {
             JSon json = new JSon();
-            TextAsset asset = Resources.Load("strings") as TextAsset;
-            if (asset != null)
-                json.ParseJson(asset.text);
+            json.ParseJson(((TextAsset)Resources.Load("strings")).text);
             strings = json.Table;
         }
         string text = key != null ? strings[key] as string : null;

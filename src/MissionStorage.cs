@@ -54,14 +54,8 @@ public static class MissionStorage {
 
     private static MissionInfo[] ReadMissions() {
         List<MissionInfo> result = new List<MissionInfo>();
-        TextAsset asset = Resources.Load("missions") as TextAsset;
-        if (asset == null) {
-            Debug.LogError("Missions: missing resource 'missions'.");
-            return result.ToArray();
-        }
-
         MissionInfo info = null;
-        foreach (string line in asset.text.Split('\n')) {
+        foreach (string line in ((TextAsset)Resources.Load("missions")).text.Split('\n')) {
             string l = line.Trim();
             if (l.StartsWith("//"))
                 continue;
@@ -69,33 +63,18 @@ public static class MissionStorage {
                 info = null;
                 continue;
             }
-            int colon = l.IndexOf(':');
-            if (colon < 0) {
-                Debug.LogError("Missions: expected 'field: value', got: " + l);
-                continue;
-            }
             if (info == null) {
                 info = new MissionInfo();
                 result.Add(info);
             }
+            int colon = l.IndexOf(':');
             info.SetProperty(new string[] { l.Substring(0, colon).Trim(), l.Substring(colon + 1).Trim() });
         }
 
         foreach (var mission in result) {
-            mission.scenarioScript = LoadScript(mission.scenarioScript);
-            mission.opponentScript = LoadScript(mission.opponentScript);
+            mission.scenarioScript = ((TextAsset)Resources.Load(mission.scenarioScript)).text;
+            mission.opponentScript = ((TextAsset)Resources.Load(mission.opponentScript)).text;
         }
         return result.ToArray();
-    }
-
-    private static string LoadScript(string resourceName) {
-        if (string.IsNullOrEmpty(resourceName))
-            return string.Empty;
-        TextAsset script = Resources.Load(resourceName) as TextAsset;
-        if (script == null) {
-            Debug.LogError("Missions: missing script '" + resourceName + "'.");
-            return string.Empty;
-        }
-        return script.text;
     }
 }

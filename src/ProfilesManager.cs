@@ -33,15 +33,8 @@ public static class ProfilesManager
             return;
         }
 
-        ArrayList list = json.Table["Profiles"] as ArrayList;
-        if (list != null)
-        {
-            foreach (object entry in list)
-            {
-                if (entry is Hashtable)
-                    profiles.Add(PlayerProfile.FromHashtable((Hashtable)entry));
-            }
-        }
+        foreach (Hashtable entry in (ArrayList)json.Table["Profiles"])
+            profiles.Add(PlayerProfile.FromHashtable(entry));
 
         activeProfile = FindProfile(json.Table["ActiveProfile"] as string);
         if (activeProfile == null && profiles.Count > 0)
@@ -62,14 +55,7 @@ public static class ProfilesManager
 
         StringBuilder sb = new StringBuilder();
         json.WriteJson(ref sb);
-        try
-        {
-            File.WriteAllText(FilePath, sb.ToString());
-        }
-        catch (Exception e)
-        {
-            MCDebug.Logger.LogError<ProfilesChannel>("Could not save profiles: " + e.Message);
-        }
+        File.WriteAllText(FilePath, sb.ToString());
     }
 
     public static PlayerProfile GetActiveProfile()
@@ -108,20 +94,13 @@ public static class ProfilesManager
 
     public static void SetActiveProfile(string nick)
     {
-        PlayerProfile profile = FindProfile(nick);
-        if (profile == null)
-            return;
-
-        activeProfile = profile;
+        activeProfile = FindProfile(nick);
         SaveProfiles();
     }
 
     public static void DeleteProfile(string nick)
     {
         PlayerProfile profile = FindProfile(nick);
-        if (profile == null)
-            return;
-
         profiles.Remove(profile);
         if (activeProfile == profile)
             activeProfile = profiles.Count > 0 ? profiles[0] : null;

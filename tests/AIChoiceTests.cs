@@ -15,7 +15,7 @@ public class AIChoiceTests : SkirmishGame
         // fleet; of the two one-army systems two jumps away, the one with resources is worth more.
         FleetGroup invasion = null;
         Assert.True(Until(() => (invasion = ai.fleetGroups.FirstOrDefault(g => !g.IsInOrbit() && g.GetFleets().All(f => f.FleetType == EFleetType.Invasion))) != null, 20));
-        var target = ById((int)invasion.travelPath[invasion.travelPath.Count - 1]);
+        var target = GalaxyAtWarObject.GetById<PlanetSystem>((int)invasion.travelPath[invasion.travelPath.Count - 1]);
         Assert.Equal(3, invasion.travelPath.Count);
         Assert.Equal(ActorId.Neutral, target.OwnerId);
         Assert.Equal(PlanetSystemType.Resources, target.systemType);

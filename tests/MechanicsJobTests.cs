@@ -7,7 +7,7 @@ using Xunit;
 public class MechanicsJobTests : MechanicsTest
 {
     static int[] Queue(PlanetSystem s) => s.productionQueue.Select(t => t.productionType).ToArray();
-    static int Count(PlanetSystem s, EFleetType type) => Fleets(s, Me).Count(f => f.FleetType == type);
+    static int Count(PlanetSystem s, EFleetType type) => Fleets(s, Me, type).Length;
 
     [Fact]
     public void ProducesFromTheSystemPanelCancelsAndDequeues()

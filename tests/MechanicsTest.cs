@@ -1,4 +1,3 @@
-using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
@@ -16,13 +15,8 @@ public abstract class MechanicsTest : GameTest
 
     static readonly Regex Line = new Regex("^(\\w+) \"((?:[^\"\\\\]|\\\\.)*)\" (-?\\d+),(-?\\d+)(?: (\\d+)x(\\d+))?(.*)$");
 
-    protected static ActorId Me => GalaxyAtWarClient.LocalHumanActorID;
-    protected static ActorId Foe => GalaxyAtWarClient.Instance.Actors.Keys.First(a => a != ActorId.Neutral && a != Me);
-    protected static GalaxyAtWarActor Actor(ActorId id) => GalaxyAtWarClient.Instance.GetActorById(id);
     protected static PlanetSystem Home => GalaxyAtWarObject.GetById<PlanetSystem>(GalaxyAtWarCore.mainSystems[Me][0]);
     protected static IEnumerable<PlanetSystem> Near(PlanetSystem s) => s.connections.Select(c => c.to);
-    protected static FleetGroup Group(PlanetSystem s, ActorId owner) => s.fleetGroups.TryGetValue(owner, out var g) ? g : null;
-    protected static Fleet[] Fleets(PlanetSystem s, ActorId owner) => Group(s, owner)?.GetFleets() ?? new Fleet[0];
     protected static float Time => GalaxyAtWarTimer.time;
 
     /// <summary>Skirmish, Duel, started; once the HUD shows, the whole map zoomed out into view.</summary>
@@ -32,13 +26,6 @@ public abstract class MechanicsTest : GameTest
         Assert.True(Until(() => Shows("Button", "Menu"), 30), Screen());
         int dx = Home.position.x > GalaxyAtWarCore.universeCenter.x ? 250 : -250;
         Do("scroll -10", $"drag {512 - dx} 300 {512 + dx} 300 right");
-    }
-
-    /// <summary>Frames until the condition holds, for at most that many seconds (game time runs at the frames' pace).</summary>
-    protected bool Until(Func<bool> condition, float seconds)
-    {
-        for (int i = 0; i < seconds / SpaceCom.Host.Session.Step && !condition() && !Game.Ended; i++) Game.Frames(1);
-        return condition();
     }
 
     protected List<Item> Items() => Game.Screen().Select(l => Line.Match(l)).Where(m => m.Success).Select(m => new Item(
@@ -94,27 +81,6 @@ public abstract class MechanicsTest : GameTest
         int at = items.FindLastIndex(i => i.Kind == "Label" && i.Text == label);
         Assert.True(at >= 0, label + " is not on the screen\n" + Screen());
         return items.Skip(at + 1).Where(i => i.Kind == "Button").ElementAt(index);
-    }
-
-    protected static void Broadcast(string message, params object[] args) =>
-        GalaxyAtWarClient.Instance.BroadcastMultiMessage(Utilities.Hash64bit(message), args);
-
-    /// <summary>An order to the master, as the panels send it.</summary>
-    protected static void Order(string message, params object[] args) =>
-        GalaxyAtWarClient.Instance.SendMultiMessage(GalaxyAtWarClient.MasterClientId, Utilities.Hash64bit(message), args);
-
-    /// <summary>New fleets docked at a system, made as a finished production makes them.</summary>
-    protected static ArrayList Give(ActorId owner, PlanetSystem at, EFleetType type, int count)
-    {
-        var ids = new ArrayList();
-        for (int i = 0; i < count; i++)
-        {
-            int id = GalaxyAtWarObject.GetNextId<Fleet>();
-            Broadcast("MultiCreate" + type + "Fleet", id, GalaxyAtWarObject.GenerateName<Fleet>(), 1, owner);
-            ids.Add(id);
-        }
-        at.MasterClient_AddFleets(ids);
-        return ids;
     }
 
     protected static ArrayList Ids(IEnumerable<Fleet> fleets) => new ArrayList(fleets.Select(f => f.Id).ToArray());

@@ -8,34 +8,20 @@ using Xunit;
 /// <summary>The menu jobs besides play: options, statistics with the leaderboards, credits, profiles.</summary>
 public class MenuTests : GameTest
 {
-    // The n-th control of a kind on the screen, as the line's rect: x, y, width, height.
-    float[] Place(string kind, int n = 0)
-    {
-        string line = Game.Screen().Where(l => l.StartsWith(kind + " ")).ElementAt(n);
-        var parts = line.Substring(line.LastIndexOf('"') + 2).Split(' ');
-        var xy = parts[0].Split(',');
-        var wh = parts[1].Split('x');
-        return new[] { xy[0], xy[1], wh[0], wh[1] }.Select(s => float.Parse(s, CultureInfo.InvariantCulture)).ToArray();
-    }
+    // The n-th control of a kind on the screen.
+    (float x, float y, float w, float h) Place(string kind, int n = 0) => Rect(Game.Screen().Where(l => l.StartsWith(kind + " ")).ElementAt(n));
 
     // Clicks a slider at that fraction of its width.
     void Slide(int n, float fraction)
     {
         var r = Place("Slider", n);
-        Do(string.Format(CultureInfo.InvariantCulture, "click {0} {1}", r[0] + r[2] * fraction, r[1] + r[3] / 2));
+        Do(string.Format(CultureInfo.InvariantCulture, "click {0} {1}", r.x + r.w * fraction, r.y + r.h / 2));
     }
 
     static float Volume(string name)
     {
         object sounds = typeof(SoundsManager).GetField("instance", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
         return (float)typeof(SoundsManager).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(sounds);
-    }
-
-    void Restart()
-    {
-        Game.Dispose();
-        Game = new SpaceCom.Host.Session();
-        Game.Start();
     }
 
     readonly string steamName = Environment.GetEnvironmentVariable("SPACECOM_STEAM_NAME");
@@ -105,7 +91,7 @@ public class MenuTests : GameTest
         SCServiceManager.Interface.UserRank = profile.MultiplayerRating;
         Do("click Global", "wait 1");
         var next = Place("Button \"\"", 2);
-        Do(string.Format(CultureInfo.InvariantCulture, "click {0} {1}", next[0] + next[2] / 2, next[1] + next[3] / 2), "wait 1");
+        Do(string.Format(CultureInfo.InvariantCulture, "click {0} {1}", next.x + next.w / 2, next.y + next.h / 2), "wait 1");
         Assert.True(Shows("Label", "11.") && Shows("Label", "Vega") && Shows("Label", "2075") && Shows("Label", "Rival11") && !Shows("Label", "Rival1"), Screen());
         // Friends: only the player.
         Do("click Friends", "wait 1");
@@ -130,7 +116,7 @@ public class MenuTests : GameTest
         // A name needs 2 to 19 letters and no other profile of that name, with Apply and with Enter alike.
         Do("click Profiles", "click [New profile]", "wait 1");
         var field = Place("TextField");
-        Do(string.Format(CultureInfo.InvariantCulture, "click {0} {1}", field[0] + 10, field[1] + 10), "key Return", "wait 1");
+        Do(string.Format(CultureInfo.InvariantCulture, "click {0} {1}", field.x + 10, field.y + 10), "key Return", "wait 1");
         Assert.Contains(Game.Screen(), l => l.StartsWith("Button \"Apply\"") && l.EndsWith(" disabled"));
         Assert.Equal(1, ProfilesManager.GetNumProfiles());
         Do("type Rookie", "click Apply", "wait 1");
@@ -142,7 +128,7 @@ public class MenuTests : GameTest
         // Deleting the profile in play leaves the other one, welcomed back in the menu.
         Do("click Profiles", "wait 3");
         var skull = Place("Button \"\"", 1);   // beside the second profile, Rookie
-        Do(string.Format(CultureInfo.InvariantCulture, "click {0} {1}", skull[0] + skull[2] / 2, skull[1] + skull[3] / 2), "wait 1");
+        Do(string.Format(CultureInfo.InvariantCulture, "click {0} {1}", skull.x + skull.w / 2, skull.y + skull.h / 2), "wait 1");
         Assert.Contains("Rookie", Screen());
         Do("click Apply", "wait 1");
         Assert.True(Shows("Button", "Commander") && !Shows("Button", "Rookie") && !Shows("Button", ""), Screen());

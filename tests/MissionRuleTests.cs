@@ -37,20 +37,6 @@ public class MissionRuleTests : CampaignTest
         Play("First Command");
     }
 
-    /// <summary>New fleets at a system, made as an opponent behaviour spawns them.</summary>
-    static ArrayList Give(ActorId owner, PlanetSystem at, EFleetType type, int count)
-    {
-        var ids = new ArrayList();
-        for (int i = 0; i < count; i++)
-        {
-            int id = GalaxyAtWarObject.GetNextId<Fleet>();
-            GalaxyAtWarClient.Instance.BroadcastMultiMessage(Utilities.Hash64bit("MultiCreate" + type + "Fleet"), id, GalaxyAtWarObject.GenerateName<Fleet>(), 1, owner);
-            ids.Add(id);
-        }
-        at.MasterClient_AddFleets(ids);
-        return ids;
-    }
-
     static ObjectiveResult Check(MissionGoal goal, string objective) => goal.objectives.Single(o => o.name == objective).Check();
 
     [Fact]

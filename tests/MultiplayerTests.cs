@@ -92,14 +92,6 @@ public class MultiplayerTests : NetTest
         Until(() => Shows("Button", "Multiplayer"), "the main menu");
     }
 
-    static (float x, float y, float w, float h) Rect(string line)
-    {
-        var parts = line.Substring(line.LastIndexOf('"') + 2).Split(' ');
-        var at = parts[0].Split(',');
-        var size = parts[1].Split('x');
-        return (float.Parse(at[0]), float.Parse(at[1]), float.Parse(size[0]), float.Parse(size[1]));
-    }
-
     public override void Dispose()
     {
         Environment.SetEnvironmentVariable("SPACECOM_HOSTS", null);

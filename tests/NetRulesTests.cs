@@ -68,14 +68,14 @@ public class NetRulesTests : NetTest
         Assert.Equal(duel.verts.Select(v => v.name).OrderBy(n => n), GalaxyAtWarCore.planetSystems.Select(s => s.name).OrderBy(n => n));
         Assert.Equal("Alice", Owner(aliceHome));
         Assert.Equal("Bob", Owner(bobHome));
-        FleetGroup fleet = SystemNamed(aliceHome).fleetGroups.Values.Single();
-        Assert.Equal(SystemNamed(aliceHome).Id, fleet.homeSystemId);
+        FleetGroup fleet = Sys(aliceHome).fleetGroups.Values.Single();
+        Assert.Equal(Sys(aliceHome).Id, fleet.homeSystemId);
 
         // The host answers the spectator's readiness with MultiGameInProgressJoined: the held-back broadcast runs.
         UntilOthers(() => alice.Log().Contains("Sending RPC event to player " + me + ": MultiGameInProgressJoined"), "the host's go", alice, bob);
         Until(() => GalaxyAtWarClient.ReadinessState == ReadinessState.GameStarted, "the game joined");
         Assert.Equal(-1, fleet.homeSystemId);
-        Assert.Equal(SystemNamed(Name(target)).Id, (int)fleet.travelPath[fleet.travelPath.Count - 1]);
+        Assert.Equal(Sys(Name(target)).Id, (int)fleet.travelPath[fleet.travelPath.Count - 1]);
         Assert.Equal(new[] { "Alice", "Bob" }, GalaxyAtWarClient.Instance.Actors.Values.Where(a => a.IsHuman).Select(a => a.Name).OrderBy(n => n));
 
         // And it watches the game on, past the players' screen; watching stakes none of its rating.
@@ -83,9 +83,7 @@ public class NetRulesTests : NetTest
         Assert.Equal(1200, ProfilesManager.GetActiveProfile().MultiplayerRating);
     }
 
-    static PlanetSystem SystemNamed(string name) => GalaxyAtWarCore.planetSystems.Single(s => s.name == name);
-
-    static string Owner(string system) => GalaxyAtWarClient.Instance.GetActorById(SystemNamed(system).OwnerId).Name;
+    static string Owner(string system) => GalaxyAtWarClient.Instance.GetActorById(Sys(system).OwnerId).Name;
 
     static string SystemAt(GameProcess game, string at) => Name(game.Do("screen").Single(l => l.StartsWith("PlanetSystem ") && l.EndsWith(" " + at)));
 

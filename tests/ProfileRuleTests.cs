@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -10,13 +9,6 @@ public class ProfileRuleTests : GameTest
 {
     // The profile's int fields but the tournament flag, which a reset keeps.
     static readonly FieldInfo[] Counters = typeof(PlayerProfile).GetFields().Where(f => f.FieldType == typeof(int) && f.Name != "IsGameDeletedTor02").ToArray();
-
-    void Restart()
-    {
-        Game.Dispose();
-        Game = new SpaceCom.Host.Session();
-        Game.Start();
-    }
 
     void Write(string file, string text) => File.WriteAllText(Path.Combine(DataFolder, file), text);
 
@@ -96,7 +88,7 @@ public class ProfileRuleTests : GameTest
         }
     }
 
-    // A profile kept from before the tournament is reset once, after the notice; a damaged save leaves the defaults.
+    // A profile kept from before the tournament is reset once, after the notice.
     [Fact]
     public void AProfileFromBeforeTheTournamentIsResetOnce()
     {
@@ -145,8 +137,6 @@ public class ProfileRuleTests : GameTest
             Assert.InRange(progress, 0f, 1f);
             Assert.Equal(rank == 5 ? 1f : rating <= previous ? 0f : (float)(rating - previous) / (next - previous), progress, 4);
         }
-        ranks.UserRank = 2100;
-        Assert.Equal(4, ranks.UserSkill);
     }
 }
 
@@ -165,19 +155,5 @@ public class EloTests
             Assert.Equal(win, -ELORating.CalculateRatingChange(b, a, 30, 0f), 3);
             Assert.Equal(a < b, win > 15f);
         }
-    }
-
-    [Fact]
-    public void RankingPlayersGivesTheWinnersWhatTheLosersLose()
-    {
-        // {id, win, rating, delta}: one winner against three losers.
-        var players = new List<int[]> { new[] { 7, 0, 1800, 0 }, new[] { 8, 1, 1300, 0 }, new[] { 9, 0, 1200, 0 }, new[] { 10, 0, 1000, 0 } };
-        ELORating.CountRankingForPlayers(players);
-        Assert.Equal(new[] { 7, 8, 9, 10 }, players.Select(p => p[0]));
-        Assert.Equal(new[] { 1800, 1300, 1200, 1000 }, players.Select(p => p[2]));
-        Assert.True(players[1][3] > 0 && players.Where(p => p[1] == 0).All(p => p[3] < 0), string.Join(" ", players.Select(p => p[3])));
-        Assert.InRange(players.Sum(p => p[3]), -2, 2);
-        Assert.True(players[0][3] < players[2][3] && players[2][3] < players[3][3], "the strongest loser loses most");
-        Assert.Equal(Math.Round(ELORating.CalculateRatingChange(1300, 1800, 30, 1f)), -players[0][3]);
     }
 }

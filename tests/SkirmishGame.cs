@@ -1,4 +1,3 @@
-using System;
 using System.Globalization;
 using System.Linq;
 using UnityEngine;
@@ -21,18 +20,12 @@ public abstract class SkirmishGame : GameTest
     /// <summary>A click on empty space of the map, away from the systems and the panels.</summary>
     protected const string Nowhere = "click 700 60";
 
-    protected static ActorId Me => GalaxyAtWarClient.LocalHumanActorID;
-
-    protected static GalaxyAtWarActor Actor(ActorId id) => GalaxyAtWarClient.Instance.GetActorById(id);
-
     protected static GalaxyAtWarActor[] Opponents => GalaxyAtWarClient.Instance.Actors.Values.Where(a => !a.IsHuman && a.ID != ActorId.Neutral).ToArray();
 
     /// <summary>The actor's hub (its first main system).</summary>
     protected static PlanetSystem Hub(ActorId id) => GalaxyAtWarCore.planetSystems.FirstOrDefault(s => s.OwnerId == id && s.mainSystem);
 
     protected static PlanetSystem Owned(ActorId owner) => GalaxyAtWarCore.planetSystems.FirstOrDefault(s => s.OwnerId == owner);
-
-    protected static PlanetSystem ById(int id) => GalaxyAtWarCore.planetSystems.First(s => s.Id == id);
 
     /// <summary>Where the screen shows a map object (e.g. PlanetSystem "Zenith").</summary>
     protected Vector2 At(string kind, string text)
@@ -49,18 +42,11 @@ public abstract class SkirmishGame : GameTest
     /// <summary>The centre of a control listed by the screen (kind "text" x,y wxh).</summary>
     protected static Vector2 CentreOf(string line)
     {
-        var box = line.Substring(line.LastIndexOf('"') + 2).Split(' ')[0..2].SelectMany(v => v.Split(',', 'x')).Select(v => float.Parse(v, CultureInfo.InvariantCulture)).ToArray();
-        return new Vector2(box[0] + box[2] / 2, box[1] + box[3] / 2);
+        var r = Rect(line);
+        return new Vector2(r.x + r.w / 2, r.y + r.h / 2);
     }
 
     protected static string Xy(Vector2 p) => (int)p.x + " " + (int)p.y;
-
-    /// <summary>Plays on, a tenth of a second at a time, until the condition holds (at most that many game seconds).</summary>
-    protected bool Until(Func<bool> condition, float seconds)
-    {
-        for (float t = 0; t < seconds && !condition(); t += 0.1f) Do("wait 0.1");
-        return condition();
-    }
 
     /// <summary>Waits until the controls on the screen have kept still for a third of a second (menus slide in).</summary>
     protected void Settle()

@@ -1,5 +1,4 @@
 using System.Linq;
-using SpaceCom.Host;
 using Xunit;
 
 public class SkirmishTests : SkirmishGame
@@ -35,9 +34,7 @@ public class SkirmishTests : SkirmishGame
         Assert.True(Until(() => Screen().Contains("Sessions: 1\\n"), 10), Screen());
 
         // The counters were saved: a new start reads them back.
-        Game.Dispose();
-        Game = new Session();
-        Game.Start();
+        Restart();
         Assert.True(Until(() => Screen().Contains("Sessions: 1\\n"), 10), Screen());
     }
 }

@@ -1,11 +1,13 @@
 using System.Collections.Generic;
 using UnityEngine;
 
-// System messages of the room and of the game: the recent lines, shown on the current screen (ChatDisplay.cs).
-public static partial class Chat
+// System messages of the room and of the game: the recent lines, shown bottom left on the current screen, in the
+// menus' layer group or the game's, gone with the screen.
+public static class Chat
 {
-    public const int MaxLines = 6;
-    public const float LineDuration = 20f;
+    private const int MaxLines = 6;
+    private const float LineDuration = 20f;
+    private const float LineHeight = 18f;
 
     private class Line
     {
@@ -29,8 +31,21 @@ public static partial class Chat
         if (lines.Count > MaxLines)
             lines.RemoveAt(0);
 
-        Show();
+        string layer = Application.loadedLevelName == "TheGame" ? "INGAME.CHAT" : "MENU.CHAT";
+        UIControl.RegisterSingleControl(layer, new FloatingHud(0f, () => new Rect(10f, Screen.height - 10f - MaxLines * LineHeight, 600f, MaxLines * LineHeight), OnGUILines));
     }
 
-    static partial void Show();
+    private static void OnGUILines(Rect rect)
+    {
+        GUIStyle style = UIControl.Skin.GetStyle("MainMenu: Chat Text");
+        float y = rect.yMax;
+        for (int i = lines.Count - 1; i >= 0; i--)
+        {
+            if (Time.realtimeSinceStartup - lines[i].time > LineDuration)
+                break;
+
+            y -= LineHeight;
+            Utilities.PrintOutlineString(new Rect(rect.x, y, rect.width, LineHeight), lines[i].text, lines[i].color, style);
+        }
+    }
 }

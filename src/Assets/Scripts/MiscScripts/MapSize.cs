@@ -1,5 +1,2 @@
 public enum MapSize {
-    Small,
-    Medium,
-    Large,
 }

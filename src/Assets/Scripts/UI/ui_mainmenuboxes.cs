@@ -441,12 +441,7 @@ class MainMenuProfileLabel : UIControl
         isOutlined = outline; 
     }
 
-    public MainMenuProfileLabel(Rect rect, string text, string textStyle)
-        : this(rect, text, textStyle, true)
-    {
-    }
-
-    public MainMenuProfileLabel(Rect rect, string text, string textStyle, bool outline)
+    public MainMenuProfileLabel(Rect rect, string text, string textStyle, bool outline = true)
         : this(rect, text, textStyle, outline, true, Color.white, false, 0f, 0f)
     {
     }

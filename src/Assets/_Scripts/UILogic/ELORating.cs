@@ -4,7 +4,7 @@ using UnityEngine;
 public static class ELORating
 {
     // Elo: k * (score - expected score against the opponent); score 1 won, 0.5 drawn, 0 lost.
-    public static float CalculateRatingChange(int rating, int opponentRating, int k = 30, float score = 0f)
+    public static float CalculateRatingChange(int rating, int opponentRating, int k, float score)
     {
         float expected = 1f / (1f + Mathf.Pow(10f, (opponentRating - rating) / 400f));
         return k * (score - expected);

@@ -73,13 +73,6 @@ public static class SettingsManager
 
         StringBuilder sb = new StringBuilder();
         json.WriteJson(ref sb);
-        try
-        {
-            File.WriteAllText(FilePath, sb.ToString());
-        }
-        catch (Exception e)
-        {
-            MCDebug.Logger.LogError("Could not save settings: " + e.Message);
-        }
+        File.WriteAllText(FilePath, sb.ToString());
     }
 }

@@ -24,7 +24,6 @@ public class FleetVisualization : Visualization
     {
         base.Render();
 
-        // transition
         if (currentAlpha != targetAlpha)
         {
             currentAlpha = Mathf.Lerp(initialAlpha, targetAlpha, (GalaxyAtWarTimer.time - transitionStart) / FOG_OF_WAR_TRANSITION_DURATION);
