@@ -1,5 +1,4 @@
-// The scenes the scripts expect, built as Unity loads them from the scene files: objects, components, children and
-// inspector fields (set before Awake, as Unity does). Art is blank placeholders.
+// The scenes the scripts expect, built as Unity loads them: objects, components, children and inspector fields (set before Awake); art is blank placeholders.
 using System;
 using System.Linq;
 using System.Reflection;
@@ -11,13 +10,11 @@ namespace SpaceCom.Host
 {
     public static class Scenes
     {
-        public const string First = "MainMenu", Game = "TheGame", Empty = "Empty";
-
         public static void Register()
         {
-            Engine.RegisterScene(First, BuildFirst);
-            Engine.RegisterScene(Game, BuildGame);
-            Engine.RegisterScene(Empty, BuildEmpty);
+            Engine.RegisterScene("MainMenu", BuildFirst);
+            Engine.RegisterScene("TheGame", BuildGame);
+            Engine.RegisterScene("Empty", BuildEmpty);
         }
 
         // ---- the first scene: the menus and the managers kept for the whole run ----

@@ -52,8 +52,7 @@ namespace SpaceCom.Host
             string last = null;
             for (int i = 0, still = 0; i < 2 / Step && still < 10 && !Ended; i++)
             {
-                string now = string.Join("|", Engine.LastRepaint.Where(r => r.Kind != "Label" && r.Kind != "Box" && r.Kind != "Texture")
-                    .Select(r => r.Kind + r.Text + r.Rect + r.Enabled));
+                string now = string.Join("|", Engine.LastRepaint.Where(IsControl).Select(r => r.Kind + r.Text + r.Rect + r.Enabled));
                 still = now == last ? still + 1 : 0;
                 last = now;
                 Frames(1);
@@ -95,9 +94,9 @@ namespace SpaceCom.Host
                     Settle();  // what the key opens (the pause menu) slides in
                     break;
                 // A key held down (e.g. LeftShift) over the commands that follow, until its "key up".
-                case "key" when rest.Split(' ', StringSplitOptions.RemoveEmptyEntries) is [var how, var name]
-                        && (how.ToLowerInvariant() == "down" || how.ToLowerInvariant() == "up") && Enum.TryParse(name, true, out KeyCode held):
-                    if (how.ToLowerInvariant() == "down") Engine.KeyDown(held); else Engine.KeyUp(held);
+                case "key" when rest.ToLowerInvariant().Split(' ', StringSplitOptions.RemoveEmptyEntries) is [var how and ("down" or "up"), var name]
+                        && Enum.TryParse(name, true, out KeyCode held):
+                    if (how == "down") Engine.KeyDown(held); else Engine.KeyUp(held);
                     Frames(1);
                     break;
                 case "type": Engine.Type(rest); Frames(3); break;
@@ -149,23 +148,16 @@ namespace SpaceCom.Host
         {
             var shown = Engine.LastRepaint.Where(r => string.Equals(r.Text.Trim(), text, StringComparison.OrdinalIgnoreCase)
                 && r.Rect.width >= 4 && r.Rect.height >= 4).Reverse();
-            return shown.FirstOrDefault(r => r.Kind != "Label" && r.Kind != "Box" && r.Kind != "Texture") ?? shown.FirstOrDefault();
+            return shown.FirstOrDefault(IsControl) ?? shown.FirstOrDefault();
         }
 
-        // Press and release; the map's input raises a release one frame late, so a few frames follow.
-        void Click(float x, float y, int button)
-        {
-            Engine.MouseMove(x, y);
-            Frames(1);
-            Engine.MouseDown(button);
-            Frames(1);
-            Engine.MouseUp(button);
-            Frames(3);
-        }
+        static bool IsControl(DrawRecord r) => r.Kind != "Label" && r.Kind != "Box" && r.Kind != "Texture";
 
-        void Drag(float x1, float y1, float x2, float y2, int button)
+        void Click(float x, float y, int button) => Drag(x, y, x, y, button, 0);
+
+        // Press, move in steps, release; the map's input raises a release one frame late, so a few frames follow.
+        void Drag(float x1, float y1, float x2, float y2, int button, int steps = 10)
         {
-            const int steps = 10;
             Engine.MouseMove(x1, y1);
             Frames(1);
             Engine.MouseDown(button);

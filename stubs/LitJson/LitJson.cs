@@ -1,5 +1,4 @@
-// Small working replacement of the LitJson library's reader and writer, with the members src/JSon.cs calls.
-// The parsing and writing are handed on to System.Text.Json.
+// Small working replacement of the LitJson library's reader and writer that src/JSon.cs calls, handing the work on to System.Text.Json.
 using System;
 using System.Collections.Generic;
 using System.IO;

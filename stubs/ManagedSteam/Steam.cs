@@ -9,30 +9,19 @@ using ManagedSteam.SteamTypes;
 
 namespace ManagedSteam.Exceptions
 {
-    public class AlreadyLoadedException : Exception
-    {
-        public AlreadyLoadedException(string message) : base(message) { }
-    }
-
-    public class SteamInitializeFailedException : Exception
-    {
-        public SteamInitializeFailedException(string message) : base(message) { }
-    }
-
-    public class SteamInterfaceInitializeFailedException : Exception
-    {
-        public SteamInterfaceInitializeFailedException(string message) : base(message) { }
-    }
+    // Caught by the game; the stand-in never fails to initialise.
+    public class AlreadyLoadedException : Exception { }
+    public class SteamInitializeFailedException : Exception { }
+    public class SteamInterfaceInitializeFailedException : Exception { }
 }
 
 namespace ManagedSteam.SteamTypes
 {
-    public enum Result { OK = 1, Fail = 2 }
+    public enum Result { OK = 1 }
 
-    [Flags]
-    public enum FriendFlags { None = 0, All = 0xFFFF }
+    public enum FriendFlags { }
 
-    public enum LeaderboardUploadScoreMethod { None, KeepBest, ForceUpdate }
+    public enum LeaderboardUploadScoreMethod { ForceUpdate }
 
     public enum LeaderboardDataRequest { Global }
 
@@ -86,13 +75,11 @@ namespace ManagedSteam.CallbackStructures
 
     public struct LeaderboardScoreUploaded
     {
-        public LeaderboardHandle Leaderboard;
         public int Score;
     }
 
     public struct LeaderboardScoresDownloaded
     {
-        public LeaderboardHandle Leaderboard;
         public LeaderboardEntriesHandle Entries;
         public int EntryCount;
     }
@@ -268,11 +255,12 @@ namespace ManagedSteam
                 List<LeaderboardEntry> entries = Load(leaderboard);
                 SteamID me = steam.User.GetSteamID();
                 int index = entries.FindIndex(e => e.User.AsUInt64 == me.AsUInt64);
+                // The game only forces the new score.
                 if (index < 0) entries.Add(new LeaderboardEntry { User = me, Score = score });
-                else if (method == LeaderboardUploadScoreMethod.ForceUpdate || score > entries[index].Score) entries[index] = new LeaderboardEntry { User = me, Score = score };
+                else entries[index] = new LeaderboardEntry { User = me, Score = score };
                 File.WriteAllLines(BoardPath(leaderboard), entries.Select(e => e.User + "\t" + e.Score.ToString(CultureInfo.InvariantCulture) + "\t" + steam.Friends.GetFriendPersonaName(e.User)));
             }
-            var result = new CallbackStructures.LeaderboardScoreUploaded { Leaderboard = leaderboard, Score = score };
+            var result = new CallbackStructures.LeaderboardScoreUploaded { Score = score };
             steam.Post(() => { if (LeaderboardScoreUploaded != null) LeaderboardScoreUploaded(result, failed); });
             return !failed;
         }
@@ -304,10 +292,7 @@ namespace ManagedSteam
         bool Downloaded(LeaderboardHandle leaderboard, List<LeaderboardEntry> entries)
         {
             bool failed = leaderboard.Name == null;
-            var result = new CallbackStructures.LeaderboardScoresDownloaded
-            {
-                Leaderboard = leaderboard, Entries = new LeaderboardEntriesHandle { Entries = entries.ToArray() }, EntryCount = entries.Count
-            };
+            var result = new CallbackStructures.LeaderboardScoresDownloaded { Entries = new LeaderboardEntriesHandle { Entries = entries.ToArray() }, EntryCount = entries.Count };
             steam.Post(() => { if (LeaderboardScoresDownloaded != null) LeaderboardScoresDownloaded(result, failed); });
             return !failed;
         }

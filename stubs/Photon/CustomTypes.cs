@@ -8,9 +8,9 @@ public static class CustomTypes
 {
     public static void Register()
     {
-        PhotonPeer.RegisterType(typeof(Vector2), (byte)'W', o => { var v = (Vector2)o; return Floats(v.x, v.y); }, b => new Vector2(F(b, 0), F(b, 1)));
-        PhotonPeer.RegisterType(typeof(Vector3), (byte)'V', o => { var v = (Vector3)o; return Floats(v.x, v.y, v.z); }, b => new Vector3(F(b, 0), F(b, 1), F(b, 2)));
-        PhotonPeer.RegisterType(typeof(Quaternion), (byte)'Q', o => { var q = (Quaternion)o; return Floats(q.x, q.y, q.z, q.w); }, b => new Quaternion(F(b, 0), F(b, 1), F(b, 2), F(b, 3)));
+        Protocol.RegisterType(typeof(Vector2), (byte)'W', o => { var v = (Vector2)o; return Floats(v.x, v.y); }, b => new Vector2(F(b, 0), F(b, 1)));
+        Protocol.RegisterType(typeof(Vector3), (byte)'V', o => { var v = (Vector3)o; return Floats(v.x, v.y, v.z); }, b => new Vector3(F(b, 0), F(b, 1), F(b, 2)));
+        Protocol.RegisterType(typeof(Quaternion), (byte)'Q', o => { var q = (Quaternion)o; return Floats(q.x, q.y, q.z, q.w); }, b => new Quaternion(F(b, 0), F(b, 1), F(b, 2), F(b, 3)));
     }
 
     static byte[] Floats(params float[] values)

@@ -61,14 +61,6 @@ namespace ExitGames.Client.Photon
             return string.Format("TotalPacketBytes: {0} TotalPacketCount: {1}", TotalPacketBytes, TotalPacketCount);
         }
     }
-
-    public class PhotonPeer
-    {
-        public static bool RegisterType(Type customType, byte code, SerializeMethod serializeMethod, DeserializeMethod deserializeMethod)
-        {
-            return Protocol.RegisterType(customType, code, serializeMethod, deserializeMethod);
-        }
-    }
 }
 
 namespace ExitGames.Client.Photon.LoadBalancing
@@ -83,7 +75,7 @@ namespace ExitGames.Client.Photon.LoadBalancing
     public class AuthenticationValues { }
 
     // The connection: a reader thread fills a queue that Service() empties on the game's thread.
-    public class LoadBalancingPeer : PhotonPeer
+    public class LoadBalancingPeer
     {
         const int PingInterval = 1000, Timeout = 10000;
 
@@ -103,7 +95,6 @@ namespace ExitGames.Client.Photon.LoadBalancing
 
         public bool TrafficStatsEnabled
         {
-            get { return trafficStatsEnabled; }
             set
             {
                 trafficStatsEnabled = value;
@@ -118,7 +109,6 @@ namespace ExitGames.Client.Photon.LoadBalancing
         internal LoadBalancingPeer(LoadBalancingClient client)
         {
             this.client = client;
-            CustomTypes.Register();
         }
 
         internal bool IsConnected { get { return stream != null; } }
@@ -179,7 +169,7 @@ namespace ExitGames.Client.Photon.LoadBalancing
                 {
                     lastReceivedAt = clock.ElapsedMilliseconds;
                     Message m = Protocol.Decode(frame);
-                    if (TrafficStatsIncoming != null && trafficStatsEnabled)
+                    if (trafficStatsEnabled)
                     {
                         TrafficStatsIncoming.TotalPacketBytes += frame.Length + 4;
                         TrafficStatsIncoming.TotalPacketCount++;
@@ -261,7 +251,7 @@ namespace ExitGames.Client.Photon.LoadBalancing
                 client.DebugReturn(DebugLevel.WARNING, "Photon: send failed: " + e.Message);
                 return false;
             }
-            if (TrafficStatsOutgoing != null && trafficStatsEnabled)
+            if (trafficStatsEnabled)
             {
                 TrafficStatsOutgoing.TotalPacketBytes += frame.Length;
                 TrafficStatsOutgoing.TotalPacketCount++;
@@ -316,15 +306,8 @@ namespace ExitGames.Client.Photon.LoadBalancing
         protected internal void CacheProperties(Hashtable properties)
         {
             if (properties == null) return;
-            foreach (var p in properties)
-            {
-                if (p.Key is byte)
-                {
-                    if ((byte)p.Key == GamePropertyKey.PlayerCount) playerCount = (int)p.Value;
-                }
-                else if (p.Value == null) CustomProperties.Remove(p.Key);
-                else CustomProperties[p.Key] = p.Value;
-            }
+            if (properties[GamePropertyKey.PlayerCount] is int count) playerCount = count;
+            CustomProperties.Merge(properties);
         }
     }
 
@@ -386,15 +369,8 @@ namespace ExitGames.Client.Photon.LoadBalancing
         public void CacheProperties(Hashtable properties)
         {
             if (properties == null) return;
-            foreach (var p in properties)
-            {
-                if (p.Key is byte)
-                {
-                    if ((byte)p.Key == ActorProperties.PlayerName && p.Value is string) Name = (string)p.Value;
-                }
-                else if (p.Value == null) CustomProperties.Remove(p.Key);
-                else CustomProperties[p.Key] = p.Value;
-            }
+            if (properties[ActorProperties.PlayerName] is string name) Name = name;
+            CustomProperties.Merge(properties);
         }
 
         // Merges and, in a room, sends them to every other client of the room.
@@ -412,10 +388,7 @@ namespace ExitGames.Client.Photon.LoadBalancing
 
         internal Hashtable AllProperties()
         {
-            var all = new Hashtable();
-            foreach (var p in CustomProperties) all[p.Key] = p.Value;
-            all[ActorProperties.PlayerName] = Name;
-            return all;
+            return CustomProperties.WithName(Name);
         }
     }
 

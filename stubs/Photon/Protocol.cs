@@ -17,6 +17,26 @@ namespace ExitGames.Client.Photon
             get { object value; TryGetValue(key, out value); return value; }
             set { base[key] = value; }
         }
+
+        // Takes in the game's properties (a null value removes the key); byte keys are Photon's own, read by the caller.
+        internal void Merge(Hashtable properties)
+        {
+            foreach (var p in properties)
+            {
+                if (p.Key is byte) continue;
+                if (p.Value == null) Remove(p.Key);
+                else base[p.Key] = p.Value;
+            }
+        }
+
+        // A copy with the player's name added, as a player's properties travel.
+        internal Hashtable WithName(string name)
+        {
+            var all = new Hashtable();
+            foreach (var p in this) all[p.Key] = p.Value;
+            all[LoadBalancing.ActorProperties.PlayerName] = name;
+            return all;
+        }
     }
 
     public delegate byte[] SerializeMethod(object customObject);

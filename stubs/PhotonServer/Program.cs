@@ -101,7 +101,7 @@ static class PhotonServer
                 break;
             case OperationCode.CreateGame:
                 string name = Get(p, ParameterCode.RoomName) as string;
-                while (name == null || (p.ContainsKey(ParameterCode.RoomName) == false && rooms.ContainsKey(name))) name = "room-" + ++roomCounter;
+                if (name == null) do name = "room-" + ++roomCounter; while (rooms.ContainsKey(name));
                 if (peer.Room != null) Respond(peer, m.Code, ErrorCode.OperationNotAllowedInCurrentState, null);
                 else if (rooms.ContainsKey(name)) Respond(peer, m.Code, ErrorCode.GameIdAlreadyExists, null);
                 else
@@ -244,23 +244,13 @@ static class PhotonServer
     static void Merge(Peer actor, Hashtable into, Hashtable props)
     {
         if (props == null) return;
-        foreach (var kv in props)
-        {
-            if (kv.Key is byte)
-            {
-                if (actor != null && (byte)kv.Key == ActorProperties.PlayerName && kv.Value is string) actor.Name = (string)kv.Value;
-            }
-            else if (kv.Value == null) into.Remove(kv.Key);
-            else into[kv.Key] = kv.Value;
-        }
+        if (actor != null && props[ActorProperties.PlayerName] is string name) actor.Name = name;
+        into.Merge(props);
     }
 
     static Hashtable ActorProps(Peer peer)
     {
-        var props = new Hashtable();
-        foreach (var kv in peer.Props) props[kv.Key] = kv.Value;
-        props[ActorProperties.PlayerName] = peer.Name;
-        return props;
+        return peer.Props.WithName(peer.Name);
     }
 
     static object Get(Dictionary<byte, object> parameters, byte key)

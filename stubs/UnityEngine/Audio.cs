@@ -7,7 +7,6 @@ namespace UnityEngine
     public sealed class AudioClip : Object
     {
         internal float seconds = 2f;
-        public float length => seconds;
         internal AudioClip() { }
     }
 
@@ -15,33 +14,31 @@ namespace UnityEngine
     {
         static readonly List<AudioSource> playing = new List<AudioSource>();
         public AudioClip clip;
-        public float volume = 1f, pitch = 1f, panLevel = 1f;
+        public float volume = 1f, panLevel = 1f;
         public bool loop;
         float position;
-        bool on, paused;
+        bool on;
 
-        public bool isPlaying => on && !paused;
+        public bool isPlaying => on;
 
         public void Play()
         {
-            position = 0; paused = false;
+            position = 0;
             on = clip != null;
             if (on && !playing.Contains(this)) playing.Add(this);
         }
-        public void Stop() { on = paused = false; position = 0; }
-        public void Pause() { if (on) paused = true; }
 
         // Audio runs on real (unscaled) time.
         internal static void Tick(float dt)
         {
             foreach (var s in playing.ToArray())
             {
-                if (s.on && !s.paused && !s.dead && s.clip != null)
+                if (s.on && !s.dead && s.clip != null)
                 {
-                    s.position += dt * Math.Abs(s.pitch);
-                    if (s.position >= s.clip.length)
+                    s.position += dt;
+                    if (s.position >= s.clip.seconds)
                     {
-                        if (s.loop && s.clip.length > 0) s.position %= s.clip.length;
+                        if (s.loop && s.clip.seconds > 0) s.position %= s.clip.seconds;
                         else { s.on = false; s.position = 0; }
                     }
                 }

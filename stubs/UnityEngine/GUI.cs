@@ -8,8 +8,8 @@ using UnityEngine.StandIn;
 
 namespace UnityEngine
 {
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
-    public enum ScaleMode { StretchToFill, ScaleAndCrop, ScaleToFit }
+    public enum TextAnchor { UpperLeft, MiddleLeft, MiddleCenter, MiddleRight }
+    public enum ScaleMode { ScaleToFit }
 
     public class GUIContent
     {
@@ -23,23 +23,13 @@ namespace UnityEngine
         public GUIContent(Texture image) { this.image = image; }
         public GUIContent(Texture image, string tooltip) { this.image = image; this.tooltip = tooltip ?? ""; }
         public static GUIContent none => new GUIContent();
-        internal static GUIContent Of(string s) => new GUIContent(s);
-        internal static GUIContent Of(Texture t) => new GUIContent(t);
-    }
-
-    public class GUIStyleState
-    {
-        public Texture2D background;
-        public Color textColor = Color.black;
     }
 
     public class GUIStyle
     {
         public string name = "";
-        public GUIStyleState normal = new GUIStyleState(), hover = new GUIStyleState(), active = new GUIStyleState();
         public int fontSize;
         public TextAnchor alignment;
-        public bool wordWrap;
 
         public static GUIStyle none => new GUIStyle();
 
@@ -56,18 +46,9 @@ namespace UnityEngine
             if (content?.image != null) { w += content.image.width; h = Math.Max(h, content.image.height); }
             return new Vector2(w, h);
         }
-
-        public float CalcHeight(GUIContent content, float width)
-        {
-            if (!wordWrap) return CalcSize(content).y;
-            int perLine = Math.Max(1, (int)(width / CharWidth));
-            return Plain(content?.text).Split('\n').Sum(l => Math.Max(1, (l.Length + perLine - 1) / perLine)) * LineHeight;
-        }
-
-        public override string ToString() => "GUIStyle '" + name + "'";
     }
 
-    public sealed class GUISkin : ScriptableObject
+    public sealed class GUISkin : Object
     {
         readonly Dictionary<string, GUIStyle> styles = new Dictionary<string, GUIStyle>(StringComparer.OrdinalIgnoreCase);
 
@@ -80,15 +61,6 @@ namespace UnityEngine
             return styles[styleName] = s;
         }
         public GUIStyle FindStyle(string styleName) => GetStyle(styleName);
-        void Set(string n, GUIStyle s) => styles[n] = s;
-
-        public GUIStyle box { get => GetStyle("box"); set => Set("box", value); }
-        public GUIStyle label { get => GetStyle("label"); set => Set("label", value); }
-        public GUIStyle button { get => GetStyle("button"); set => Set("button", value); }
-        public GUIStyle toggle { get => GetStyle("toggle"); set => Set("toggle", value); }
-        public GUIStyle textField { get => GetStyle("textfield"); set => Set("textfield", value); }
-        public GUIStyle horizontalSlider { get => GetStyle("horizontalslider"); set => Set("horizontalslider", value); }
-        public GUIStyle horizontalSliderThumb { get => GetStyle("horizontalsliderthumb"); set => Set("horizontalsliderthumb", value); }
     }
 
     public static class GUIUtility
@@ -112,9 +84,8 @@ namespace UnityEngine
 
     public static class GUI
     {
-        static GUISkin defaultSkin, currentSkin;
         static MonoBehaviour owner;
-        static int counter, depthOutside;
+        static int counter;
         static string nextName, pendingFocus;
         static readonly Dictionary<int, string> controlNames = new Dictionary<int, string>();
         static readonly List<(Vector2 origin, Rect clip)> groups = new List<(Vector2, Rect)>();
@@ -125,16 +96,7 @@ namespace UnityEngine
         public static bool enabled = true;
         public static Matrix4x4 matrix = Matrix4x4.identity;
         public static string tooltip = "";
-        public static int depth
-        {
-            get => owner != null ? owner.guiDepth : depthOutside;
-            set { if (owner != null) owner.guiDepth = value; else depthOutside = value; }
-        }
-        public static GUISkin skin
-        {
-            get => currentSkin ?? (defaultSkin ??= new GUISkin { name = "GameSkin" });
-            set => currentSkin = value;
-        }
+        public static int depth { set { if (owner != null) owner.guiDepth = value; } }
 
         // ---- the passes of a frame ----
         internal static void RunPasses(List<MonoBehaviour> scripts, List<Event> events)
@@ -142,8 +104,7 @@ namespace UnityEngine
             var drawOrder = scripts.OrderByDescending(b => b.guiDepth).ThenBy(b => b.id).ToList();
             var inputOrder = scripts.OrderBy(b => b.guiDepth).ThenByDescending(b => b.id).ToList();
             var mouse = Input.GuiMouse;
-            var mods = Input.Modifiers;
-            Pass(drawOrder, new Event { type = EventType.Layout, screenMouse = mouse, modifiers = mods });
+            Pass(drawOrder, new Event { type = EventType.Layout, screenMouse = mouse });
             foreach (var e in events)
             {
                 if (e.type == EventType.MouseMove) continue;
@@ -153,7 +114,7 @@ namespace UnityEngine
                 if (e.type == EventType.MouseUp && ev.type != EventType.Used) GUIUtility.hotControl = 0;
             }
             drawing = new List<DrawRecord>();
-            Pass(drawOrder, new Event { type = EventType.Repaint, screenMouse = mouse, modifiers = mods });
+            Pass(drawOrder, new Event { type = EventType.Repaint, screenMouse = mouse });
             lastRepaint = drawing;
         }
 
@@ -164,10 +125,10 @@ namespace UnityEngine
             {
                 foreach (var b in scripts)
                 {
-                    if (b.dead || !Scene.IsLive(b)) continue;
+                    if (!Scene.IsLive(b)) continue;
                     owner = b; counter = 0; nextName = null;
                     color = Color.white;
-                    enabled = true; matrix = Matrix4x4.identity; currentSkin = null; tooltip = "";
+                    enabled = true; matrix = Matrix4x4.identity; tooltip = "";
                     groups.Clear(); GUILayout.Begin();
                     try { b.guiFn(); }
                     catch (Exception ex) { Scene.Report(ex); }
@@ -178,7 +139,7 @@ namespace UnityEngine
 
         internal static void Reset()
         {
-            defaultSkin = currentSkin = null; owner = null; counter = depthOutside = 0; nextName = pendingFocus = null;
+            owner = null; counter = 0; nextName = pendingFocus = null;
             controlNames.Clear(); groups.Clear(); drawing = new List<DrawRecord>(); lastRepaint = new List<DrawRecord>();
             color = Color.white; enabled = true; matrix = Matrix4x4.identity; tooltip = "";
             GUIUtility.hotControl = GUIUtility.keyboardControl = 0;
@@ -208,17 +169,12 @@ namespace UnityEngine
         static bool Repainting => Event.current != null && Event.current.type == EventType.Repaint;
         static EventType Type => Event.current != null ? Event.current.type : EventType.Ignore;
 
-        static void Record(string kind, Rect r, GUIContent c, GUIStyle style, bool on = false, int id = 0)
+        static void Record(string kind, Rect r, GUIContent c, bool on = false, int id = 0)
         {
             if (!Repainting) return;
             var s = ToScreen(r);
             if (s.width <= 0 || s.height <= 0) return;
-            drawing.Add(new DrawRecord
-            {
-                Kind = kind, Text = c?.text ?? "", Tooltip = c?.tooltip ?? "", Texture = c?.image != null ? c.image.name : null,
-                Style = style?.name ?? "", Rect = s, Enabled = enabled, On = on, Focused = id != 0 && id == GUIUtility.keyboardControl,
-                Name = id != 0 && controlNames.TryGetValue(id, out var n) ? n : null, Color = color,
-            });
+            drawing.Add(new DrawRecord { Kind = kind, Text = c?.text ?? "", Rect = s, Enabled = enabled, On = on, Focused = id != 0 && id == GUIUtility.keyboardControl });
         }
 
         static void Tip(Rect r, GUIContent c) { if (c != null && !string.IsNullOrEmpty(c.tooltip) && Hover(r)) tooltip = c.tooltip; }
@@ -237,37 +193,24 @@ namespace UnityEngine
         }
 
         // ---- controls ----
-        public static void Label(Rect r, string text) => Label(r, GUIContent.Of(text), skin.label);
-        public static void Label(Rect r, string text, GUIStyle style) => Label(r, GUIContent.Of(text), style);
-        public static void Label(Rect r, Texture image) => Label(r, GUIContent.Of(image), skin.label);
-        public static void Label(Rect r, Texture image, GUIStyle style) => Label(r, GUIContent.Of(image), style);
-        public static void Label(Rect r, GUIContent content) => Label(r, content, skin.label);
-        public static void Label(Rect r, GUIContent content, GUIStyle style) { Tip(r, content); Record("Label", r, content, style); }
+        public static void Label(Rect r, string text) => Label(r, new GUIContent(text), null);
+        public static void Label(Rect r, string text, GUIStyle style) => Label(r, new GUIContent(text), style);
+        public static void Label(Rect r, GUIContent content, GUIStyle style) { Tip(r, content); Record("Label", r, content); }
 
-        public static void Box(Rect r, string text) => Box(r, GUIContent.Of(text), skin.box);
-        public static void Box(Rect r, string text, GUIStyle style) => Box(r, GUIContent.Of(text), style);
-        public static void Box(Rect r, Texture image) => Box(r, GUIContent.Of(image), skin.box);
-        public static void Box(Rect r, Texture image, GUIStyle style) => Box(r, GUIContent.Of(image), style);
-        public static void Box(Rect r, GUIContent content) => Box(r, content, skin.box);
-        public static void Box(Rect r, GUIContent content, GUIStyle style) { Tip(r, content); Record("Box", r, content, style); }
+        public static void Box(Rect r, string text, GUIStyle style) => Box(r, new GUIContent(text), style);
+        public static void Box(Rect r, Texture image) => Box(r, new GUIContent(image), null);
+        public static void Box(Rect r, GUIContent content, GUIStyle style) { Tip(r, content); Record("Box", r, content); }
 
-        public static void DrawTexture(Rect r, Texture image) => DrawTexture(r, image, ScaleMode.StretchToFill);
-        public static void DrawTexture(Rect r, Texture image, ScaleMode mode)
-        {
-            if (image != null) Record("Texture", r, new GUIContent(image.name, image), null);
-        }
-        internal static void DrawScreenTexture(Rect r, Texture image) { if (image != null) Record("Texture", r, new GUIContent(image.name, image), null); }
+        public static void DrawTexture(Rect r, Texture image) { if (image != null) Record("Texture", r, new GUIContent(image.name)); }
+        public static void DrawTexture(Rect r, Texture image, ScaleMode mode) => DrawTexture(r, image);
 
-        public static bool Button(Rect r, string text) => Button(r, GUIContent.Of(text), skin.button);
-        public static bool Button(Rect r, string text, GUIStyle style) => Button(r, GUIContent.Of(text), style);
-        public static bool Button(Rect r, Texture image) => Button(r, GUIContent.Of(image), skin.button);
-        public static bool Button(Rect r, Texture image, GUIStyle style) => Button(r, GUIContent.Of(image), style);
-        public static bool Button(Rect r, GUIContent content) => Button(r, content, skin.button);
+        public static bool Button(Rect r, string text) => Button(r, new GUIContent(text), null);
+        public static bool Button(Rect r, string text, GUIStyle style) => Button(r, new GUIContent(text), style);
         public static bool Button(Rect r, GUIContent content, GUIStyle style)
         {
             int id = NextId();
             Tip(r, content);
-            if (Type == EventType.Repaint) Record("Button", r, content, style, false, id);
+            if (Type == EventType.Repaint) Record("Button", r, content, false, id);
             return Clicked(r, id);
         }
 
@@ -286,21 +229,16 @@ namespace UnityEngine
             return false;
         }
 
-        public static bool Toggle(Rect r, bool value, string text) => Toggle(r, value, GUIContent.Of(text), skin.toggle);
-        public static bool Toggle(Rect r, bool value, string text, GUIStyle style) => Toggle(r, value, GUIContent.Of(text), style);
-        public static bool Toggle(Rect r, bool value, Texture image, GUIStyle style) => Toggle(r, value, GUIContent.Of(image), style);
-        public static bool Toggle(Rect r, bool value, GUIContent content) => Toggle(r, value, content, skin.toggle);
+        public static bool Toggle(Rect r, bool value, string text, GUIStyle style) => Toggle(r, value, new GUIContent(text), style);
         public static bool Toggle(Rect r, bool value, GUIContent content, GUIStyle style)
         {
             int id = NextId();
             Tip(r, content);
-            if (Type == EventType.Repaint) Record("Toggle", r, content, style, value, id);
+            if (Type == EventType.Repaint) Record("Toggle", r, content, value, id);
             return Clicked(r, id) ? !value : value;
         }
 
-        public static string TextField(Rect r, string text) => TextField(r, text, -1, skin.textField);
-        public static string TextField(Rect r, string text, GUIStyle style) => TextField(r, text, -1, style);
-        static string TextField(Rect r, string text, int maxLength, GUIStyle style)
+        public static string TextField(Rect r, string text, GUIStyle style)
         {
             int id = NextId();
             text ??= "";
@@ -319,12 +257,12 @@ namespace UnityEngine
                     }
                     else if (e.character >= ' ' && e.character != (char)127)
                     {
-                        if (maxLength < 0 || text.Length < maxLength) text += e.character;
+                        text += e.character;
                         e.Use();
                     }
                     break;
                 case EventType.Repaint:
-                    Record("TextField", r, new GUIContent(text), style, false, id);
+                    Record("TextField", r, new GUIContent(text), false, id);
                     break;
             }
             return text;
@@ -347,7 +285,7 @@ namespace UnityEngine
                     if (GUIUtility.hotControl == id) { GUIUtility.hotControl = 0; e.Use(); }
                     break;
                 case EventType.Repaint:
-                    Record("Slider", r, new GUIContent(value.ToString("0.###", CultureInfo.InvariantCulture)), slider, false, id);
+                    Record("Slider", r, new GUIContent(value.ToString("0.###", CultureInfo.InvariantCulture)), false, id);
                     break;
             }
             return value;
@@ -357,7 +295,7 @@ namespace UnityEngine
         public static void BeginGroup(Rect r, GUIStyle style) => BeginGroup(r, GUIContent.none, style);
         public static void BeginGroup(Rect r, GUIContent content, GUIStyle style)
         {
-            if (!string.IsNullOrEmpty(content?.text)) Record("Box", r, content, style);
+            if (!string.IsNullOrEmpty(content?.text)) Record("Box", r, content);
             Rect a = Abs(r);
             groups.Add((a.position, Intersect(a, Clip)));
         }
@@ -369,7 +307,6 @@ namespace UnityEngine
             foreach (var kv in controlNames) if (kv.Value == name) { GUIUtility.keyboardControl = kv.Key; return; }
             pendingFocus = name;
         }
-        public static string GetNameOfFocusedControl() => controlNames.TryGetValue(GUIUtility.keyboardControl, out var n) ? n : "";
     }
 
     public sealed class GUILayoutOption { }
@@ -408,25 +345,24 @@ namespace UnityEngine
             Grow(Top, new Vector2(g.w, g.h));
         }
 
-        public static void BeginHorizontal(params GUILayoutOption[] options) => Open(true);
         public static void BeginHorizontal(GUIStyle style, params GUILayoutOption[] options) => Open(true);
         public static void EndHorizontal() => Close();
         public static void BeginVertical(params GUILayoutOption[] options) => Open(false);
         public static void BeginVertical(GUIStyle style, params GUILayoutOption[] options) => Open(false);
         public static void EndVertical() => Close();
 
-        public static void Label(string text, params GUILayoutOption[] options) => Label(GUIContent.Of(text), options);
-        public static void Label(GUIContent content, params GUILayoutOption[] options) => GUI.Label(Next(GUI.skin.label.CalcSize(content)), content, GUI.skin.label);
+        public static void Label(string text, params GUILayoutOption[] options) => Label(new GUIContent(text), options);
+        public static void Label(GUIContent content, params GUILayoutOption[] options) => GUI.Label(Next(GUIStyle.none.CalcSize(content)), content, null);
         public static bool Button(string text, params GUILayoutOption[] options)
         {
-            var content = GUIContent.Of(text);
-            return GUI.Button(Next(GUI.skin.button.CalcSize(content)), content, GUI.skin.button);
+            var content = new GUIContent(text);
+            return GUI.Button(Next(GUIStyle.none.CalcSize(content)), content, null);
         }
     }
 
     public static class Graphics
     {
         public static void DrawTexture(Rect screenRect, Texture texture, Rect sourceRect, int leftBorder, int rightBorder, int topBorder, int bottomBorder, Color color) =>
-            GUI.DrawScreenTexture(screenRect, texture);
+            GUI.DrawTexture(screenRect, texture);
     }
 }

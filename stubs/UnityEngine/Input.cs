@@ -1,7 +1,6 @@
 // Stand-in for UnityEngine's input: Input (polled), Event (IMGUI events), KeyCode, EventType; fed by the start through StandIn.Engine.
 using System;
 using System.Collections.Generic;
-using System.Text;
 using UnityEngine.StandIn;
 
 namespace UnityEngine
@@ -28,30 +27,23 @@ namespace UnityEngine
     {
         MouseDown = 0, MouseUp = 1, MouseMove = 2, MouseDrag = 3, KeyDown = 4, KeyUp = 5, ScrollWheel = 6,
         Repaint = 7, Layout = 8, Ignore = 11, Used = 12,
-        mouseDown = 0, mouseUp = 1, mouseMove = 2, mouseDrag = 3, keyDown = 4, keyUp = 5, scrollWheel = 6,
-        repaint = 7, layout = 8, ignore = 11, used = 12,
+        mouseDown = 0, mouseUp = 1, layout = 8,
     }
-
-    [Flags]
-    public enum EventModifiers { None = 0, Shift = 1, Control = 2, Alt = 4, Command = 8 }
 
     public sealed class Event
     {
         public EventType type;
         internal Vector2 screenMouse;
         // Inside OnGUI the position is in the current GUI space: GUI.matrix undone, relative to the open group.
-        public Vector2 mousePosition { get => this == current ? GUI.ToGuiSpace(screenMouse) : screenMouse; set => screenMouse = value; }
+        public Vector2 mousePosition => this == current ? GUI.ToGuiSpace(screenMouse) : screenMouse;
         public Vector2 delta;
         public int button;
         public KeyCode keyCode;
         public char character;
-        public EventModifiers modifiers;
 
         public static Event current { get; internal set; }
-        public bool shift => (modifiers & EventModifiers.Shift) != 0;
         public void Use() { type = EventType.Used; }
         internal Event Copy() => (Event)MemberwiseClone();
-        public override string ToString() => type + " " + mousePosition + " " + keyCode + " '" + character + "'";
     }
 
     public static class Input
@@ -63,26 +55,14 @@ namespace UnityEngine
 
         static Vector2 mouse;
         static readonly HashSet<KeyCode> held = new HashSet<KeyCode>(), down = new HashSet<KeyCode>(), up = new HashSet<KeyCode>();
-        static readonly StringBuilder typed = new StringBuilder();
         static float scroll;
         internal static List<Event> FrameEvents = new List<Event>();
 
         static KeyCode Mouse(int button) => KeyCode.Mouse0 + button;
 
-        internal static EventModifiers Modifiers
-        {
-            get
-            {
-                var m = EventModifiers.None;
-                if (feedKeys.Contains(KeyCode.LeftShift) || feedKeys.Contains(KeyCode.RightShift)) m |= EventModifiers.Shift;
-                if (feedKeys.Contains(KeyCode.LeftControl) || feedKeys.Contains(KeyCode.RightControl)) m |= EventModifiers.Control;
-                if (feedKeys.Contains(KeyCode.LeftAlt) || feedKeys.Contains(KeyCode.RightAlt)) m |= EventModifiers.Alt;
-                return m;
-            }
-        }
         static void Queue(EventType type, Action<Event> setup)
         {
-            var e = new Event { type = type, screenMouse = feedMouse, modifiers = Modifiers };
+            var e = new Event { type = type, screenMouse = feedMouse };
             setup?.Invoke(e);
             queue.Add(e);
         }
@@ -91,10 +71,9 @@ namespace UnityEngine
         {
             var p = new Vector2(x, y);
             if (p == feedMouse) return;
-            var d = p - feedMouse;
             feedMouse = p;
-            int b = feedKeys.Contains(KeyCode.Mouse0) ? 0 : feedKeys.Contains(KeyCode.Mouse1) ? 1 : feedKeys.Contains(KeyCode.Mouse2) ? 2 : -1;
-            Queue(b >= 0 ? EventType.MouseDrag : EventType.MouseMove, e => { e.delta = d; e.button = Math.Max(b, 0); });
+            bool dragging = feedKeys.Contains(KeyCode.Mouse0) || feedKeys.Contains(KeyCode.Mouse1) || feedKeys.Contains(KeyCode.Mouse2);
+            Queue(dragging ? EventType.MouseDrag : EventType.MouseMove, null);
         }
         internal static void FeedMouseButton(int button, bool pressed)
         {
@@ -129,10 +108,7 @@ namespace UnityEngine
                 {
                     case EventType.MouseDown: Press(Mouse(e.button)); break;
                     case EventType.MouseUp: Release(Mouse(e.button)); break;
-                    case EventType.KeyDown:
-                        Press(e.keyCode);
-                        if (e.character != '\0') typed.Append(e.character);
-                        break;
+                    case EventType.KeyDown: Press(e.keyCode); break;
                     case EventType.KeyUp: Release(e.keyCode); break;
                     case EventType.ScrollWheel: scroll += -e.delta.y / 30f; break;
                 }
@@ -144,7 +120,7 @@ namespace UnityEngine
 
         internal static void EndFrame()
         {
-            down.Clear(); up.Clear(); typed.Clear(); scroll = 0;
+            down.Clear(); up.Clear(); scroll = 0;
         }
 
         internal static void Reset()
@@ -163,7 +139,6 @@ namespace UnityEngine
         public static bool GetKey(KeyCode key) => held.Contains(key) || down.Contains(key);
         public static bool GetKeyDown(KeyCode key) => down.Contains(key);
         public static bool GetKeyUp(KeyCode key) => up.Contains(key);
-        public static string inputString => typed.ToString();
 
         // Only the wheel is an axis here: a notch is 0.1, positive away from the user.
         public static float GetAxis(string axis) => axis == "Mouse ScrollWheel" ? scroll : 0f;

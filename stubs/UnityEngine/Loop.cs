@@ -27,20 +27,15 @@ namespace UnityEngine
         internal static void Reset() { time = deltaTime = realtimeSinceStartup = 0; frameCount = 0; timeScale = 1f; }
     }
 
-    public enum RuntimePlatform { OSXPlayer = 1, WindowsPlayer = 2, LinuxPlayer = 13 }
-
     public static class Application
     {
         internal static int level;
         internal static string levelName = "";
         public static string loadedLevelName => levelName;
-        public static int loadedLevel => level;
         public static void LoadLevel(string name) => Scene.pendingLevel = name;
         public static void Quit() => Scene.quit = true;
         public static bool isEditor => false;
-        public static bool runInBackground { get; set; }
-        public static RuntimePlatform platform =>
-            OperatingSystem.IsWindows() ? RuntimePlatform.WindowsPlayer : OperatingSystem.IsMacOS() ? RuntimePlatform.OSXPlayer : RuntimePlatform.LinuxPlayer;
+        public static bool runInBackground { set { } }
         public static string dataPath => Settings.DataFolder(true);
         public static string persistentDataPath => Settings.DataFolder(true);
         public static string absoluteURL => "file://" + dataPath + "/";
@@ -63,7 +58,7 @@ namespace UnityEngine.StandIn
 
         internal sealed class Messages
         {
-            public MethodInfo Awake, Start, Update, LateUpdate, OnGUI, OnEnable, OnDisable, OnDestroy, OnLevelWasLoaded, OnApplicationFocus;
+            public MethodInfo Awake, Start, Update, LateUpdate, OnGUI, OnEnable, OnDisable, OnDestroy, OnLevelWasLoaded;
         }
         static readonly Dictionary<Type, Messages> messageCache = new Dictionary<Type, Messages>();
 
@@ -75,7 +70,7 @@ namespace UnityEngine.StandIn
                 Awake = Find(t, "Awake", null), Start = Find(t, "Start", null), Update = Find(t, "Update", null),
                 LateUpdate = Find(t, "LateUpdate", null), OnGUI = Find(t, "OnGUI", null), OnEnable = Find(t, "OnEnable", null),
                 OnDisable = Find(t, "OnDisable", null), OnDestroy = Find(t, "OnDestroy", null),
-                OnLevelWasLoaded = Find(t, "OnLevelWasLoaded", typeof(int)), OnApplicationFocus = Find(t, "OnApplicationFocus", typeof(bool)),
+                OnLevelWasLoaded = Find(t, "OnLevelWasLoaded", typeof(int)),
             };
             return messageCache[t] = m;
         }
@@ -139,15 +134,10 @@ namespace UnityEngine.StandIn
             b.lateFn = Bind(b, b.msgs.LateUpdate);
             b.guiFn = Bind(b, b.msgs.OnGUI);
             Call(b, b.msgs.Awake);
-            if (b.enabledFlag && !b.dead && b.go.activeInHierarchy) Call(b, b.msgs.OnEnable);
+            if (!b.dead && b.go.activeInHierarchy) Call(b, b.msgs.OnEnable);
         }
 
-        internal static bool IsLive(Behaviour b) => !b.dead && b.enabledFlag && b.go != null && b.go.activeInHierarchy && (!(b is MonoBehaviour m) || m.awoken);
-
-        internal static void EnableChanged(Behaviour b, bool was)
-        {
-            if (b is MonoBehaviour m && m.awoken && was != IsLive(b)) Call(m, was ? m.msgs.OnDisable : m.msgs.OnEnable);
-        }
+        internal static bool IsLive(MonoBehaviour b) => !b.dead && b.go != null && b.go.activeInHierarchy && b.awoken;
 
         static void Subtree(GameObject go, List<GameObject> into)
         {
@@ -170,7 +160,7 @@ namespace UnityEngine.StandIn
                 {
                     if (!(c is MonoBehaviour b) || b.dead) continue;
                     if (now && !b.awoken) Wake(b);
-                    else if (b.awoken && b.enabledFlag) Call(b, now ? b.msgs.OnEnable : b.msgs.OnDisable);
+                    else if (b.awoken) Call(b, now ? b.msgs.OnEnable : b.msgs.OnDisable);
                 }
             }
         }
@@ -347,11 +337,6 @@ namespace UnityEngine.StandIn
                 if (b.awoken && IsLive(b)) Call(b, b.msgs.OnLevelWasLoaded, Application.level);
         }
 
-        internal static void SendFocus(bool focus)
-        {
-            foreach (var b in behaviours.ToArray()) if (IsLive(b)) Call(b, b.msgs.OnApplicationFocus, focus);
-        }
-
         internal static void Reset()
         {
             foreach (var g in objects.ToArray()) DestroyNow(g);
@@ -363,7 +348,7 @@ namespace UnityEngine.StandIn
     // Instantiate: clones a hierarchy, copies the serialized fields and points references inside it at the copies.
     internal static class Cloner
     {
-        internal static Object Clone(Object original, Vector3? pos, Quaternion? rot)
+        internal static Object Clone(Object original)
         {
             if (original is null) throw new ArgumentException("The Object you want to instantiate is null.");
             var src = original as GameObject ?? (original as Component)?.gameObject;
@@ -377,8 +362,8 @@ namespace UnityEngine.StandIn
             var pairs = new List<(Component from, Component to)>();
             var root = CopyTree(src, null, map, pairs);
             root.name = src.name + "(Clone)";
-            root.transform.localPosition = pos ?? src.transform.position;
-            root.transform.localRotation = rot ?? src.transform.rotation;
+            root.transform.localPosition = src.transform.position;
+            root.transform.localRotation = src.transform.rotation;
             foreach (var (from, to) in pairs) CopyFields(from, to, map, 0);
             var made = new List<GameObject>();
             Collect(root, made);
@@ -415,7 +400,6 @@ namespace UnityEngine.StandIn
 
         static void CopyFields(object from, object to, Dictionary<object, object> map, int depth)
         {
-            if (from is Behaviour fb) ((Behaviour)to).enabledFlag = fb.enabledFlag;
             for (var t = from.GetType(); t != null && t != typeof(MonoBehaviour) && t != typeof(Behaviour) && t != typeof(Component) && t != typeof(Object) && t != typeof(object); t = t.BaseType)
                 foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {

@@ -35,15 +35,15 @@ namespace UnityEngine
         public static int width => w;
         public static int height => h;
         public static bool fullScreen { get; set; }
-        public static bool showCursor { get; set; } = true;
-        public static Resolution currentResolution => new Resolution { width = 1920, height = 1080, refreshRate = 60 };
+        public static bool showCursor { set { } }
+        public static Resolution currentResolution => new Resolution { width = 1920, height = 1080 };
         public static Resolution[] resolutions => new[]
         {
             R(1024, 768), R(1152, 864), R(1280, 800), R(1280, 960), R(1280, 1024), R(1366, 768), R(1440, 900), R(1600, 900), R(1680, 1050), R(1920, 1080), R(1920, 1200),
         };
-        static Resolution R(int width, int height) => new Resolution { width = width, height = height, refreshRate = 60 };
+        static Resolution R(int width, int height) => new Resolution { width = width, height = height };
         public static void SetResolution(int width, int height, bool full) { w = Math.Max(1, width); h = Math.Max(1, height); fullScreen = full; }
-        internal static void Reset() { w = 1024; h = 768; fullScreen = false; showCursor = true; }
+        internal static void Reset() { w = 1024; h = 768; fullScreen = false; }
     }
 
     public static class SystemInfo
@@ -86,19 +86,8 @@ namespace UnityEngine
     }
 }
 
+// GalaxyAtWarAnalytics.cs imports the namespace and calls nothing in it.
 namespace UnityEngine.Assertions
 {
-    public class AssertionException : Exception
-    {
-        public AssertionException(string message) : base(message) { }
-    }
-
-    public static class Assert
-    {
-        static void Fail(string message) => Debug.LogException(new AssertionException(message ?? "Assertion failed"));
-        public static void IsTrue(bool condition, string message = null) { if (!condition) Fail(message); }
-        public static void IsFalse(bool condition, string message = null) { if (condition) Fail(message); }
-        public static void IsNotNull(object value, string message = null) { if (value is null || value is Object o && o == null) Fail(message); }
-        public static void AreEqual<T>(T expected, T actual, string message = null) { if (!Equals(expected, actual)) Fail(message ?? "Values are not equal: " + expected + " != " + actual); }
-    }
+    public static class Assert { }
 }

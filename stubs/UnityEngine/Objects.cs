@@ -14,7 +14,6 @@ namespace UnityEngine
         string _name = "";
 
         public virtual string name { get => _name; set => _name = value ?? ""; }
-        public int GetInstanceID() => id;
 
         static bool IsNull(Object o) => ReferenceEquals(o, null) || o.dead;
         public static implicit operator bool(Object o) => !IsNull(o);
@@ -35,8 +34,7 @@ namespace UnityEngine
             var go = obj as GameObject ?? (obj as Component)?.gameObject;
             if (go != null) go.transform.root.gameObject.keep = true;
         }
-        public static Object Instantiate(Object original) => Cloner.Clone(original, null, null);
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) => Cloner.Clone(original, position, rotation);
+        public static Object Instantiate(Object original) => Cloner.Clone(original);
         public static Object[] FindObjectsOfType(Type type) => Scene.FindObjectsOfType(type).ToArray();
 
         internal Object ShallowClone() { var o = (Object)MemberwiseClone(); o.id = ++lastId; return o; }
@@ -50,7 +48,6 @@ namespace UnityEngine
         public int layer;
         public string tag = "Untagged";
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name)
         {
             this.name = name;
@@ -59,7 +56,6 @@ namespace UnityEngine
             components.Add(transform);
             Scene.objects.Add(this);
         }
-        public GameObject(string name, params Type[] types) : this(name) { foreach (var t in types) AddComponent(t); }
 
         public bool activeSelf => activeFlag;
         public bool activeInHierarchy => activeFlag && !dead && (transform.parent == null ? !asset : transform.parent.gameObject.activeInHierarchy);
@@ -104,11 +100,9 @@ namespace UnityEngine
             foreach (var ch in transform.children) ch.gameObject.Collect(type, includeInactive, list);
         }
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => Array.ConvertAll(GetComponentsInChildren(typeof(T), includeInactive), c => (T)(object)c);
-        public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
 
         public Camera camera => GetComponent<Camera>();
         public Collider collider => GetComponent<Collider>();
-        public Renderer renderer => GetComponent<Renderer>();
 
         public static GameObject Find(string name) => Scene.Find(name);
     }
@@ -119,18 +113,10 @@ namespace UnityEngine
         public GameObject gameObject => go;
         public Transform transform => go?.transform;
         public override string name { get => go != null ? go.name : base.name; set { if (go != null) go.name = value; else base.name = value; } }
-        public Component GetComponent(Type type) => go.GetComponent(type);
         public T GetComponent<T>() => go.GetComponent<T>();
-        public Component[] GetComponents(Type type) => go.GetComponents(type);
-        public T[] GetComponents<T>() => go.GetComponents<T>();
-        public Component GetComponentInChildren(Type type) => go.GetComponentInChildren(type);
         public T GetComponentInChildren<T>() => go.GetComponentInChildren<T>();
-        public Component[] GetComponentsInChildren(Type type, bool includeInactive = false) => go.GetComponentsInChildren(type, includeInactive);
-        public T[] GetComponentsInChildren<T>(bool includeInactive) => go.GetComponentsInChildren<T>(includeInactive);
-        public T[] GetComponentsInChildren<T>() => go.GetComponentsInChildren<T>(false);
-        public Camera camera => go.camera;
+        public T[] GetComponentsInChildren<T>() => go.GetComponentsInChildren<T>();
         public Collider collider => go.collider;
-        public Renderer renderer => go.renderer;
 
         internal virtual void Attached() { }
         internal virtual void Detached() { }
@@ -196,7 +182,6 @@ namespace UnityEngine
             get => _parent == null ? localRotation : _parent.rotation * localRotation;
             set => localRotation = _parent == null ? value : Quaternion.Inverse(_parent.rotation) * value;
         }
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
         public Vector3 localEulerAngles { get => localRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
         public Vector3 lossyScale => _parent == null ? localScale : Vector3.Scale(_parent.lossyScale, localScale);
         public Vector3 forward => rotation * Vector3.forward;
@@ -214,7 +199,6 @@ namespace UnityEngine
             Vector3 l = Quaternion.Inverse(localRotation) * (p - localPosition);
             return new Vector3(Div(l.x, localScale.x), Div(l.y, localScale.y), Div(l.z, localScale.z));
         }
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
 
 
         public void LookAt(Vector3 target, Vector3 worldUp)
@@ -223,24 +207,9 @@ namespace UnityEngine
             if (d.sqrMagnitude > 1e-12f) rotation = Quaternion.LookRotation(d, worldUp);
         }
         public void LookAt(Transform target, Vector3 worldUp) { if (target != null) LookAt(target.position, worldUp); }
-        public void LookAt(Transform target) => LookAt(target, Vector3.up);
     }
 
-    public class Behaviour : Component
-    {
-        internal bool enabledFlag = true;
-        public bool enabled
-        {
-            get => enabledFlag;
-            set
-            {
-                if (value == enabledFlag) return;
-                bool was = Scene.IsLive(this);
-                enabledFlag = value;
-                Scene.EnableChanged(this, was);
-            }
-        }
-    }
+    public class Behaviour : Component { }
 
     public class MonoBehaviour : Behaviour
     {
@@ -271,12 +240,6 @@ namespace UnityEngine
     {
         internal float seconds;
         public WaitForSeconds(float seconds) { this.seconds = seconds; }
-    }
-
-    public class ScriptableObject : Object
-    {
-        public static ScriptableObject CreateInstance(Type t) => (ScriptableObject)Activator.CreateInstance(t, true);
-        public static T CreateInstance<T>() where T : ScriptableObject => (T)CreateInstance(typeof(T));
     }
 
     [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeField : Attribute { }

@@ -29,16 +29,12 @@ namespace UnityEngine
         public void Apply() { }
     }
 
-    public class Shader : Object
-    {
-        public static Shader Find(string name) => new Shader { name = name };
-    }
+    public class Shader : Object { }
 
     public class Material : Object
     {
         public Color color = Color.white;
-        public Shader shader;
-        public Material(Shader shader) { this.shader = shader; }
+        public Material(Shader shader) { }
     }
 
     public static class Resources
@@ -89,8 +85,6 @@ namespace UnityEngine
             if (type == typeof(Material)) return new Material((Shader)null) { name = name };
             if (type == typeof(GUISkin)) return new GUISkin { name = name };
             if (type == typeof(GameObject)) return new GameObject(name) { asset = true };
-            if (type == typeof(TextAsset)) return null;
-            if (typeof(ScriptableObject).IsAssignableFrom(type)) { var s = ScriptableObject.CreateInstance(type); s.name = name; return s; }
             return null;
         }
 
@@ -120,8 +114,6 @@ namespace UnityEngine
         sealed class Store
         {
             public Dictionary<string, string> strings { get; set; } = new Dictionary<string, string>();
-            public Dictionary<string, int> ints { get; set; } = new Dictionary<string, int>();
-            public Dictionary<string, float> floats { get; set; } = new Dictionary<string, float>();
         }
         static Store store;
         static string FilePath => Path.Combine(Settings.DataFolder(false), "PlayerPrefs.json");
@@ -137,24 +129,13 @@ namespace UnityEngine
             }
         }
 
-        public static void Save()
+        public static string GetString(string key) => S.strings.TryGetValue(key, out var v) ? v : "";
+        public static void SetString(string key, string value)
         {
+            S.strings[key] = value ?? "";
             Settings.DataFolder(true);
             File.WriteAllText(FilePath, JsonSerializer.Serialize(S, new JsonSerializerOptions { WriteIndented = true }));
         }
-        static void Remove(string key) { S.strings.Remove(key); S.ints.Remove(key); S.floats.Remove(key); }
-
-        public static string GetString(string key) => GetString(key, "");
-        public static string GetString(string key, string defaultValue) => S.strings.TryGetValue(key, out var v) ? v : defaultValue;
-        public static void SetString(string key, string value) { Remove(key); S.strings[key] = value ?? ""; Save(); }
-        public static int GetInt(string key) => GetInt(key, 0);
-        public static int GetInt(string key, int defaultValue) => S.ints.TryGetValue(key, out var v) ? v : defaultValue;
-        public static void SetInt(string key, int value) { Remove(key); S.ints[key] = value; Save(); }
-        public static float GetFloat(string key) => GetFloat(key, 0f);
-        public static float GetFloat(string key, float defaultValue) => S.floats.TryGetValue(key, out var v) ? v : defaultValue;
-        public static void SetFloat(string key, float value) { Remove(key); S.floats[key] = value; Save(); }
-        public static bool HasKey(string key) => S.strings.ContainsKey(key) || S.ints.ContainsKey(key) || S.floats.ContainsKey(key);
-        public static void DeleteKey(string key) { Remove(key); Save(); }
         internal static void Reset() => store = null;
     }
 }

@@ -8,11 +8,9 @@ namespace UnityEngine.StandIn
     // One thing the last Repaint drew. Rect is in screen pixels, top-left origin, after GUI.matrix and groups.
     public sealed class DrawRecord
     {
-        public string Kind, Text, Tooltip, Texture, Style, Name;
+        public string Kind, Text;
         public Rect Rect;
         public bool Enabled, On, Focused;
-        public Color Color;
-        public override string ToString() => Kind + " \"" + Text + "\" " + Rect + (Enabled ? "" : " disabled") + (On ? " on" : "");
     }
 
     public static class Engine
@@ -33,9 +31,6 @@ namespace UnityEngine.StandIn
         public static void Frame(float deltaTime) => Scene.Frame(deltaTime);
         public static bool QuitRequested => Scene.quit;
         public static IReadOnlyList<Exception> Exceptions => Scene.exceptions;
-
-        public static void SetScreenSize(int width, int height) => Screen.SetResolution(width, height, Screen.fullScreen);
-        public static void SetFocus(bool focused) => Scene.SendFocus(focused);
 
         // Input, in screen pixels with the top-left origin; takes effect at the next frame.
         public static void MouseMove(float x, float y) => Input.FeedMouseMove(x, y);
@@ -63,7 +58,7 @@ namespace UnityEngine.StandIn
         public static AudioClip CreateAudioClip(string name, float seconds) => new AudioClip { name = name, seconds = seconds };
 
         // Where Debug.Log and friends write (null: stderr).
-        public static TextWriter Log { get => Debug.log; set => Debug.log = value; }
+        public static TextWriter Log { set => Debug.log = value; }
 
         // Destroys every object and clears the stand-in's static state, for running several games in one process.
         public static void Reset()
@@ -72,7 +67,7 @@ namespace UnityEngine.StandIn
             Camera.all.Clear(); Collider.all.Clear();
             Time.Reset(); Input.Reset(); GUI.Reset(); GUILayout.Begin(); Resources.Reset(); PlayerPrefs.Reset(); AudioSource.Reset(); Screen.Reset();
             UnityEngine.Random.Reset();
-            Application.level = 0; Application.levelName = ""; Application.runInBackground = false;
+            Application.level = 0; Application.levelName = "";
         }
     }
 }

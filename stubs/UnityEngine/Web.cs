@@ -31,20 +31,18 @@ namespace UnityEngine
     {
         static readonly HttpClient client = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
         volatile bool done;
-        string _error, _text = "";
-        public readonly string url;
+        string _error;
+        readonly string url;
 
-        public WWW(string url) : this(url, null, null) { }
-        public WWW(string url, WWWForm form) : this(url, form?.Data, "application/x-www-form-urlencoded") { }
-        WWW(string url, byte[] postData, string contentType)
+        public WWW(string url, WWWForm form)
         {
             this.url = url;
-            Task.Run(() => Send(postData, contentType));
+            byte[] postData = form?.Data;
+            Task.Run(() => Send(postData));
         }
 
         public bool isDone => done;
         public string error => done ? _error : null;
-        public string text => done ? _text : "";
 
         internal static string Map(string url)
         {
@@ -62,7 +60,7 @@ namespace UnityEngine
             return url;
         }
 
-        async Task Send(byte[] postData, string contentType)
+        async Task Send(byte[] postData)
         {
             try
             {
@@ -70,10 +68,9 @@ namespace UnityEngine
                 if (postData != null)
                 {
                     req.Content = new ByteArrayContent(postData);
-                    req.Content.Headers.TryAddWithoutValidation("Content-Type", contentType);
+                    req.Content.Headers.TryAddWithoutValidation("Content-Type", "application/x-www-form-urlencoded");
                 }
                 using var resp = await client.SendAsync(req);
-                _text = await resp.Content.ReadAsStringAsync();
                 if (!resp.IsSuccessStatusCode) _error = (int)resp.StatusCode + " " + resp.ReasonPhrase;
             }
             catch (Exception e) { _error = e.InnerException?.Message ?? e.Message; }

@@ -1,59 +1,41 @@
-// Stand-in for Vectrosity's VectorLine: keeps the points, colour, width and state of a line and its vectorObject; nothing is drawn.
+// Stand-in for Vectrosity's VectorLine: keeps the points and colour of a line and its vectorObject; nothing is drawn.
 using System;
 using UnityEngine;
 using Object = UnityEngine.Object;
 
 namespace Vectrosity
 {
-    public enum LineType { Continuous, Discrete }
-    public enum Joins { Fill, Weld, None }
+    public enum LineType { Continuous }
+    public enum Joins { Weld }
 
     public class VectorLine
     {
-        static Camera camera3D;
-        bool _active = true;
-        Color _color = Color.white;
+        Color _color;
+        Vector2[] points2;
 
-        public string name;
         public Vector3[] points3;
-        public Vector2[] points2;
-        public Material material;
-        public float lineWidth;
-        public LineType lineType;
-        public Joins joins;
-        public float[] widths;
-        public float textureScale, textureOffset;
-        public Transform drawTransform;
         public GameObject vectorObject { get; private set; }
 
-        public VectorLine(string name, Vector3[] points, Color color, Material material, float width, LineType lineType, Joins joins)
+        VectorLine(string name, Vector3[] points, Color color)
         {
-            this.name = name; points3 = points; _color = color; this.material = material; lineWidth = width; this.lineType = lineType; this.joins = joins;
+            points3 = points; _color = color;
             vectorObject = new GameObject("Vector " + name);
         }
-        public VectorLine(string name, Vector3[] points, Color color, Material material, float width, LineType lineType)
-            : this(name, points, color, material, width, lineType, Joins.None) { }
-        public VectorLine(string name, Vector3[] points, Color color, Material material, float width)
-            : this(name, points, color, material, width, LineType.Discrete, Joins.None) { }
-        public VectorLine(string name, Vector3[] points, Material material, float width, LineType lineType)
-            : this(name, points, Color.white, material, width, lineType, Joins.None) { }
-        public VectorLine(string name, Vector3[] points, Material material, float width)
-            : this(name, points, Color.white, material, width, LineType.Discrete, Joins.None) { }
-        public VectorLine(string name, Vector2[] points, Material material, float width)
-            : this(name, (Vector3[])null, Color.white, material, width, LineType.Discrete, Joins.None) { points2 = points; }
+        public VectorLine(string name, Vector3[] points, Color color, Material material, float width, LineType lineType, Joins joins) : this(name, points, color) { }
+        public VectorLine(string name, Vector3[] points, Color color, Material material, float width, LineType lineType) : this(name, points, color) { }
+        public VectorLine(string name, Vector3[] points, Color color, Material material, float width) : this(name, points, color) { }
+        public VectorLine(string name, Vector3[] points, Material material, float width, LineType lineType) : this(name, points, Color.white) { }
+        public VectorLine(string name, Vector3[] points, Material material, float width) : this(name, points, Color.white) { }
+        public VectorLine(string name, Vector2[] points, Material material, float width) : this(name, null, Color.white) { points2 = points; }
 
-        public bool active
-        {
-            get => _active;
-            set { _active = value; if (vectorObject != null) vectorObject.SetActive(value); }
-        }
+        public bool active { set { if (vectorObject != null) vectorObject.SetActive(value); } }
         public Color color => _color;
         public void SetColor(Color c) => _color = c;
-        public void SetWidths(float[] w) => widths = w;
-        public void SetTextureScale(float scale) => SetTextureScale(scale, 0f);
-        public void SetTextureScale(float scale, float offset) { textureScale = scale; textureOffset = offset; }
+        public void SetWidths(float[] w) { }
+        public void SetTextureScale(float scale) { }
+        public void SetTextureScale(float scale, float offset) { }
 
-        public static void SetCamera3D(Camera cam) => camera3D = cam;
+        public static void SetCamera3D(Camera cam) { }
         public static void Destroy(ref VectorLine line)
         {
             if (line == null) return;
@@ -63,8 +45,7 @@ namespace Vectrosity
 
         public void Draw() { }
         public void Draw3D() { }
-        public void Draw3DAuto() { }
-        public void Draw3DAuto(Transform t) => drawTransform = t;
+        public void Draw3DAuto(Transform t) { }
 
         public float GetLength()
         {
