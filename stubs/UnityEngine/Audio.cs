@@ -1,5 +1,4 @@
 // Stand-in for UnityEngine's audio: AudioClip and AudioSource (plays for the clip's length; nothing is heard).
-using System;
 using System.Collections.Generic;
 
 namespace UnityEngine

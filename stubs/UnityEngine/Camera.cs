@@ -1,7 +1,6 @@
 // Stand-in for UnityEngine's cameras, colliders, Physics.Raycast and renderers (projection and picking computed, nothing drawn).
 using System;
 using System.Collections.Generic;
-using UnityEngine.StandIn;
 
 namespace UnityEngine
 {
@@ -24,7 +23,7 @@ namespace UnityEngine
                 Camera first = null;
                 foreach (var c in all)
                 {
-                    if (c.dead || !c.gameObject.activeInHierarchy) continue;
+                    if (!c.gameObject.activeInHierarchy) continue;
                     if (c.gameObject.tag == "MainCamera") return c;
                     first ??= c;
                 }
@@ -96,7 +95,7 @@ namespace UnityEngine
             float nearest = float.PositiveInfinity;
             foreach (var c in Collider.all.ToArray())
             {
-                if (!c.enabled || c.dead || !c.gameObject.activeInHierarchy || c.gameObject.layer == 2) continue;
+                if (!c.enabled || !c.gameObject.activeInHierarchy || c.gameObject.layer == 2) continue;
                 if (c.Hit(ray, out float d) && d < nearest) { nearest = d; hit.collider = c; }
             }
             return hit.collider != null;

@@ -16,13 +16,11 @@ namespace UnityEngine
         public string text = "";
         public Texture image;
         public string tooltip = "";
-        public GUIContent() { }
         public GUIContent(string text) { this.text = text ?? ""; }
         public GUIContent(string text, string tooltip) : this(text) { this.tooltip = tooltip ?? ""; }
         public GUIContent(string text, Texture image) : this(text) { this.image = image; }
         public GUIContent(Texture image) { this.image = image; }
         public GUIContent(Texture image, string tooltip) { this.image = image; this.tooltip = tooltip ?? ""; }
-        public static GUIContent none => new GUIContent();
     }
 
     public class GUIStyle
@@ -166,12 +164,11 @@ namespace UnityEngine
             return Intersect(s, new Rect(0, 0, Screen.width, Screen.height));
         }
 
-        static bool Repainting => Event.current != null && Event.current.type == EventType.Repaint;
         static EventType Type => Event.current != null ? Event.current.type : EventType.Ignore;
 
         static void Record(string kind, Rect r, GUIContent c, bool on = false, int id = 0)
         {
-            if (!Repainting) return;
+            if (Type != EventType.Repaint) return;
             var s = ToScreen(r);
             if (s.width <= 0 || s.height <= 0) return;
             drawing.Add(new DrawRecord { Kind = kind, Text = c?.text ?? "", Rect = s, Enabled = enabled, On = on, Focused = id != 0 && id == GUIUtility.keyboardControl });
@@ -210,7 +207,7 @@ namespace UnityEngine
         {
             int id = NextId();
             Tip(r, content);
-            if (Type == EventType.Repaint) Record("Button", r, content, false, id);
+            Record("Button", r, content, false, id);
             return Clicked(r, id);
         }
 
@@ -234,7 +231,7 @@ namespace UnityEngine
         {
             int id = NextId();
             Tip(r, content);
-            if (Type == EventType.Repaint) Record("Toggle", r, content, value, id);
+            Record("Toggle", r, content, value, id);
             return Clicked(r, id) ? !value : value;
         }
 
@@ -291,14 +288,12 @@ namespace UnityEngine
             return value;
         }
 
-        public static void BeginGroup(Rect r) => BeginGroup(r, GUIContent.none, GUIStyle.none);
-        public static void BeginGroup(Rect r, GUIStyle style) => BeginGroup(r, GUIContent.none, style);
-        public static void BeginGroup(Rect r, GUIContent content, GUIStyle style)
+        public static void BeginGroup(Rect r)
         {
-            if (!string.IsNullOrEmpty(content?.text)) Record("Box", r, content);
             Rect a = Abs(r);
             groups.Add((a.position, Intersect(a, Clip)));
         }
+        public static void BeginGroup(Rect r, GUIStyle style) => BeginGroup(r);
         public static void EndGroup() { if (groups.Count > 0) groups.RemoveAt(groups.Count - 1); }
 
         public static void SetNextControlName(string name) => nextName = name;

@@ -1,7 +1,6 @@
 // Stand-in for UnityEngine's input: Input (polled), Event (IMGUI events), KeyCode, EventType; fed by the start through StandIn.Engine.
 using System;
 using System.Collections.Generic;
-using UnityEngine.StandIn;
 
 namespace UnityEngine
 {

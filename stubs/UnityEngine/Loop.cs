@@ -348,16 +348,10 @@ namespace UnityEngine.StandIn
     // Instantiate: clones a hierarchy, copies the serialized fields and points references inside it at the copies.
     internal static class Cloner
     {
-        internal static Object Clone(Object original)
+        // The game instantiates prefabs only: GameObjects.
+        internal static GameObject Clone(GameObject src)
         {
-            if (original is null) throw new ArgumentException("The Object you want to instantiate is null.");
-            var src = original as GameObject ?? (original as Component)?.gameObject;
-            if (src == null)
-            {
-                var copy = original.ShallowClone();
-                copy.name = original.name + "(Clone)";
-                return copy;
-            }
+            if (src is null) throw new ArgumentException("The Object you want to instantiate is null.");
             var map = new Dictionary<object, object>(ReferenceEqualityComparer.Instance);
             var pairs = new List<(Component from, Component to)>();
             var root = CopyTree(src, null, map, pairs);
@@ -369,7 +363,7 @@ namespace UnityEngine.StandIn
             Collect(root, made);
             foreach (var g in made)
                 if (g.activeInHierarchy) foreach (var c in g.components.ToArray()) Scene.Wake(c);
-            return (Object)map[original];
+            return root;
         }
 
         static void Collect(GameObject g, List<GameObject> into)

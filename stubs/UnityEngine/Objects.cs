@@ -34,10 +34,8 @@ namespace UnityEngine
             var go = obj as GameObject ?? (obj as Component)?.gameObject;
             if (go != null) go.transform.root.gameObject.keep = true;
         }
-        public static Object Instantiate(Object original) => Cloner.Clone(original);
+        public static Object Instantiate(Object original) => Cloner.Clone((GameObject)original);
         public static Object[] FindObjectsOfType(Type type) => Scene.FindObjectsOfType(type).ToArray();
-
-        internal Object ShallowClone() { var o = (Object)MemberwiseClone(); o.id = ++lastId; return o; }
     }
 
     public sealed class GameObject : Object

@@ -42,7 +42,7 @@ namespace UnityEngine
         static readonly Dictionary<string, Object> cache = new Dictionary<string, Object>(StringComparer.OrdinalIgnoreCase);
         internal static readonly Dictionary<string, Object> registered = new Dictionary<string, Object>(StringComparer.OrdinalIgnoreCase);
 
-        static string Norm(string path) => path.Replace('\\', '/').Trim('/');
+        internal static string Norm(string path) => path.Replace('\\', '/').Trim('/');
 
         // Names are matched without regard to case, as in Unity.
         static string FileFor(string path)
@@ -78,13 +78,11 @@ namespace UnityEngine
             return made;
         }
 
-        internal static Object Placeholder(Type type, string name)
+        // The game asks for textures and audio clips.
+        static Object Placeholder(Type type, string name)
         {
-            if (type == typeof(Texture2D) || type == typeof(Texture) || type == typeof(Object)) return new Texture2D(64, 64) { name = name };
+            if (type == typeof(Texture2D)) return new Texture2D(64, 64) { name = name };
             if (type == typeof(AudioClip)) return new AudioClip { name = name };
-            if (type == typeof(Material)) return new Material((Shader)null) { name = name };
-            if (type == typeof(GUISkin)) return new GUISkin { name = name };
-            if (type == typeof(GameObject)) return new GameObject(name) { asset = true };
             return null;
         }
 
@@ -97,11 +95,8 @@ namespace UnityEngine
                 {
                     string rel = Norm(Path.GetRelativePath(Settings.ResourcesFolder, f));
                     rel = rel.Substring(0, rel.Length - Path.GetExtension(rel).Length);
-                    if (Load(rel, type == typeof(Object) ? null : type) is Object o && type.IsInstanceOfType(o)) found.Add(o);
+                    if (Load(rel, type) is Object o && type.IsInstanceOfType(o)) found.Add(o);
                 }
-            foreach (var kv in registered)
-                if (kv.Key.StartsWith(Norm(path) + "/", StringComparison.OrdinalIgnoreCase) && type.IsInstanceOfType(kv.Value) && !found.Contains(kv.Value))
-                    found.Add(kv.Value);
             return found.ToArray();
         }
 

@@ -43,8 +43,8 @@ namespace UnityEngine.StandIn
             foreach (char c in text ?? "")
             {
                 var key = Input.KeyFor(c);
-                Input.FeedKey(key, true, c == '\r' ? '\n' : c);
-                Input.FeedKey(key, false, '\0');
+                KeyDown(key, c == '\r' ? '\n' : c);
+                KeyUp(key);
             }
         }
         public static void Scroll(float notches) => Input.FeedScroll(notches);
@@ -54,7 +54,7 @@ namespace UnityEngine.StandIn
         // A prefab: a GameObject outside the scene (no messages, not found, kept across loads) to be cloned by Instantiate.
         public static GameObject CreatePrefab(string name) => new GameObject(name) { asset = true };
         // What Resources.Load(path) gives before looking at files.
-        public static void AddResource(string path, Object asset) => Resources.registered[path.Replace('\\', '/').Trim('/')] = asset;
+        public static void AddResource(string path, Object asset) => Resources.registered[Resources.Norm(path)] = asset;
         public static AudioClip CreateAudioClip(string name, float seconds) => new AudioClip { name = name, seconds = seconds };
 
         // Where Debug.Log and friends write (null: stderr).
