@@ -22,6 +22,7 @@ public abstract class GameTest : IDisposable
         Environment.SetEnvironmentVariable("SPACECOM_DATA", DataFolder);
         Game = new Session();
         Game.Start();
+        UnityEngine.Random.seed = 1;  // the same maps, sides and rolls at every run
     }
 
     /// <summary>Runs the commands, one a line; fails on a command the start refuses.</summary>
