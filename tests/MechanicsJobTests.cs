@@ -118,8 +118,9 @@ public class MechanicsJobTests : MechanicsTest
         Move(Group(Home, Me), target);
         Assert.True(Until(() => Group(target, Me) != null, 60), "the fleets did not arrive");
 
+        Do("wait 1");  // the group settles at its parking place beside the system
         ClickGroup(Group(target, Me));
-        Do("click Invade");
+        Click(ButtonAfter("Invasion fleets", 0));  // the popup's INVADE
         Assert.NotNull(target.invasion);
         Assert.True(Until(() => target.OwnerId == Me && target.invasion == null, 60), "not captured");
         Assert.Empty(target.armies);
