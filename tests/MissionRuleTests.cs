@@ -305,4 +305,26 @@ public class MissionRuleTests : CampaignTest
             Assert.DoesNotContain(GalaxyAtWarCore.planetSystems, s => s.name != "Haven" && sieges(s) && new[] { "Lookout", "Wellspring", "Orchard" }.Contains(s.name) && Group(s, Foe).IsInOrbit());
         }
     }
+
+    /// <summary>Behaviours whose first search finds nothing wait and search again (no fault on leaving the search):
+    /// the hunters find no fleet of the player's in Lookout and Wellspring, the strike no system in Ash, its own.</summary>
+    [Fact]
+    public void BehavioursThatFindNoTargetWaitThenActOnTheOneThatAppears()
+    {
+        PlayTestMission("BeginGoal(mission, hold_goal)\nCaptureSystemObjective(spire_taken, Spire)\nWaitForAllObjectives(spire_taken)\n",
+            "BehaviorAttackSystems\nFleets(siege, siege)\nSystems(Ash)\nDuration(5)\nEndBehavior\n" +
+            "BehaviorAttackFleets\nFleets(battle, battle)\nSystems(Lookout, Wellspring)\nIdle(5)\nEndBehavior\n");
+        PlanetSystem haven = Sys("Haven"), wellspring = Sys("Wellspring"), ash = Sys("Ash");
+        int exceptions = Engine.Exceptions.Count;
+        Assert.True(Until(() => log.ToString().Contains("AttackFleets Behavior: Could not find") && log.ToString().Contains("AICaptureOrDestroySystemBehavior: Could not find"), 30), "no empty search");
+        Do("wait 10");
+        Assert.Equal(exceptions, Engine.Exceptions.Count);
+
+        // A fleet of the player's comes to Wellspring; Ash is lost to the neutrals.
+        Move(haven, wellspring, Fleets(haven, Me, EFleetType.Battle)[0]);
+        ash.MasterClient_ChangeOwnership(ActorId.Neutral);
+        bool fought = false, besieged = false;
+        Assert.True(Until(() => (fought |= wellspring.battle != null) & (besieged |= ash.siege?.attackerId == Foe), 200), $"battle {fought}, siege {besieged}");
+        Assert.Equal(exceptions, Engine.Exceptions.Count);
+    }
 }

@@ -51,6 +51,8 @@ public class AICaptureOrDestroySystemBehavior : AIMissionBehavior
 
     void state_spawnAndMove(  )
     {
+        if( stateMachine.ExitState )
+            return;
         if( stateMachine.EnterState )
         {
             PlanetSystem homeSystem = null;

@@ -67,6 +67,8 @@ public class AIDestroyFleetsBehavior : AIMissionBehavior
 
     void state_spawnAndMove()
     {
+        if( stateMachine.ExitState )
+            return;
         if( stateMachine.EnterState )
         {
             PlanetSystem homeSystem = null;
