@@ -101,10 +101,10 @@ public class CampaignTests : CampaignTest
     {
         Finished(2);
         Play("Spearhead");
+        float start = GalaxyAtWarTimer.time;  // the timed goal starts after the briefing's Proceed
         Do("click Proceed");
         Assert.True(UntilShown("Raze the Relay", 10), Screen());
         Do("click 949 12");  // the fastest game speed
-        float start = GalaxyAtWarTimer.time;
         Assert.True(Until(() => !MissionManager.IsMissionActive(), 660));
         // AccomplishInTime(600): the Relay stands, so the mission fails once the ten minutes are over, not before.
         Assert.InRange(GalaxyAtWarTimer.time - start, 600, 620);
