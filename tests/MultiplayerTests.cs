@@ -64,7 +64,7 @@ public class MultiplayerTests : NetTest
         Until(() => ScreenHas("Victories: 1") && ScreenHas("Rating: 1215") && bob.Screen().Contains("Rating: 1185"), "the ratings", bob);
 
         // The winner's Steam stats got the achievement and its rating is on the global leaderboard; both games sent
-        // GameStarted to the analytics host.
+        // GameStarted, then GameFinished with the winner's name, to the analytics host.
         Assert.Contains("achievement not_one_step_back", File.ReadAllLines(Path.Combine(DataFolder, "steam_stats.txt")));
         Assert.Contains(File.ReadAllLines(Path.Combine(DataFolder, "steam_leaderboard_GLOBAL.txt")), l => l.EndsWith("\t1215\tCommander"));
         string bobStats = Path.Combine(bob.DataFolder, "steam_stats.txt");
@@ -72,6 +72,9 @@ public class MultiplayerTests : NetTest
         bool Sent(string player, string other) => analytics.Events.Any(e => e.Contains("\"Event Type\":\"GameStartedEvent\"")
             && e.Contains("\"Map Name\":\"Duel\"") && e.Contains("\"Player Name\":\"" + player + "\"") && e.Contains("\"Other Players\":[\"" + other + "\"]"));
         Until(() => Sent("Commander", "Bob") && Sent("Bob", "Commander"), "GameStarted from both games at the analytics host", bob);
+        bool Finished(string player) => analytics.Events.Any(e => e.Contains("\"Event Type\":\"GameFinishedEvent\"")
+            && e.Contains("\"Player Name\":\"" + player + "\"") && e.Contains("\"Winner Name\":\"Commander\""));
+        Until(() => Finished("Commander") && Finished("Bob"), "GameFinished with the winner from both games", bob);
     }
 
     // With no server: the connection fails; with a server that goes away: the lobby is lost. Both end at the menu.

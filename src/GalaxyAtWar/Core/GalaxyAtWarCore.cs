@@ -504,6 +504,10 @@ public class GalaxyAtWarCore
     [NetExport]
     public static void MultiGamePlayerWon(ActorId winnerId)
     {
+        GalaxyAtWarClient.WinnerId = winnerId;
+        AnalyticsManager.SendEventNow(new GameFinishedEvent());
+        AnalyticsManager.SendEventNow(new GameplayEvent());
+        AnalyticsManager.SendEventNow(new HeatMapEvent());
         if (winnerId == GalaxyAtWarClient.LocalHumanActorID)
         {
             Chat.PostSystemMessage(Loc.get("you_have_won_the_game"));

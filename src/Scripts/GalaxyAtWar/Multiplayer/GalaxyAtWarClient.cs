@@ -1365,6 +1365,7 @@ public class GalaxyAtWarClient : LoadBalancingClient {
             if (IsGameRunning && !IsGameFinished)
             {
                 IsGameFinished = true;
+                AnalyticsManager.SendEventNow(new DisconnectedEvent(code));
                 GalaxyAtWarCore.MultiGamePlayerDisconnected();
             }
         }
