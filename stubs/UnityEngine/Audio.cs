@@ -1,4 +1,5 @@
-// Stand-in for UnityEngine's audio: AudioClip and AudioSource (plays for the clip's length; nothing is heard).
+// Stand-in for UnityEngine's audio: AudioClip and AudioSource (plays for the clip's length; nothing is heard, the log
+// names each clip started).
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -24,6 +25,7 @@ namespace UnityEngine
         {
             position = 0;
             on = clip != null;
+            if (on) Debug.Write("Audio", "Play " + clip.name, null);
             if (on && !playing.Contains(this)) playing.Add(this);
         }
 
