@@ -384,6 +384,12 @@ public class PlanetSiege : GalaxyAtWarObject
 				Debug.LogError("Fleet " + fleet.Id + " is of type " + fleet.FleetType + " and cannot start siege at system " + planet.name + "!");
 				return;
 			}
+
+			if(fleet.myFleetGroup == null || fleet.myFleetGroup.homeSystemId != systemId || fleet.myFleetGroup != planet.fleetGroups[ownerId])
+			{
+				Debug.LogError("Fleet " + fleet.Id + " does not belong to a fleet group of player " + ownerId.ToString() + " docked to system " + planet.name + " and cannot start siege!");
+				return;
+			}
 						
 		}
 
@@ -456,6 +462,12 @@ public class PlanetSiege : GalaxyAtWarObject
 			if(fleet.myFleetGroup.homeSystemId != systemId)
 			{
 				Debug.LogError("Fleet " + fleet.Id + " belongs to fleet group that is not docked to system " + planet.name + " and cannot join siege in this system!");
+				return;
+			}
+
+			if(fleet.OwnerId != playerId)
+			{
+				Debug.LogError("Fleet " + fleet.Id + " does not belong to player " + playerId.ToString() + " and cannot join siege in this system!");
 				return;
 			}
 			
