@@ -72,7 +72,10 @@ public class GuiControl : MonoBehaviour
 
     protected void color_idle()
     {
-        if (_targetColor != _color)
+        var target = _targetColor;
+        target.a = _color.a;
+
+        if (target != _color)
         {
             _initialColor = _color;
             colorMachine.SwitchState(color_update);
@@ -88,6 +91,7 @@ public class GuiControl : MonoBehaviour
         {
             colorMachine.SwitchState(color_idle);
             _initialColor = _color = _targetColor;
+            _color.a = _visibilityRatio;
         }
 
         OnColorChanged(_color);
