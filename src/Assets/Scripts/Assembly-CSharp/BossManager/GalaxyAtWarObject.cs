@@ -86,7 +86,7 @@ public class GalaxyAtWarObject
 
             if (value == null)
             {
-                value = Activator.CreateInstance(field.FieldType);
+                value = field.FieldType == typeof(string) ? string.Empty : Activator.CreateInstance(field.FieldType);
                 MCDebug.Logger.LogInfo<Serialization>("Field " + field.Name + " was null when serializing object " + gawObject.GetType().Name);
             }
 
