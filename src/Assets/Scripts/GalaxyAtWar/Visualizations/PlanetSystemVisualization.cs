@@ -853,7 +853,7 @@ public class PlanetSystemVisualization : Visualization
             systemTexture = GalaxyAtWarVisualizator.Instance.planetSystemDestroyedTexture;
 
         UnityEngine.GUI.color = GalaxyAtWarVisualizator.GetActorColor(myPlanetSystem.OwnerId);
-        float systemTextureRatio = systemTexture.width / systemTexture.height;
+        float systemTextureRatio = (float)systemTexture.width / (float)systemTexture.height;
         UnityEngine.GUI.DrawTexture( new UnityEngine.Rect(5,top,width-10,(width-10) / systemTextureRatio), systemTexture, UnityEngine.ScaleMode.ScaleToFit );
         UnityEngine.GUI.color = UnityEngine.Color.white;
 
@@ -1780,7 +1780,7 @@ public class PlanetSystemVisualization : Visualization
                             statusLabel = Loc.get("imminent_defeat");
                         else if( localPlayerRatio < 0.4f ) 
                             statusLabel = Loc.get("loosing_slightly");
-                        else statusLabel = Loc.get("everything_lost");
+                        else statusLabel = Loc.get("evenly_matched");
                     }
                     else
                         statusLabel = Loc.get("ground_battle_at") + " " + myPlanetSystem.name;
