@@ -1388,7 +1388,7 @@ public class FleetGroupVisualization : FleetVisualization
                     for (int i = 0; i < fleetsToSiege.Count(); i++)
                         siegeFleetIds.Add(fleetsToSiege.ElementAt(i).Id);
 
-                if (homeSystem.invasion == null)
+                if (homeSystem.siege == null)
                 {
                     GalaxyAtWarClient.Instance.SendMultiMessage(
                         GalaxyAtWarClient.MasterClientId,
