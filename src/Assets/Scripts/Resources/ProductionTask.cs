@@ -46,8 +46,7 @@ public class ProductionTask : GalaxyAtWarObject
 		{
 			task.productionTimeStamp -= GalaxyAtWarRules.PlanetSystemSingleProductionExcessBonus;
 		}
-		else
-			task.resourcesWaitingToBeProcessed = Mathf.Clamp(task.resourcesWaitingToBeProcessed +resourceCount, 0, task.neededResources - task.processedResources);
+		task.resourcesWaitingToBeProcessed = Mathf.Clamp(task.resourcesWaitingToBeProcessed +resourceCount, 0, task.neededResources - task.processedResources);
 		
 		GalaxyAtWarAnalytics.GetForActor(task.ownerId).ResourcesDelivered+=resourceCount;
 	}
