@@ -41,7 +41,7 @@ public class GalaxyAtWarTacticalView : MonoSingleton
 
     Transform cameraTransform;
     Camera mainCamera;
-    MeshRenderer[] zoomInfluencedRenderers;
+    MeshRenderer[] zoomInfluencedRenderers = new MeshRenderer[0];
 
 	int numActions = 0;
     float timePassed;
