@@ -14,7 +14,7 @@ namespace UnityEngine
     {
         static readonly List<AudioSource> playing = new List<AudioSource>();
         public AudioClip clip;
-        public float volume = 1f, panLevel = 1f;
+        public float volume = 1f, panLevel = 1f, pan;
         public bool loop;
         float position;
         bool on;

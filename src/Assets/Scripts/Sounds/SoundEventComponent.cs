@@ -25,6 +25,7 @@ public class SoundEventComponent : RecyclableObject
     EventName = eventName;
     Source.clip = clip;
     Source.panLevel = 0.0f;
+    Source.pan = 0.0f;
     Source.volume = volume * maxClipVolume;
     Source.Play();
   }
@@ -34,7 +35,8 @@ public class SoundEventComponent : RecyclableObject
     this.maxClipVolume = maxClipVolume;
     EventName = eventName;
     Source.clip = clip;
-    Source.panLevel = Random.Range(-1.0f, 1.0f);
+    Source.panLevel = 0.0f;
+    Source.pan = Random.Range(-1.0f, 1.0f);
     Source.volume = volume * maxClipVolume;
     Source.Play();
   }
