@@ -884,11 +884,13 @@ public class GalaxyAtWarVisualizator : MonoSingleton<GalaxyAtWarVisualizator>
                 PlanetSystem system = GalaxyAtWarObject.GetById<PlanetSystem>(fleet.SystemId) as PlanetSystem;
                 PlanetSystem nextWaypoint = GalaxyAtWarObject.GetById<PlanetSystem>(fleet.NextWaypointId) as PlanetSystem;
                 shouldBeInMap =
-                    system.OwnerId == GalaxyAtWarClient.LocalHumanActorID
-                    || nextWaypoint.OwnerId == GalaxyAtWarClient.LocalHumanActorID
-                    || system.fleetGroups.ContainsKey(GalaxyAtWarClient.LocalHumanActorID)
-                    || nextWaypoint.fleetGroups.ContainsKey(GalaxyAtWarClient.LocalHumanActorID)
-                    || (systemVisibilityMap.Contains(system.Id) && systemVisibilityMap.Contains(nextWaypoint.Id));
+                    (system != null && system.OwnerId == GalaxyAtWarClient.LocalHumanActorID)
+                    || (nextWaypoint != null && nextWaypoint.OwnerId == GalaxyAtWarClient.LocalHumanActorID)
+                    || (system != null && system.fleetGroups.ContainsKey(GalaxyAtWarClient.LocalHumanActorID))
+                    || (nextWaypoint != null && nextWaypoint.fleetGroups.ContainsKey(GalaxyAtWarClient.LocalHumanActorID))
+                    || ((system != null || nextWaypoint != null)
+                        && (system == null || systemVisibilityMap.Contains(system.Id))
+                        && (nextWaypoint == null || systemVisibilityMap.Contains(nextWaypoint.Id)));
             }
         }
         #endregion
