@@ -135,7 +135,7 @@ internal class UIControl
     public static void UpdateAll()
     {
         List<string> layersToBeRemoved = new List<string>();
-        foreach (var pair in layers)
+        foreach (var pair in layers.ToList())
         {
             List<UIControl> list = pair.Value.registeredControls;
 
