@@ -415,11 +415,11 @@ public class TooltipSystem : MonoBehaviour
         result += string.Format("\n" + Loc.get("condition"), fleet.Condition, fleet.ConditionMax);
         result += string.Format("\n" + Loc.get("rank"), fleet.Rank);
         if (battle.withdrawCounters.ContainsKey(fleet.Id))
-            result += "\nstatus_retreating";
+            result += "\n" + Loc.get("status_retreating");
         else if (fleet.Condition == 0)
-            result += "\nstatus_destroyed";
+            result += "\n" + Loc.get("status_destroyed");
         else
-            result += "\nstatus_fighting";
+            result += "\n" + Loc.get("status_fighting");
         return result;
     }
 
