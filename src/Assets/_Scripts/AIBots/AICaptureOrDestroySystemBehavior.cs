@@ -115,6 +115,18 @@ public class AICaptureOrDestroySystemBehavior : AIMissionBehavior
 
                     homeSystem = fleet.myFleetGroup.homeSystem;
                 }
+
+                if( targetSystem == null || targetSystem.OwnerId == botRef.actorId )
+                {
+                    var retargetQuery = from sys in dataSet.systems where homeSystem != sys && sys.CurrentSystemClass > 0 && sys.OwnerId != botRef.actorId select sys;
+                    if( retargetQuery.Count() == 0 )
+                    {
+                        MCDebug.Logger.LogWarning<AI>( "AICaptureOrDestroySystemBehavior: Could not find appriopriate target system. " );
+                        stateMachine.SwitchState( state_Wait );
+                        return;
+                    }
+                    targetSystem = retargetQuery.ElementAt( UnityEngine.Random.Range( 0, retargetQuery.Count() ) );
+                }
             }
 
             if( homeSystem != targetSystem )
@@ -167,7 +179,7 @@ public class AICaptureOrDestroySystemBehavior : AIMissionBehavior
             {
                 int invasionScore = invasionFleets.Count - fleetGroupHomeCheck.armies.Count / 2;
 
-                if( siegeFleets.Count > 0 && UnityEngine.Random.Range( 0, invasionScore + siegeFleets.Count ) > invasionScore )
+                if( siegeFleets.Count > 0 && UnityEngine.Random.Range( 0, invasionScore + siegeFleets.Count ) >= invasionScore )
                 {
                     PlanetSiege.MultiOrderStartSiege( botRef.actorId, fleetGroupHomeCheck.Id, new ArrayList( siegeFleets.Where( p => p.FleetType == EFleetType.Siege ).Select( p => p.Id ).ToArray() ) );
                     MCDebug.Logger.LogInfo<AI>( "[Bot " + botRef.actorId + "] AttackSystem behavior: starting siege at system " + fleetGroupHomeCheck.name + "." );
