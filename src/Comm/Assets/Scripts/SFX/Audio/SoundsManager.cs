@@ -157,6 +157,11 @@ public class SoundsManager : MonoBehaviour
 
 	private SoundsManager.SimpleEventDefinition generateSimpleEvent(string eventName, Hashtable eventObject)
 	{
+		if (eventObject == null)
+		{
+			Debug.LogError("Event " + eventName + " has invalid structure. It will not be used.");
+			return null;
+		}
 		if (!eventObject.ContainsKey("Clips"))
 		{
 			Debug.LogError("Event " + eventName + " does not contain Clips collection. It will not be used.");
