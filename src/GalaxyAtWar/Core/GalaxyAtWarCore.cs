@@ -168,6 +168,7 @@ public class GalaxyAtWarCore
                 return;
             }
             allocLoop.Remove(missionPlayer);
+            numActors = allocLoop.Count;
         }
 
         var systemParams = new ArrayList();
@@ -180,7 +181,7 @@ public class GalaxyAtWarCore
             {
                 systemParams.Add(-1);
             }
-            else if (numActors == 1)
+            else if (numActors <= 1)
             {
                 //assume any segment is valid and everything is owned by the same actor, or human if they own it
                 int segment = verts[i].segmentId;
