@@ -156,6 +156,9 @@ public class JSon : object {
             } else if (d.Value.GetType() == typeof(float)) {
                 writer.WritePropertyName(key);
                 writer.Write(Convert.ToSingle(d.Value));
+            } else if (d.Value.GetType() == typeof(double)) {
+                writer.WritePropertyName(key);
+                writer.Write(Convert.ToDouble(d.Value));
             } else if (d.Value.GetType() == typeof(long)) {
                 writer.WritePropertyName(key);
                 writer.Write(Convert.ToInt64(d.Value));
@@ -190,6 +193,14 @@ public class JSon : object {
                 this.WriteInternalObject(ref writer, d as Hashtable);
             else if (d.GetType() == typeof(ArrayList))
                 this.WriteInternalArray(ref writer, d as ArrayList);
+            else if (d is bool)
+                writer.Write((bool)d);
+            else if (d is int)
+                writer.Write((int)d);
+            else if (d is long)
+                writer.Write((long)d);
+            else if (d is double || d is float)
+                writer.Write(Convert.ToDouble(d));
             else
                 writer.Write(d.ToString());
         }
