@@ -86,7 +86,7 @@ public class MapStorage : MonoBehaviour {
                     XmlNode a = node.ChildNodes[i];
                     if (a.Attributes["key"].Value == "d6") {
                         XmlNode geo = a["y:ShapeNode"]["y:Geometry"];
-                        nodeInfo.position = new Vector2(float.Parse(geo.Attributes["x"].Value), -float.Parse(geo.Attributes["y"].Value));
+                        nodeInfo.position = new Vector2(float.Parse(geo.Attributes["x"].Value, System.Globalization.CultureInfo.InvariantCulture), -float.Parse(geo.Attributes["y"].Value, System.Globalization.CultureInfo.InvariantCulture));
                         nodeInfo.position *= 3f;
                         XmlNode f = a["y:ShapeNode"]["y:Fill"];
                         if (f.Attributes["color"] != null && segmentIds.ContainsKey(f.Attributes["color"].Value))
