@@ -147,6 +147,7 @@ public class AISimpleBot : AIBotBase
                     }
 
                 case TaskType.DefendTerritory:
+                case TaskType.AttackEnemyFleets:
                     {
                         if (context.fleets.Count == 0)
                         {
@@ -312,7 +313,7 @@ public class AISimpleBot : AIBotBase
             // iterator over the systems capable of production
             for (int i = 0; i < availableSystems.Length; i++)
             {
-                if (this.hubSystem.currentProductionTask == null)
+                if (availableSystems[i].currentProductionTask == null)
                 {
                     MCDebug.Logger.LogInfo<AI>("[Bot " + this.actorId + "] Starting production in : " + availableSystems[i].name);
 
@@ -382,11 +383,11 @@ public class AISimpleBot : AIBotBase
         float currBatFleetPercentage = batFleets.Count() / (float)amount;
 
         //reove the percenatage of the fleets that we already have to fixate the new numbers and thus add variation for the results!
-        if (rndPercentage > ((int)(currInvFleetPercentage + currBatFleetPercentage) * (battlePercentage + invansionPercentage) * 100.0f))
+        if (rndPercentage > ((currInvFleetPercentage + currBatFleetPercentage) * (battlePercentage + invansionPercentage) * 100.0f))
         {
             return EFleetType.Siege;
         }
-        else if (rndPercentage > ((int)currInvFleetPercentage * invansionPercentage * 100.0f))
+        else if (rndPercentage > (currInvFleetPercentage * invansionPercentage * 100.0f))
         {
             return EFleetType.Battle;
         }
