@@ -110,7 +110,8 @@ public class TransportFleet : GalaxyAtWarObject
 		fleet.resourceLoad = resourceLoad;
 		fleet.resourceRequestId = resourceRequestId;
 		
-		OnCreated( fleet );
+		if ( OnCreated != null )
+			OnCreated( fleet );
 		
 		GalaxyAtWarAnalytics.GetForActor( ownerId ).CreatedTransportFleets++;
 		
