@@ -517,20 +517,20 @@ public partial class GameUI : MonoBehaviour
             GalaxyAtWarCore.mapName = selectedMapName;
             GalaxyAtWarCore.missionName = null;
 
-            float uf = 0;
+            float delay = 0;
 
-            UIControl.RegisterControl("MENU", new MainMenuBox(new Rect(150, 150, 350, 468), uf));
-            UIControl.RegisterControl("MENU", new MainMenuBox(new Rect(524, 150, 350, 468), uf));
+            UIControl.RegisterControl("MENU", new MainMenuBox(new Rect(150, 150, 350, 468), delay));
+            UIControl.RegisterControl("MENU", new MainMenuBox(new Rect(524, 150, 350, 468), delay));
 
-            uf += 0.01f;
-            UIControl.RegisterControl("MENU", new MainMenuLabel(new Rect(150, 160, 350, 20), uf, () => Loc.Get("players")));
+            delay += 0.01f;
+            UIControl.RegisterControl("MENU", new MainMenuLabel(new Rect(150, 160, 350, 20), delay, () => Loc.Get("players")));
    
    
             GalaxyAtWarClient.Instance.SetConnectionMode(EConnectionMode.Offline_SinglePlayer);
             difficultyDescriptors = new DifficultyDescriptor[GalaxyAtWarClient.GameMaxPlayersCount - 1];
 
-            uf += 0.01f;
-            UIControl.RegisterControl("MENU", new MainMenuSinglePlayerBox(new Rect(160, 200, 330, 40), ProfilesManager.GetActiveProfileNick(), uf));
+            delay += 0.01f;
+            UIControl.RegisterControl("MENU", new MainMenuSinglePlayerBox(new Rect(160, 200, 330, 40), ProfilesManager.GetActiveProfileNick(), delay));
 
             float buttonDifficultypos = 250f;
             for (int i = 0; i < difficultyDescriptors.Length; i++)
@@ -539,13 +539,13 @@ public partial class GameUI : MonoBehaviour
                 difficultyDescriptors[idx] = new DifficultyDescriptor();
                 difficultyDescriptors[idx].actorId = (ActorId)(4 + i);
 
-                uf += 0.01f;
+                delay += 0.01f;
                 UIControl.RegisterControl("MENU", new MainMenuCustomButton(
                     new Rect(160, buttonDifficultypos, 29, 40),
                     Skin.GetStyle("MainMenu: Left Arrow"),
                     string.Empty,
                     null,
-                    uf,
+                    delay,
                     () =>
                         {
                             int index = Mathf.Clamp(difficultyDescriptors[idx].difficultyIndex - 1, -1, AIManager.GetMaxDifficultyIndex());
@@ -555,14 +555,14 @@ public partial class GameUI : MonoBehaviour
                             }
                         }
                     ));
-                UIControl.RegisterControl("MENU", new MainMenuDifficultyBox(new Rect(195, buttonDifficultypos, 260, 40), difficultyDescriptors[idx], uf));
+                UIControl.RegisterControl("MENU", new MainMenuDifficultyBox(new Rect(195, buttonDifficultypos, 260, 40), difficultyDescriptors[idx], delay));
 
                 UIControl.RegisterControl("MENU", new MainMenuCustomButton(
                     new Rect(461, buttonDifficultypos, 29, 40),
                     Skin.GetStyle("MainMenu: Right Arrow"),
                     string.Empty,
                     null,
-                    uf,
+                    delay,
                     () =>
                         {
                             int index = Mathf.Clamp(difficultyDescriptors[idx].difficultyIndex + 1, 0, AIManager.GetMaxDifficultyIndex());
@@ -576,20 +576,20 @@ public partial class GameUI : MonoBehaviour
             }
 
 
-            UIControl.RegisterControl("MENU", new MainMenuButton(new Rect(160, 564, 330, 44), Loc.Get("change_map"), uf, () =>
+            UIControl.RegisterControl("MENU", new MainMenuButton(new Rect(160, 564, 330, 44), Loc.Get("change_map"), delay, () =>
                 {
                     UIControl.DismissLayerGroup("MAP");
                     UIControl.DismissSingleLayerAndPerformAction("MENU", () => stateMachine.SwitchState(state_singlePlayerMapSelection));
 
                 }));
 
-            uf += 0.01f;
+            delay += 0.01f;
             UIControl.SetLayerOrder("MAP", 1);
-            UIControl.RegisterControl("MAP", new MainMenuLabel(new Rect(524, 160, 350, 20), selectedMapName, uf));
-            UIControl.RegisterControl("MAP", new MainMenuLabel(new Rect(534, 200, 330, 350), selectedMapDesc, "MainMenu: Status Label", uf));
+            UIControl.RegisterControl("MAP", new MainMenuLabel(new Rect(524, 160, 350, 20), selectedMapName, delay));
+            UIControl.RegisterControl("MAP", new MainMenuLabel(new Rect(534, 200, 330, 350), selectedMapDesc, "MainMenu: Status Label", delay));
 
-            uf += 0.01f;
-            UIControl.RegisterControl("MENU", new MainMenuButton(new Rect(534, 564, 120, 44), Loc.Get("back"), uf, () =>
+            delay += 0.01f;
+            UIControl.RegisterControl("MENU", new MainMenuButton(new Rect(534, 564, 120, 44), Loc.Get("back"), delay, () =>
                 {
                     UIControl.DismissLayerGroup("MAP");
                     UIControl.DismissLayerGroup("MENU");
@@ -599,8 +599,8 @@ public partial class GameUI : MonoBehaviour
                     stateMachine.SwitchState(state_mainMenu);
                 }));
 
-            uf += 0.01f;
-            UIControl.RegisterControl("MENU", new MainMenuButton(new Rect(664, 564, 200, 44), Loc.Get("start_game"), uf, () => difficultyDescriptors.Where(p => p.difficultyIndex >= 0).Count() > 0,() =>
+            delay += 0.01f;
+            UIControl.RegisterControl("MENU", new MainMenuButton(new Rect(664, 564, 200, 44), Loc.Get("start_game"), delay, () => difficultyDescriptors.Where(p => p.difficultyIndex >= 0).Count() > 0,() =>
                 {
                     UIControl.DismissLayerGroup("FLUFF");
                     UIControl.DismissLayerGroup("PROFILE_INFO");

@@ -600,8 +600,8 @@ public class AISimpleBot : AIBotBase
             for (int i = 0; i < invFleets.Count; i++)
             {
                 var fleet = invFleets[i];
-                var fleetGrouD = fleet.myFleetGroup;
-                PlanetSystem plSystem = GalaxyAtWarObject.GetById<PlanetSystem>(fleetGrouD.homeSystemId) as PlanetSystem;
+                var fleetGroup = fleet.myFleetGroup;
+                PlanetSystem plSystem = GalaxyAtWarObject.GetById<PlanetSystem>(fleetGroup.homeSystemId) as PlanetSystem;
                 if (!planetWithFleets.ContainsKey(plSystem))
                 {
                     planetWithFleets.Add(plSystem, new List<Fleet>());
@@ -695,8 +695,8 @@ public class AISimpleBot : AIBotBase
             for (int i = 0; i < siegeFleets.Count; i++)
             {
                 var fleet = siegeFleets[i];
-                var fleetGrouD = fleet.myFleetGroup;
-                PlanetSystem plSystem = GalaxyAtWarObject.GetById<PlanetSystem>(fleetGrouD.homeSystemId) as PlanetSystem;
+                var fleetGroup = fleet.myFleetGroup;
+                PlanetSystem plSystem = GalaxyAtWarObject.GetById<PlanetSystem>(fleetGroup.homeSystemId) as PlanetSystem;
                 if (!planetWithFleets.ContainsKey(plSystem))
                 {
                     planetWithFleets.Add(plSystem, new List<Fleet>());

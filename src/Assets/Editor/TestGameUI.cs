@@ -405,10 +405,10 @@ public class TestGameUI : MonoBehaviour
         GUIStyle creditsHeaderStyle = Skin.GetStyle("MainMenu: Credits Header");
         GUIStyle statsHeaderStyle = Skin.GetStyle("MainMenu: Stats Header");
 
-        float flu015 = 0.1f;
+        float delay = 0.1f;
         string txt2 = "HEADER JID SFJISO FJDSIO JFIODS JFIO <color=#ff0000ff>green</color> DSJIOFD JSIO FJI43O 5J3IO 5J43IO 5J43IO 5J4I3O ";
 
-        UIControl.RegisterControl("MENU", new FloatingHud(flu015, () =>
+        UIControl.RegisterControl("MENU", new FloatingHud(delay, () =>
         {
             float textWidth = creditsHeaderStyle.CalcSize(new GUIContent(txt2)).x;
             return new Rect(Screen.width / 2 - textWidth / 2, Screen.height / 2, textWidth, lineHeight);

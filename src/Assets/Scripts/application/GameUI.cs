@@ -15,7 +15,7 @@ public partial class GameUI : UnityEngine.MonoBehaviour
             viewState = UIViewState.CampaignScreen;
             SoundsManager.TriggerOneShotEvent("Menu:TransitionIn");
             PlayerProfile playerProfile = ProfilesManager.GetActiveProfile();
-            int playerEfficiencySomething = 0;
+            int optionalObjectivesCount = 0;
             int playerMissionsEfficiencies = 0;
             int playerMissionsCompleted = 0;
            
@@ -34,12 +34,12 @@ public partial class GameUI : UnityEngine.MonoBehaviour
                         maxEnabledMission++;
                         playerMissionsEfficiencies += playerMissionEfficiency;
                     }
-                    playerEfficiencySomething += mi.numOptionalObjectives;
+                    optionalObjectivesCount += mi.numOptionalObjectives;
                 }
                 selectedMissionIndex = 0;
                 //player completed 33 out of 80
                 float playerProgress = (float)playerMissionsCompleted / (float)MissionStorage.GetMissionCount();
-                float playerEfficiency = (float)playerMissionsEfficiencies / (float)playerEfficiencySomething;
+                float playerEfficiency = (float)playerMissionsEfficiencies / (float)optionalObjectivesCount;
 
                 selectedMissionIndex = Mathf.Clamp(selectedMissionIndex, 0, MissionStorage.GetMissionCount() - 1);
 
@@ -49,7 +49,7 @@ public partial class GameUI : UnityEngine.MonoBehaviour
                 //left player info box
                 UIControl.RegisterControl("MENU", new MainMenuBox(new Rect(150, 150, 350, 90), delay));
                     UIControl.RegisterControl("MENU", new MainMenuLabel(new Rect(162, 187, 100, 20), string.Format(Loc.get("missions_completed") + " {0}/{1}", playerMissionsCompleted, MissionStorage.GetMissionCount()), "MainMenu: Missions Label", delay));
-                    UIControl.RegisterControl("MENU", new MainMenuLabel(new Rect(162, 217, 100, 20), string.Format(Loc.get("optional_objectives").ToUpper() + " {0}/{1}", playerMissionsEfficiencies, playerEfficiencySomething), "MainMenu: Mission Efficiency Label", delay));
+                    UIControl.RegisterControl("MENU", new MainMenuLabel(new Rect(162, 217, 100, 20), string.Format(Loc.get("optional_objectives").ToUpper() + " {0}/{1}", playerMissionsEfficiencies, optionalObjectivesCount), "MainMenu: Mission Efficiency Label", delay));
                     UIControl.RegisterControl("MENU", new MainMenuMissionProgress(new Rect(160, 208, 330, 10), () => { return playerProgress; }, () => { return playerEfficiency; }, delay));
                 //left box
                 UIControl.RegisterControl("MENU", new MainMenuBox(new Rect(150, 264, 350, 354), delay));
@@ -129,9 +129,9 @@ public partial class GameUI : UnityEngine.MonoBehaviour
                         {
                             GalaxyAtWarClient.Instance.SetConnectionMode(EConnectionMode.Offline_SinglePlayer);
                             GalaxyAtWarCore.missionName = selectedMissionName;
-                            MissionInfo fuu = MissionStorage.GetMissionInfoByName(GalaxyAtWarCore.missionName);
-                            GalaxyAtWarCore.mapName = fuu.map;
-                            GameInstance.CreateMissionActors(fuu.opponentDifficulty - 1);
+                            MissionInfo missionInfo = MissionStorage.GetMissionInfoByName(GalaxyAtWarCore.missionName);
+                            GalaxyAtWarCore.mapName = missionInfo.map;
+                            GameInstance.CreateMissionActors(missionInfo.opponentDifficulty - 1);
                             stateMachine.SwitchState(state_loadingGame);
                         });
                 }));
