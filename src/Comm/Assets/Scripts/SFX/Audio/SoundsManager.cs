@@ -37,7 +37,7 @@ public class SoundsManager : MonoBehaviour
 
 	private float nextTimeDecoratorTrigger;
 
-	private int testIndex;
+	private int musicClipIndex;
 
 	public static string lastMusicEventName = string.Empty;
 
@@ -58,99 +58,99 @@ public class SoundsManager : MonoBehaviour
 			Debug.LogError("Event " + eventName + " does not contain Decorators collection. It will not be used.");
 			return null;
 		}
-		Hashtable hashtable = new Hashtable();
-		ArrayList arrayList = eventObject["Clips"] as ArrayList;
-		if (arrayList == null)
+		Hashtable clipsTable = new Hashtable();
+		ArrayList clipList = eventObject["Clips"] as ArrayList;
+		if (clipList == null)
 		{
-			Hashtable hashtable2 = eventObject["Clips"] as Hashtable;
-			if (hashtable2 == null)
+			Hashtable clipDecibels = eventObject["Clips"] as Hashtable;
+			if (clipDecibels == null)
 			{
 				Debug.LogError("Clips collection type is invalid for event " + eventName + ". This event will not be used.");
 			}
 			else
 			{
-				foreach (DictionaryEntry dictionaryEntry in hashtable2)
+				foreach (DictionaryEntry entry in clipDecibels)
 				{
-					string str = dictionaryEntry.Key as string;
-					if (dictionaryEntry.Value.GetType() == typeof(int))
+					string clipName = entry.Key as string;
+					if (entry.Value.GetType() == typeof(int))
 					{
-						int num = (int)dictionaryEntry.Value;
-						float value = 1f;
-						if (num > -90)
+						int decibels = (int)entry.Value;
+						float volume = 1f;
+						if (decibels > -90)
 						{
-							value = Mathf.Pow(10f, (float)num / 20f);
+							volume = Mathf.Pow(10f, decibels / 20f);
 						}
 						else
 						{
-							value = 0f;
+							volume = 0f;
 						}
-						hashtable[dictionaryEntry.Key] = value;
+						clipsTable[entry.Key] = volume;
 					}
 					else
 					{
-						Debug.LogWarning("Cannot recognize volume for event '" + eventName + "', clip '" + str + "'. Clip will not be used.");
+						Debug.LogWarning("Cannot recognize volume for event '" + eventName + "', clip '" + clipName + "'. Clip will not be used.");
 					}
 				}
 			}
 		}
 		else
 		{
-			foreach (object obj in arrayList)
+			foreach (object clip in clipList)
 			{
-				if (obj.GetType() == typeof(string))
+				if (clip.GetType() == typeof(string))
 				{
-					hashtable[obj] = 1f;
+					clipsTable[clip] = 1f;
 				}
 			}
 		}
-		Hashtable hashtable3 = new Hashtable();
-		ArrayList arrayList2 = eventObject["Decorators"] as ArrayList;
-		if (arrayList2 == null)
+		Hashtable decoratorsTable = new Hashtable();
+		ArrayList decoratorList = eventObject["Decorators"] as ArrayList;
+		if (decoratorList == null)
 		{
-			Hashtable hashtable4 = eventObject["Decorators"] as Hashtable;
-			if (hashtable4 == null)
+			Hashtable decoratorDecibels = eventObject["Decorators"] as Hashtable;
+			if (decoratorDecibels == null)
 			{
 				Debug.LogError("Decorators collection type is invalid for event " + eventName + ". This event will not be used.");
 			}
 			else
 			{
-				foreach (DictionaryEntry dictionaryEntry2 in hashtable4)
+				foreach (DictionaryEntry entry in decoratorDecibels)
 				{
-					string str2 = dictionaryEntry2.Key as string;
-					if (dictionaryEntry2.Value.GetType() == typeof(int))
+					string decoratorName = entry.Key as string;
+					if (entry.Value.GetType() == typeof(int))
 					{
-						int num2 = (int)dictionaryEntry2.Value;
-						float value2 = 1f;
-						if (num2 > -90)
+						int decibels = (int)entry.Value;
+						float volume = 1f;
+						if (decibels > -90)
 						{
-							value2 = Mathf.Pow(10f, (float)num2 / 20f);
+							volume = Mathf.Pow(10f, decibels / 20f);
 						}
 						else
 						{
-							value2 = 0f;
+							volume = 0f;
 						}
-						hashtable3[dictionaryEntry2.Key] = value2;
+						decoratorsTable[entry.Key] = volume;
 					}
 					else
 					{
-						Debug.LogWarning("Cannot recognize volume for event '" + eventName + "', decorator '" + str2 + "'. Decorator will not be used.");
+						Debug.LogWarning("Cannot recognize volume for event '" + eventName + "', decorator '" + decoratorName + "'. Decorator will not be used.");
 					}
 				}
 			}
 		}
 		else
 		{
-			foreach (object obj2 in arrayList2)
+			foreach (object decorator in decoratorList)
 			{
-				if (obj2.GetType() == typeof(string))
+				if (decorator.GetType() == typeof(string))
 				{
-					hashtable3[obj2] = 1f;
+					decoratorsTable[decorator] = 1f;
 				}
 			}
 		}
-		if (hashtable.Count > 0)
+		if (clipsTable.Count > 0)
 		{
-			return new SoundsManager.DecoratedEventDefinition(eventName, hashtable, hashtable3);
+			return new SoundsManager.DecoratedEventDefinition(eventName, clipsTable, decoratorsTable);
 		}
 		return null;
 	}
@@ -167,54 +167,54 @@ public class SoundsManager : MonoBehaviour
 			Debug.LogError("Event " + eventName + " does not contain Clips collection. It will not be used.");
 			return null;
 		}
-		Hashtable hashtable = new Hashtable();
-		ArrayList arrayList = eventObject["Clips"] as ArrayList;
-		if (arrayList == null)
+		Hashtable clipsTable = new Hashtable();
+		ArrayList clipList = eventObject["Clips"] as ArrayList;
+		if (clipList == null)
 		{
-			Hashtable hashtable2 = eventObject["Clips"] as Hashtable;
-			if (hashtable2 == null)
+			Hashtable clipDecibels = eventObject["Clips"] as Hashtable;
+			if (clipDecibels == null)
 			{
 				Debug.LogError("Clips collection type is invalid for event " + eventName + ". This event will not be used.");
 			}
 			else
 			{
-				foreach (DictionaryEntry dictionaryEntry in hashtable2)
+				foreach (DictionaryEntry entry in clipDecibels)
 				{
-					string str = dictionaryEntry.Key as string;
-					if (dictionaryEntry.Value.GetType() == typeof(int))
+					string clipName = entry.Key as string;
+					if (entry.Value.GetType() == typeof(int))
 					{
-						int num = (int)dictionaryEntry.Value;
-						float value = 1f;
-						if (num > -90)
+						int decibels = (int)entry.Value;
+						float volume = 1f;
+						if (decibels > -90)
 						{
-							value = Mathf.Pow(10f, (float)num / 20f);
+							volume = Mathf.Pow(10f, decibels / 20f);
 						}
 						else
 						{
-							value = 0f;
+							volume = 0f;
 						}
-						hashtable[dictionaryEntry.Key] = value;
+						clipsTable[entry.Key] = volume;
 					}
 					else
 					{
-						Debug.LogWarning("Cannot recognize volume for event '" + eventName + "', clip '" + str + "'. Clip will not be used.");
+						Debug.LogWarning("Cannot recognize volume for event '" + eventName + "', clip '" + clipName + "'. Clip will not be used.");
 					}
 				}
 			}
 		}
 		else
 		{
-			foreach (object obj in arrayList)
+			foreach (object clip in clipList)
 			{
-				if (obj.GetType() == typeof(string))
+				if (clip.GetType() == typeof(string))
 				{
-					hashtable[obj] = 1f;
+					clipsTable[clip] = 1f;
 				}
 			}
 		}
-		if (hashtable.Count > 0)
+		if (clipsTable.Count > 0)
 		{
-			return new SoundsManager.SimpleEventDefinition(eventName, hashtable);
+			return new SoundsManager.SimpleEventDefinition(eventName, clipsTable);
 		}
 		return null;
 	}
@@ -261,22 +261,22 @@ public class SoundsManager : MonoBehaviour
 		{
 			string eventName = entry.Key as string;
 			Hashtable eventObject = entry.Value as Hashtable;
-			SoundsManager.SimpleEventDefinition definition2 = generateSimpleEvent(eventName, eventObject);
-			if (definition2 != null)
+			SoundsManager.SimpleEventDefinition soundDefinition = generateSimpleEvent(eventName, eventObject);
+			if (soundDefinition != null)
 			{
-				soundDefinitionsList.Add(definition2);
+				soundDefinitionsList.Add(soundDefinition);
 			}
 		}
 		musicDescription = (json.Table["MusicDescription"] as Hashtable);
 		musicDefinitions = musicDefinitionsList.ToArray();
 		soundDefinitions = soundDefinitionsList.ToArray();
-		foreach (SoundsManager.SimpleEventDefinition definition2 in soundDefinitions)
+		foreach (SoundsManager.SimpleEventDefinition soundDefinition in soundDefinitions)
 		{
-			foreach (DictionaryEntry entry in definition2.clipsTable)
+			foreach (DictionaryEntry entry in soundDefinition.clipsTable)
 			{
 				string clipName = (string)entry.Key;
 				float clipVolume = (float)entry.Value;
-				definition2.clips.Add(clipName, clipVolume);
+				soundDefinition.clips.Add(clipName, clipVolume);
 			}
 		}
 		foreach (SoundsManager.DecoratedEventDefinition definition in musicDefinitions)
@@ -300,8 +300,8 @@ public class SoundsManager : MonoBehaviour
 				string clipName = (string)entry.Key;
 				if (entry.Value.GetType() == typeof(float))
 				{
-					float clipVolume2 = (float)entry.Value;
-					definition.decorators.Add(clipName, clipVolume2);
+					float decoratorVolume = (float)entry.Value;
+					definition.decorators.Add(clipName, decoratorVolume);
 				}
 				else
 				{
@@ -337,19 +337,19 @@ public class SoundsManager : MonoBehaviour
 	public static void TriggerMusicEvent(string eventName, float delay, bool playEvenWhenAlreadyPlaying)
 	{
 		lastMusicEventName = eventName;
-		IEnumerable<SoundsManager.DecoratedEventDefinition> enumerable = from p in instance.musicDefinitions
+		IEnumerable<SoundsManager.DecoratedEventDefinition> definitions = from p in instance.musicDefinitions
 		where p.eventName == eventName
 		select p;
-		if (enumerable.Count<SoundsManager.DecoratedEventDefinition>() == 1)
+		if (definitions.Count<SoundsManager.DecoratedEventDefinition>() == 1)
 		{
-			IEnumerable<MusicEventComponent> enumerable2 = from p in instance.musicPlaying
+			IEnumerable<MusicEventComponent> playing = from p in instance.musicPlaying
 			where p.EventName == eventName
 			select p;
-			if (enumerable2.Count<MusicEventComponent>() == 1 && !playEvenWhenAlreadyPlaying)
+			if (playing.Count<MusicEventComponent>() == 1 && !playEvenWhenAlreadyPlaying)
 			{
 				return;
 			}
-			foreach (MusicEventComponent musicEventComponent in enumerable2)
+			foreach (MusicEventComponent musicEventComponent in playing)
 			{
 				musicEventComponent.FadeOut();
 			}
@@ -405,16 +405,16 @@ public class SoundsManager : MonoBehaviour
 	{
 		foreach (string eventName in instance.eventsScheduled)
 		{
-			IEnumerable<SoundsManager.SimpleEventDefinition> enumerable = from p in instance.soundDefinitions
+			IEnumerable<SoundsManager.SimpleEventDefinition> definitions = from p in instance.soundDefinitions
 			where p.eventName == eventName
 			select p;
-			if (enumerable.Count<SoundsManager.SimpleEventDefinition>() == 1 && enumerable.First<SoundsManager.SimpleEventDefinition>().clips.Count > 0)
+			if (definitions.Count<SoundsManager.SimpleEventDefinition>() == 1 && definitions.First<SoundsManager.SimpleEventDefinition>().clips.Count > 0)
 			{
-				GameObject gameObject = Recycler.Spawn(Recycler.instance.soundRecyclable);
-				SoundEventComponent component = gameObject.GetComponent<SoundEventComponent>();
-				string text = enumerable.First<SoundsManager.SimpleEventDefinition>().clips.Keys.ElementAt(UnityEngine.Random.Range(0, enumerable.First<SoundsManager.SimpleEventDefinition>().clips.Count));
-				float volume = enumerable.First<SoundsManager.SimpleEventDefinition>().clips[text];
-				AudioClip ac = (AudioClip)Resources.Load(text, typeof(AudioClip));
+				GameObject soundObject = Recycler.Spawn(Recycler.instance.soundRecyclable);
+				SoundEventComponent component = soundObject.GetComponent<SoundEventComponent>();
+				string clipName = definitions.First<SoundsManager.SimpleEventDefinition>().clips.Keys.ElementAt(UnityEngine.Random.Range(0, definitions.First<SoundsManager.SimpleEventDefinition>().clips.Count));
+				float volume = definitions.First<SoundsManager.SimpleEventDefinition>().clips[clipName];
+				AudioClip ac = (AudioClip)Resources.Load(clipName, typeof(AudioClip));
 				component.PlayOnce(eventName, ac, volume, instance.soundVolume);
 				instance.eventsPlaying.Add(component);
 			}
@@ -424,40 +424,40 @@ public class SoundsManager : MonoBehaviour
 		{
 			if (musicEventScheduled[musicEvent] < Time.time)
 			{
-				IEnumerable<SoundsManager.DecoratedEventDefinition> enumerable2 = from p in instance.musicDefinitions
+				IEnumerable<SoundsManager.DecoratedEventDefinition> definitions = from p in instance.musicDefinitions
 				where p.eventName == musicEvent
 				select p;
-				if (enumerable2.Count<SoundsManager.DecoratedEventDefinition>() == 1 && enumerable2.First<SoundsManager.DecoratedEventDefinition>().clips.Count > 0)
+				if (definitions.Count<SoundsManager.DecoratedEventDefinition>() == 1 && definitions.First<SoundsManager.DecoratedEventDefinition>().clips.Count > 0)
 				{
-					GameObject gameObject2 = Recycler.Spawn(Recycler.instance.musicRecyclable);
-					MusicEventComponent musicEventComponent = gameObject2.GetComponent<MusicEventComponent>();
+					GameObject musicObject = Recycler.Spawn(Recycler.instance.musicRecyclable);
+					MusicEventComponent musicEventComponent = musicObject.GetComponent<MusicEventComponent>();
 					musicEventComponent.SetMaxVolume(instance.musicVolume);
-					this.testIndex++;
-					if (this.testIndex >= enumerable2.First<SoundsManager.DecoratedEventDefinition>().clips.Count)
+					this.musicClipIndex++;
+					if (this.musicClipIndex >= definitions.First<SoundsManager.DecoratedEventDefinition>().clips.Count)
 					{
-						this.testIndex = 0;
+						this.musicClipIndex = 0;
 					}
-					string text2 = enumerable2.First<SoundsManager.DecoratedEventDefinition>().clips.Keys.ElementAt(this.testIndex);
-					print("clipIndex:" + this.testIndex + " clipName:" + text2 + " clipsCount:" + enumerable2.First<SoundsManager.DecoratedEventDefinition>().clips.Count);
-					AudioClip audioClip = (AudioClip)Resources.Load(text2, typeof(AudioClip));
+					string clipName = definitions.First<SoundsManager.DecoratedEventDefinition>().clips.Keys.ElementAt(this.musicClipIndex);
+					print("clipIndex:" + this.musicClipIndex + " clipName:" + clipName + " clipsCount:" + definitions.First<SoundsManager.DecoratedEventDefinition>().clips.Count);
+					AudioClip audioClip = (AudioClip)Resources.Load(clipName, typeof(AudioClip));
 					if (!audioClip)
 					{
 						NextMusic();
 						return;
 					}
-					float volume2 = enumerable2.First<SoundsManager.DecoratedEventDefinition>().clips[text2];
-					if (musicDescription.ContainsKey(text2))
+					float volume = definitions.First<SoundsManager.DecoratedEventDefinition>().clips[clipName];
+					if (musicDescription.ContainsKey(clipName))
 					{
-						string text = (string)musicDescription[text2];
-						GameUI.TraceMusicDescription(text);
+						string description = (string)musicDescription[clipName];
+						GameUI.TraceMusicDescription(description);
 					}
-					musicEventComponent.Play(musicEvent, audioClip, volume2);
-					foreach (MusicEventComponent musicEventComponent2 in instance.musicPlaying)
+					musicEventComponent.Play(musicEvent, audioClip, volume);
+					foreach (MusicEventComponent playing in instance.musicPlaying)
 					{
-						musicEventComponent2.FadeOut();
+						playing.FadeOut();
 					}
 					musicPlaying.Add(musicEventComponent);
-					currentMusicDefinition = enumerable2.First<SoundsManager.DecoratedEventDefinition>();
+					currentMusicDefinition = definitions.First<SoundsManager.DecoratedEventDefinition>();
 					setDecoratorTiming();
 				}
 				musicEventsTriggered.Add(musicEvent);
@@ -478,13 +478,13 @@ public class SoundsManager : MonoBehaviour
 	{
 		if (currentMusicDefinition.decorators.Count > 0)
 		{
-			string[] array = currentMusicDefinition.decorators.Keys.ToArray<string>();
-			string text = array[UnityEngine.Random.Range(0, array.Length)];
-			float num = currentMusicDefinition.decorators[text];
-			GameObject gameObject = Recycler.Spawn(Recycler.instance.soundRecyclable);
-			SoundEventComponent component = gameObject.GetComponent<SoundEventComponent>();
-			AudioClip ac = (AudioClip)Resources.Load(text, typeof(AudioClip));
-			component.PlayDecorator(string.Empty, ac, num, instance.musicVolume);
+			string[] decoratorNames = currentMusicDefinition.decorators.Keys.ToArray<string>();
+			string clipName = decoratorNames[UnityEngine.Random.Range(0, decoratorNames.Length)];
+			float volume = currentMusicDefinition.decorators[clipName];
+			GameObject soundObject = Recycler.Spawn(Recycler.instance.soundRecyclable);
+			SoundEventComponent component = soundObject.GetComponent<SoundEventComponent>();
+			AudioClip ac = (AudioClip)Resources.Load(clipName, typeof(AudioClip));
+			component.PlayDecorator(string.Empty, ac, volume, instance.musicVolume);
 			instance.eventsPlaying.Add(component);
 		}
 		setDecoratorTiming();
