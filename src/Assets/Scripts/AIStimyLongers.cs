@@ -34,8 +34,8 @@ public class AIStimyLongers : AISimpleBot
 
 	protected override float CalculateSystemToCaptureCost(PlanetSystem system)
 	{
-		float num = 1f + AIInterface.GetFleetCountNeededToDestroyDefendersInSystem(system, actorId);
-		num *= AIUtilities.CalculateTravelCostBetweenSystems(actorId, hubSystem, system);
-		return num * (1f + (float)system.armies.Count * 0.3f);
+		float cost = 1f + AIInterface.GetFleetCountNeededToDestroyDefendersInSystem(system, actorId);
+		cost *= AIUtilities.CalculateTravelCostBetweenSystems(actorId, hubSystem, system);
+		return cost * (1f + system.armies.Count * 0.3f);
 	}
 }

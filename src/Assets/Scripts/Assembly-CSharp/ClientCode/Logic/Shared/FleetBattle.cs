@@ -44,46 +44,46 @@ public class FleetBattle : GalaxyAtWarObject
 
 	protected override bool Deserialize(Hashtable table)
 	{
-		bool flag = base.Deserialize(table);
-		if (flag)
+		bool deserialized = base.Deserialize(table);
+		if (deserialized)
 		{
-			flag &= PlanetInvasion.DeserializeShotTimeStamps(ref shotTimeStamps, table);
+			deserialized &= PlanetInvasion.DeserializeShotTimeStamps(ref shotTimeStamps, table);
 		}
-		if (flag)
+		if (deserialized)
 		{
-			flag &= FleetBattle.DeserializeIntFloatDictionary(chargeLevels, "chargeLevelsArray", table);
+			deserialized &= FleetBattle.DeserializeIntFloatDictionary(chargeLevels, "chargeLevelsArray", table);
 		}
-		if (flag)
+		if (deserialized)
 		{
-			flag &= FleetBattle.DeserializeIntFloatDictionary(withdrawCounters, "withdrawCountersArray", table);
+			deserialized &= FleetBattle.DeserializeIntFloatDictionary(withdrawCounters, "withdrawCountersArray", table);
 		}
-		return flag;
+		return deserialized;
 	}
 
 	public static void SerializeIntFloatDictionary(Dictionary<int, float> dict, string name, Hashtable table)
 	{
-		ArrayList arrayList = new ArrayList();
-		foreach (KeyValuePair<int, float> current in dict)
+		ArrayList values = new ArrayList();
+		foreach (KeyValuePair<int, float> pair in dict)
 		{
-			arrayList.Add(current.Key);
-			arrayList.Add(current.Value);
+			values.Add(pair.Key);
+			values.Add(pair.Value);
 		}
-		table[name] = arrayList;
+		table[name] = values;
 	}
 
 	public static bool DeserializeIntFloatDictionary(Dictionary<int, float> dict, string name, Hashtable table)
 	{
-		ArrayList arrayList = table[name] as ArrayList;
-		if ((arrayList.Count & 1) == 1)
+		ArrayList values = table[name] as ArrayList;
+		if ((values.Count & 1) == 1)
 		{
 			MCDebug.Logger.LogError<Serialization>("Inconsistent data while deserializing field " + name + " of type Dictionary<int, float>");
 			return false;
 		}
 		dict.Clear();
-		for (int i = 0; i < arrayList.Count; i += 2)
+		for (int i = 0; i < values.Count; i += 2)
 		{
-			int key = (int)arrayList[i];
-			float value = (float)arrayList[i + 1];
+			int key = (int)values[i];
+			float value = (float)values[i + 1];
 			dict.Add(key, value);
 		}
 		return true;
