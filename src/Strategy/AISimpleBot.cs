@@ -95,7 +95,7 @@ public class AISimpleBot : AIBotBase
                         }
 
                         var fleetId = this.context.fleets[0];
-                        Fleet fleet = GalaxyAtWarObject.GetById<Fleet>(fleetId) as Fleet;
+                        Fleet fleet = GalaxyAtWarObject.GetById<Fleet>(fleetId);
                         if (fleet.myFleetGroup != null && fleet.myFleetGroup.homeSystemId != this.context.system.Id)
                         {
                             return false;
@@ -130,7 +130,7 @@ public class AISimpleBot : AIBotBase
                         }
 
                         var fleetId = this.context.fleets[0];
-                        Fleet fleet = GalaxyAtWarObject.GetById<Fleet>(fleetId) as Fleet;
+                        Fleet fleet = GalaxyAtWarObject.GetById<Fleet>(fleetId);
                         if (fleet.myFleetGroup != null && fleet.myFleetGroup.homeSystemId != this.context.system.Id)
                         {
                             return false;
@@ -155,7 +155,7 @@ public class AISimpleBot : AIBotBase
                         }
 
                         var fleetId = this.context.fleets[0];
-                        Fleet fleet = GalaxyAtWarObject.GetById<Fleet>(fleetId) as Fleet;
+                        Fleet fleet = GalaxyAtWarObject.GetById<Fleet>(fleetId);
                         if (fleet.myFleetGroup != null && fleet.myFleetGroup.homeSystemId != this.context.system.Id)
                         {
                             return false;
@@ -274,7 +274,7 @@ public class AISimpleBot : AIBotBase
                 var systemIds = GalaxyAtWarCore.mainSystems[this.actorId];
 
                 var systemId = systemIds[0];
-                this.hubSystem = GalaxyAtWarObject.GetById<PlanetSystem>(systemId) as PlanetSystem;
+                this.hubSystem = GalaxyAtWarObject.GetById<PlanetSystem>(systemId);
             }
         }
 
@@ -505,7 +505,7 @@ public class AISimpleBot : AIBotBase
                 Utilities.Hash64bit(msgName),
                 new object[] { newFleetId, newFleetName, 1, this.actorId });
 
-            Fleet f = GalaxyAtWarObject.GetById<Fleet>(newFleetId) as Fleet;
+            Fleet f = GalaxyAtWarObject.GetById<Fleet>(newFleetId);
             sys.MasterClient_AddFleets(new System.Collections.ArrayList { f.Id });
         }
     }
@@ -531,7 +531,7 @@ public class AISimpleBot : AIBotBase
             // iterate over available fleets and find if the contain systems closer to homesystem, return these system ids
             foreach (Fleet f in availableFleets)
             {
-                PlanetSystem homeSystem = GalaxyAtWarObject.GetById<PlanetSystem>(f.myFleetGroup.homeSystemId) as PlanetSystem;
+                PlanetSystem homeSystem = GalaxyAtWarObject.GetById<PlanetSystem>(f.myFleetGroup.homeSystemId);
 
                 if (!foundFleets.ContainsKey(homeSystem.Id))
                 {
@@ -601,7 +601,7 @@ public class AISimpleBot : AIBotBase
             {
                 var fleet = invFleets[i];
                 var fleetGroup = fleet.myFleetGroup;
-                PlanetSystem plSystem = GalaxyAtWarObject.GetById<PlanetSystem>(fleetGroup.homeSystemId) as PlanetSystem;
+                PlanetSystem plSystem = GalaxyAtWarObject.GetById<PlanetSystem>(fleetGroup.homeSystemId);
                 if (!planetWithFleets.ContainsKey(plSystem))
                 {
                     planetWithFleets.Add(plSystem, new List<Fleet>());
@@ -633,7 +633,7 @@ public class AISimpleBot : AIBotBase
         Fleet[] availableFleetsToGarrison = this.actorRef.fleets.Where(fleet =>
             AIInterface.GetIsFleetInOrbit(fleet) && 
             fleet.FleetType == EFleetType.Invasion &&
-            (GalaxyAtWarObject.GetById<PlanetSystem>(fleet.myFleetGroup.homeSystemId) as PlanetSystem).battle == null &&
+            GalaxyAtWarObject.GetById<PlanetSystem>(fleet.myFleetGroup.homeSystemId).battle == null &&
             !IsFleetAssignedToMissionBehavior(fleet)).ToArray();
 
         if (availableFleetsToGarrison.Length > 0)
@@ -641,7 +641,7 @@ public class AISimpleBot : AIBotBase
             var planetWithFleets = new Dictionary<PlanetSystem, System.Collections.ArrayList>();
             for (int i = 0; i < availableFleetsToGarrison.Length; i++)
             {
-                PlanetSystem system = GalaxyAtWarObject.GetById<PlanetSystem>(availableFleetsToGarrison[i].myFleetGroup.homeSystemId) as PlanetSystem;
+                PlanetSystem system = GalaxyAtWarObject.GetById<PlanetSystem>(availableFleetsToGarrison[i].myFleetGroup.homeSystemId);
                 if (system.OwnerId == this.actorId && system.armies.Count < system.CurrentSystemClass)
                 {
                     if (!planetWithFleets.ContainsKey(system))
@@ -696,7 +696,7 @@ public class AISimpleBot : AIBotBase
             {
                 var fleet = siegeFleets[i];
                 var fleetGroup = fleet.myFleetGroup;
-                PlanetSystem plSystem = GalaxyAtWarObject.GetById<PlanetSystem>(fleetGroup.homeSystemId) as PlanetSystem;
+                PlanetSystem plSystem = GalaxyAtWarObject.GetById<PlanetSystem>(fleetGroup.homeSystemId);
                 if (!planetWithFleets.ContainsKey(plSystem))
                 {
                     planetWithFleets.Add(plSystem, new List<Fleet>());
@@ -745,7 +745,7 @@ public class AISimpleBot : AIBotBase
 
                 foreach (Fleet f in fleets)
                 {
-                    PlanetSystem homeSystem = GalaxyAtWarObject.GetById<PlanetSystem>(f.myFleetGroup.homeSystemId) as PlanetSystem;
+                    PlanetSystem homeSystem = GalaxyAtWarObject.GetById<PlanetSystem>(f.myFleetGroup.homeSystemId);
 
                     var repairYards = this.actorRef.allSystems.Where(p => p.systemType == PlanetSystemType.RepairYard && 
                                                                           p.isBlocked == false).
@@ -860,7 +860,7 @@ public class AISimpleBot : AIBotBase
 
                             foreach (int fleetId in invFleetsIds)
                             {
-                                Fleet fleet = GalaxyAtWarObject.GetById<Fleet>(fleetId) as Fleet;
+                                Fleet fleet = GalaxyAtWarObject.GetById<Fleet>(fleetId);
                                 this.fleetsSentToCaptureSystem.Add(fleet);
                             }
 
@@ -994,7 +994,7 @@ public class AISimpleBot : AIBotBase
 
                                 foreach (int fleetId in selectedFleetIds)
                                 {
-                                    Fleet fleet = GalaxyAtWarObject.GetById<Fleet>(fleetId) as Fleet;
+                                    Fleet fleet = GalaxyAtWarObject.GetById<Fleet>(fleetId);
                                     this.fleetsSentToDestroySystem.Add(fleet);
                                 }
 

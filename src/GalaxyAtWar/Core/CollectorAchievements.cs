@@ -37,8 +37,8 @@ public static class CollectorAchievements
     public static void OnBattle(int battleId, bool started)
     {
         ActorId localId = GalaxyAtWarClient.LocalHumanActorID;
-        FleetBattle battle = GalaxyAtWarObject.GetById<FleetBattle>(battleId) as FleetBattle;
-        PlanetSystem system = GalaxyAtWarObject.GetById<PlanetSystem>(battle.systemId) as PlanetSystem;
+        FleetBattle battle = GalaxyAtWarObject.GetById<FleetBattle>(battleId);
+        PlanetSystem system = GalaxyAtWarObject.GetById<PlanetSystem>(battle.systemId);
         FleetGroup fleetGroup;
         system.fleetGroups.TryGetValue(localId, out fleetGroup);
 

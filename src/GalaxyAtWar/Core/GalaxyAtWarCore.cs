@@ -240,7 +240,7 @@ public class GalaxyAtWarCore
         {
             var battleFleetIds = new ArrayList();
 
-            var planetSystem = GalaxyAtWarObject.GetById<PlanetSystem>(systemIds[i]) as PlanetSystem;
+            var planetSystem = GalaxyAtWarObject.GetById<PlanetSystem>(systemIds[i]);
 
             for (int k = 0; k < verts[i].battleFleets; k++)
             {
@@ -284,7 +284,7 @@ public class GalaxyAtWarCore
             var fleetGroups = new Dictionary<ActorId, ArrayList>();
             foreach (int fleetId in battleFleetIds)
             {
-                var fleet = GalaxyAtWarObject.GetById<Fleet>(fleetId) as Fleet;
+                var fleet = GalaxyAtWarObject.GetById<Fleet>(fleetId);
                 if (!fleetGroups.ContainsKey(fleet.OwnerId))
                 {
                     fleetGroups.Add(fleet.OwnerId, new ArrayList());
@@ -359,8 +359,8 @@ public class GalaxyAtWarCore
             var id1 = (int)connections[i];
             var id2 = (int)connections[i + 1];
             var type = (int)connections[i + 2];
-            var s1 = GalaxyAtWarObject.GetById<PlanetSystem>(id1) as PlanetSystem;
-            var s2 = GalaxyAtWarObject.GetById<PlanetSystem>(id2) as PlanetSystem;
+            var s1 = GalaxyAtWarObject.GetById<PlanetSystem>(id1);
+            var s2 = GalaxyAtWarObject.GetById<PlanetSystem>(id2);
             s1.Connect(s2, type);
         }
 

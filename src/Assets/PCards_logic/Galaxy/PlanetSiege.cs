@@ -52,13 +52,13 @@ public class PlanetSiege : GalaxyAtWarObject
 	{
 		PlanetSiege siege = new PlanetSiege(attackerId, systemId);
 		siege.Id = siegeId;
-		PlanetSystem planetSystem =  GalaxyAtWarObject.GetById<PlanetSystem>(systemId) as PlanetSystem;
+		PlanetSystem planetSystem =  GalaxyAtWarObject.GetById<PlanetSystem>(systemId);
 		siege.siegeStartedWithSystemClass = planetSystem.CurrentSystemClass;
 		siege.fleets = fleets;
 		siege.planetOwnerAtSiegeStart = planetSystem.OwnerId;	
 		foreach (int fleetId in fleets)
 		{
-			Fleet fleet = GalaxyAtWarObject.GetById<Fleet>(fleetId) as Fleet;
+			Fleet fleet = GalaxyAtWarObject.GetById<Fleet>(fleetId);
 			fleet.maxChargeLevel = GalaxyAtWarRules.SiegeFleetChargeLevelRequiredToBombard;
 			fleet.chargeLevel = 0;
 		}
@@ -77,7 +77,7 @@ public class PlanetSiege : GalaxyAtWarObject
 	{
 		base.Tick();
 
-		PlanetSystem planet = GalaxyAtWarObject.GetById<PlanetSystem>(this.planetSystemId) as PlanetSystem;		
+		PlanetSystem planet = GalaxyAtWarObject.GetById<PlanetSystem>(this.planetSystemId);		
 		
 		ArrayList readyFleetIds = new ArrayList();
 		int absoluteConditionLowerLimit = GalaxyAtWarRules.SiegeInfrastructureMaxCondition * planet.CurrentSystemClass;
@@ -85,7 +85,7 @@ public class PlanetSiege : GalaxyAtWarObject
 		List<Fleet> fleetEntries = new List<Fleet>();
 		foreach (int fleetId in fleets)
 		{
-			Fleet fleet = GalaxyAtWarObject.GetById<Fleet>(fleetId) as Fleet;
+			Fleet fleet = GalaxyAtWarObject.GetById<Fleet>(fleetId);
 			fleet.chargeLevel += GalaxyAtWarTimer.deltaTime;
 			fleetEntries.Add(fleet);
 			if(GalaxyAtWarClient.IsMasterClient
@@ -229,7 +229,7 @@ public class PlanetSiege : GalaxyAtWarObject
 	{
 		Fleet.MasterClient_SetChargeLevels(fleets, 0, 0);
 		
-		PlanetSystem planet =  GalaxyAtWarObject.GetById<PlanetSystem>(this.planetSystemId) as PlanetSystem;
+		PlanetSystem planet =  GalaxyAtWarObject.GetById<PlanetSystem>(this.planetSystemId);
 		planet.MasterClient_AddFleets(fleets);
 		
 		int cleanClassCount = 0;
@@ -270,11 +270,11 @@ public class PlanetSiege : GalaxyAtWarObject
 	[NetExport]
 	public static void MultiPlanetSiegeDropBombs(int planetSiegeId, ArrayList bombardingFleetIds)
 	{
-		PlanetSiege planetSiege = GalaxyAtWarObject.GetById<PlanetSiege>(planetSiegeId) as PlanetSiege;
+		PlanetSiege planetSiege = GalaxyAtWarObject.GetById<PlanetSiege>(planetSiegeId);
 		
 		foreach (int fleetId in bombardingFleetIds)
 		{
-			Fleet fleet = GalaxyAtWarObject.GetById<Fleet>(fleetId) as Fleet;
+			Fleet fleet = GalaxyAtWarObject.GetById<Fleet>(fleetId);
 			fleet.chargeLevel = 0;
 			planetSiege.bombTimeStamps.Add(GalaxyAtWarTimer.time);									
 		}
@@ -283,7 +283,7 @@ public class PlanetSiege : GalaxyAtWarObject
 	[NetExport]
 	public static void MultiPlanetSiegeBombHits(int planetSiegeId, int bombIndex, int classIndexHit)
 	{
-		PlanetSiege planetSiege = GalaxyAtWarObject.GetById<PlanetSiege>(planetSiegeId) as PlanetSiege;		
+		PlanetSiege planetSiege = GalaxyAtWarObject.GetById<PlanetSiege>(planetSiegeId);		
 		planetSiege.classConditions[classIndexHit] -= 1;
 		planetSiege.classHitTimeStamps[classIndexHit] = GalaxyAtWarTimer.time;
 		planetSiege.bombTimeStamps[bombIndex] = 0;								
@@ -292,8 +292,8 @@ public class PlanetSiege : GalaxyAtWarObject
 	[NetExport]
 	public static void MultiPlanetSiegeFinished(int planetSiegeId, int newClass)
 	{ 
-	    PlanetSiege siege = (GalaxyAtWarObject.GetById<PlanetSiege>(planetSiegeId) as PlanetSiege);
-	    PlanetSystem planet = (GalaxyAtWarObject.GetById<PlanetSystem>(siege.planetSystemId) as PlanetSystem);
+	    PlanetSiege siege = GalaxyAtWarObject.GetById<PlanetSiege>(planetSiegeId);
+	    PlanetSystem planet = GalaxyAtWarObject.GetById<PlanetSystem>(siege.planetSystemId);
 
 		if(newClass == 0)
 		{
@@ -330,7 +330,7 @@ public class PlanetSiege : GalaxyAtWarObject
 	[NetExport]
 	public static void MultiOrderStartSiege(ActorId ownerId, int systemId, ArrayList siegeFleets)
 	{		
-	    PlanetSystem planet = (GalaxyAtWarObject.GetById<PlanetSystem>(systemId) as PlanetSystem);
+	    PlanetSystem planet = GalaxyAtWarObject.GetById<PlanetSystem>(systemId);
 
 		if(planet.CurrentSystemClass <= 0)
 		{
@@ -371,7 +371,7 @@ public class PlanetSiege : GalaxyAtWarObject
 		
 		foreach (int fleetId in siegeFleets)
 		{	
-			Fleet fleet = GalaxyAtWarObject.GetById<Fleet>(fleetId) as Fleet;
+			Fleet fleet = GalaxyAtWarObject.GetById<Fleet>(fleetId);
 
 			if (fleet == null || fleet.Condition == 0)
 			{
@@ -411,7 +411,7 @@ public class PlanetSiege : GalaxyAtWarObject
 	[NetExport]
 	public static void MultiOrderFinishSiege(ActorId playerId, int systemId)
 	{
-	    PlanetSystem planet = GalaxyAtWarObject.GetById<PlanetSystem>(systemId) as PlanetSystem;
+	    PlanetSystem planet = GalaxyAtWarObject.GetById<PlanetSystem>(systemId);
 		if (planet.siege == null)
 		{
 			return;
@@ -430,7 +430,7 @@ public class PlanetSiege : GalaxyAtWarObject
 	{		
 		GalaxyAtWarClient.MasterClientAssertion();
 		
-	    PlanetSystem planet = (GalaxyAtWarObject.GetById<PlanetSystem>(systemId) as PlanetSystem);
+	    PlanetSystem planet = GalaxyAtWarObject.GetById<PlanetSystem>(systemId);
 	
 		if(planet == null)
 		{
@@ -452,7 +452,7 @@ public class PlanetSiege : GalaxyAtWarObject
 		
 		foreach (int fleetId in fleetIds)
 		{	
-			Fleet fleet = GalaxyAtWarObject.GetById<Fleet>(fleetId) as Fleet;
+			Fleet fleet = GalaxyAtWarObject.GetById<Fleet>(fleetId);
 			if(fleet.myFleetGroup == null)
 			{
 				Debug.LogError("Fleet " + fleet.Id + " does not belong to any fleet group! Cannot join siege with this fleet.");
@@ -488,11 +488,11 @@ public class PlanetSiege : GalaxyAtWarObject
 	[NetExport]
 	public static void MultiPlanetSiegeFleetJoined(int siegeId, ArrayList fleetIds)
 	{
-		PlanetSiege siege = GalaxyAtWarObject.GetById<PlanetSiege>(siegeId) as PlanetSiege;
+		PlanetSiege siege = GalaxyAtWarObject.GetById<PlanetSiege>(siegeId);
 		foreach (int fleetId in fleetIds)
 		{
 			siege.fleets.Add(fleetId);
-			Fleet fleet = GalaxyAtWarObject.GetById<Fleet>(fleetId) as Fleet;
+			Fleet fleet = GalaxyAtWarObject.GetById<Fleet>(fleetId);
 			fleet.maxChargeLevel = GalaxyAtWarRules.SiegeFleetChargeLevelRequiredToBombard;
 			fleet.chargeLevel = 0;
 		}

@@ -65,13 +65,13 @@ public static class AIInterface
     public static bool GetIsFleetGroupInBattle(FleetGroup fleetGroup)
     {
         if(fleetGroup.homeSystemId == -1) return false;
-        PlanetSystem homeSystem = GalaxyAtWarObject.GetById<PlanetSystem>(fleetGroup.homeSystemId) as PlanetSystem;
+        PlanetSystem homeSystem = GalaxyAtWarObject.GetById<PlanetSystem>(fleetGroup.homeSystemId);
         return homeSystem.battle != null;
     }
     public static bool GetIsFleetGroupInRepairYard(FleetGroup fleetGroup)
     {
         if(fleetGroup.homeSystemId == -1) return false;
-        PlanetSystem homeSystem = GalaxyAtWarObject.GetById<PlanetSystem>(fleetGroup.homeSystemId) as PlanetSystem;
+        PlanetSystem homeSystem = GalaxyAtWarObject.GetById<PlanetSystem>(fleetGroup.homeSystemId);
         return homeSystem.systemType == PlanetSystemType.RepairYard;
     }
     public static bool GetIsFleetInOrbit(Fleet fleet)
@@ -82,13 +82,13 @@ public static class AIInterface
     public static bool GetIsFleetGroupInFriendlySystem(FleetGroup fleetGroup)
     {
         if(fleetGroup.homeSystemId == -1) return false;
-        PlanetSystem homeSystem = GalaxyAtWarObject.GetById<PlanetSystem>(fleetGroup.homeSystemId) as PlanetSystem;
+        PlanetSystem homeSystem = GalaxyAtWarObject.GetById<PlanetSystem>(fleetGroup.homeSystemId);
         return fleetGroup.OwnerId == homeSystem.OwnerId;
     }
     public static bool GetIsFleetGroupInDestroyedSystem(FleetGroup fleetGroup)
     {
         if(fleetGroup.homeSystemId == -1) return false;
-        PlanetSystem homeSystem = GalaxyAtWarObject.GetById<PlanetSystem>(fleetGroup.homeSystemId) as PlanetSystem;
+        PlanetSystem homeSystem = GalaxyAtWarObject.GetById<PlanetSystem>(fleetGroup.homeSystemId);
         return homeSystem.CurrentSystemClass == 0;
     }
     public static bool IsSystemVisibleToPlayer(PlanetSystem system)
@@ -162,7 +162,7 @@ public static class AIUtilities
 		PlanetSystem prevSystem = null;
         foreach(int systemId in path)
         {
-			PlanetSystem system = GalaxyAtWarObject.GetById<PlanetSystem>(systemId) as PlanetSystem;
+			PlanetSystem system = GalaxyAtWarObject.GetById<PlanetSystem>(systemId);
 			bool connectionFound = prevSystem == null;
 			if(prevSystem != null &&  prevSystem.HasConnectionTo(system)) 
             {
@@ -190,7 +190,7 @@ public static class AIUtilities
 		PlanetSystem prevSystem = null;
         foreach(int systemId in path)
         {
-			PlanetSystem system = GalaxyAtWarObject.GetById<PlanetSystem>(systemId) as PlanetSystem;
+			PlanetSystem system = GalaxyAtWarObject.GetById<PlanetSystem>(systemId);
 			bool connectionFound = prevSystem == null;
 			if(prevSystem != null &&  prevSystem.HasConnectionTo(system)) 
             {

@@ -30,21 +30,21 @@ public class ExtractionTask : GalaxyAtWarObject
 	[NetExport]
 	public static void MultiExtractionTaskSentResourcesIncrease(int taskId, int sentResourcesIncrease)
 	{
-		var task = GalaxyAtWarObject.GetById<ExtractionTask>(taskId) as ExtractionTask;
+		var task = GalaxyAtWarObject.GetById<ExtractionTask>(taskId);
 		task.sentResources += sentResourcesIncrease;
 	}
 	
 	[NetExport]
 	public static void MultiExtractionTaskExtractedResourcesIncrease(int taskId, int extractedResourcesIncrease)
 	{
-		var task = GalaxyAtWarObject.GetById<ExtractionTask>(taskId) as ExtractionTask;
+		var task = GalaxyAtWarObject.GetById<ExtractionTask>(taskId);
 		task.extractedResources += extractedResourcesIncrease;
 	}
 	
 	[NetExport]
 	public static void MultiExtractionTaskWaitingResourcesSet(int taskId, int newValue)
 	{
-		var task = GalaxyAtWarObject.GetById<ExtractionTask>(taskId) as ExtractionTask;
+		var task = GalaxyAtWarObject.GetById<ExtractionTask>(taskId);
 		task.resourcesWaitingToBeSent = newValue;
 	}
 	
@@ -52,7 +52,7 @@ public class ExtractionTask : GalaxyAtWarObject
 	[NetExport]
 	public static void MultiExtractionTaskExtractionTimeStampSet(int taskId, float newValue)
 	{
-		var task = GalaxyAtWarObject.GetById<ExtractionTask>(taskId) as ExtractionTask;
+		var task = GalaxyAtWarObject.GetById<ExtractionTask>(taskId);
 		task.extractionTimeStamp = newValue;
 	}
 }

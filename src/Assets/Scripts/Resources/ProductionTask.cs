@@ -31,14 +31,14 @@ public class ProductionTask : GalaxyAtWarObject
 	[NetExport]
 	public static void MultiProductionTaskProcessedResourcesIncrease(int taskId, int processedResourcesIncrease)
 	{
-		var task = GalaxyAtWarObject.GetById<ProductionTask>(taskId) as ProductionTask;
+		var task = GalaxyAtWarObject.GetById<ProductionTask>(taskId);
 		task.processedResources += processedResourcesIncrease;
 	}
 	
 	[NetExport]
 	public static void MultiProductionTaskWaitingResourcesSet(int taskId, int resourceCount)
 	{
-		var task = GalaxyAtWarObject.GetById<ProductionTask>(taskId) as ProductionTask;
+		var task = GalaxyAtWarObject.GetById<ProductionTask>(taskId);
 		
 		//aktivuje bonus za dostatek surovin na produkci - nastaveny timestamp nastavujeme o bonus pro rychlejsi dokonceni
 		var excess = task.processedResources + resourceCount - task.neededResources;
@@ -54,7 +54,7 @@ public class ProductionTask : GalaxyAtWarObject
 	[NetExport]
 	public static void MultiProductionTaskProductionTimeStampSet(int taskId, float newValue)
 	{
-		var task = GalaxyAtWarObject.GetById<ProductionTask>(taskId) as ProductionTask;
+		var task = GalaxyAtWarObject.GetById<ProductionTask>(taskId);
 		task.productionTimeStamp = newValue;
 	}
 }

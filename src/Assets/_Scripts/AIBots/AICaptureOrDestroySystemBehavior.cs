@@ -98,7 +98,7 @@ public class AICaptureOrDestroySystemBehavior : AIMissionBehavior
             {
                 foreach( int fleetId in dataSet.fleets )
                 {
-                    var fleet = GalaxyAtWarObject.GetById<Fleet>( fleetId ) as Fleet;
+                    var fleet = GalaxyAtWarObject.GetById<Fleet>( fleetId );
                     if( fleet.myFleetGroup.homeSystemId == -1 )
                     {
                         stateMachine.SwitchState( state_Wait );
@@ -152,7 +152,7 @@ public class AICaptureOrDestroySystemBehavior : AIMissionBehavior
         PlanetSystem fleetGroupHomeCheck = null;
         foreach( int fleetId in dataSet.fleets )
         {
-            var fleet = GalaxyAtWarObject.GetById<Fleet>( fleetId ) as Fleet;
+            var fleet = GalaxyAtWarObject.GetById<Fleet>( fleetId );
             if( fleet.myFleetGroup.homeSystemId != -1 )
             {
                 if( fleetGroupHomeCheck != null && fleet.myFleetGroup.homeSystem != fleetGroupHomeCheck )

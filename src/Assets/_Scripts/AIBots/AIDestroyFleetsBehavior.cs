@@ -102,7 +102,7 @@ public class AIDestroyFleetsBehavior : AIMissionBehavior
             {
                 foreach( int fleetId in dataSet.fleets )
                 {
-                    var fleet = GalaxyAtWarObject.GetById<Fleet>( fleetId ) as Fleet;
+                    var fleet = GalaxyAtWarObject.GetById<Fleet>( fleetId );
                     if( fleet.myFleetGroup.homeSystemId == -1 )
                     {
                         stateMachine.SwitchState( state_Wait );
@@ -151,7 +151,7 @@ public class AIDestroyFleetsBehavior : AIMissionBehavior
         PlanetSystem fleetGroupHomeCheck = null;
         foreach( int fleetId in dataSet.fleets )
         {
-            var fleet = GalaxyAtWarObject.GetById<Fleet>( fleetId ) as Fleet;
+            var fleet = GalaxyAtWarObject.GetById<Fleet>( fleetId );
             if( fleet.myFleetGroup.homeSystemId != -1 )
             {
                 if( fleetGroupHomeCheck != null && fleet.myFleetGroup.homeSystem != fleetGroupHomeCheck )

@@ -153,11 +153,11 @@ public class PlanetInvasion : GalaxyAtWarObject
     public static PlanetInvasion CreateInvasion(int invasionId, int systemId, ArrayList armies)
     {
         ActorId attackerId = ActorId.Neutral;
-        PlanetSystem planetSystem = GalaxyAtWarObject.GetById<PlanetSystem>(systemId) as PlanetSystem;
+        PlanetSystem planetSystem = GalaxyAtWarObject.GetById<PlanetSystem>(systemId);
 
         foreach(int armyId in armies)
         {
-            Army army = GalaxyAtWarObject.GetById<Army>(armyId) as Army;
+            Army army = GalaxyAtWarObject.GetById<Army>(armyId);
 
             if(attackerId == ActorId.Neutral)
             {
@@ -190,7 +190,7 @@ public class PlanetInvasion : GalaxyAtWarObject
     {
         base.Tick();
 
-        PlanetSystem planetSystem = GalaxyAtWarObject.GetById<PlanetSystem>(planetSystemId) as PlanetSystem;
+        PlanetSystem planetSystem = GalaxyAtWarObject.GetById<PlanetSystem>(planetSystemId);
 
         // Build team lists, count armies
         Dictionary<ActorId, List<Army>> armiesPerPlayer = new Dictionary<ActorId, List<Army>>();
@@ -199,7 +199,7 @@ public class PlanetInvasion : GalaxyAtWarObject
 
         foreach(int armyId in armyIds)
         {
-            Army army = GalaxyAtWarObject.GetById<Army>(armyId) as Army;
+            Army army = GalaxyAtWarObject.GetById<Army>(armyId);
 
             // Add player to participants in the invasion, if not already
             if(!playersInInvasion.Contains(army.OwnerId))
@@ -515,7 +515,7 @@ public class PlanetInvasion : GalaxyAtWarObject
     public void MasterClient_FinishInvasion()
     {
         GalaxyAtWarClient.MasterClientAssertion();
-        PlanetSystem planetSystem = GalaxyAtWarObject.GetById<PlanetSystem>(planetSystemId) as PlanetSystem;
+        PlanetSystem planetSystem = GalaxyAtWarObject.GetById<PlanetSystem>(planetSystemId);
 
         ArrayList invadingFleetIds = new ArrayList();
         ArrayList invadingFleetConditions = new ArrayList();
@@ -525,12 +525,12 @@ public class PlanetInvasion : GalaxyAtWarObject
 
         foreach(int armyId in armyIds)
         {
-            Army army = GalaxyAtWarObject.GetById<Army>(armyId) as Army;
+            Army army = GalaxyAtWarObject.GetById<Army>(armyId);
 
             // see if the army has any original army it should go back into.
             if(army.unloadedFromFleetId != -1)
             {
-                Fleet invadingFleet = GalaxyAtWarObject.GetById<Fleet>(army.unloadedFromFleetId) as Fleet;
+                Fleet invadingFleet = GalaxyAtWarObject.GetById<Fleet>(army.unloadedFromFleetId);
                 if(army.Condition > 0)
                 {
                     invadingFleetIds.Add(invadingFleet.Id);
@@ -576,7 +576,7 @@ public class PlanetInvasion : GalaxyAtWarObject
 
         foreach(int fleetId in fleetIds)
         {
-            Fleet fleet = GalaxyAtWarObject.GetById<Fleet>(fleetId) as Fleet;
+            Fleet fleet = GalaxyAtWarObject.GetById<Fleet>(fleetId);
 
             // Remove fleet from their respective group
             GalaxyAtWarClient.Instance.BroadcastMultiMessage(Utilities.Hash64bit("MultiFleetGroupRemoveFleet"),
@@ -603,14 +603,14 @@ public class PlanetInvasion : GalaxyAtWarObject
     [NetExport]
     public static void MultiPlanetInvasionAddArmies(int invasionId, ArrayList armyIds)
     {
-        PlanetInvasion invasion = GalaxyAtWarObject.GetById<PlanetInvasion>(invasionId) as PlanetInvasion;
+        PlanetInvasion invasion = GalaxyAtWarObject.GetById<PlanetInvasion>(invasionId);
         invasion.armyIds.AddRange(armyIds);
     }
 
     [NetExport]
     public static void MultiPlanetInvasionChangeSubPhase(int invasionId, int subPhaseInt)
     {
-        PlanetInvasion invasion = GalaxyAtWarObject.GetById<PlanetInvasion>(invasionId) as PlanetInvasion;
+        PlanetInvasion invasion = GalaxyAtWarObject.GetById<PlanetInvasion>(invasionId);
         invasion.invasionSubPhase = (SubPhase)subPhaseInt;
         invasion.invasionSubPhaseSwitchTime = GalaxyAtWarTimer.time;
     }
@@ -620,7 +620,7 @@ public class PlanetInvasion : GalaxyAtWarObject
     {
         for(int i = 0; i < fleets.Count; ++i)
         {
-            Fleet invadingFleet = GalaxyAtWarObject.GetById<Fleet>((int)fleets[i]) as Fleet;
+            Fleet invadingFleet = GalaxyAtWarObject.GetById<Fleet>((int)fleets[i]);
             invadingFleet.Condition = (int)fleetCondition[i];
         }
     }
@@ -630,7 +630,7 @@ public class PlanetInvasion : GalaxyAtWarObject
     {
         for(int i = 0; i < fleets.Count; ++i)
         {
-            Fleet invadingFleet = GalaxyAtWarObject.GetById<Fleet>((int)fleets[i]) as Fleet;
+            Fleet invadingFleet = GalaxyAtWarObject.GetById<Fleet>((int)fleets[i]);
             invadingFleet.Client_SetRank((int)fleetRanks[i]);
         }
     }
@@ -640,7 +640,7 @@ public class PlanetInvasion : GalaxyAtWarObject
     {
         for(int i = 0; i < destroyedFleets.Count; ++i)
         {
-            Fleet fleetToDestroy = GalaxyAtWarObject.GetById<Fleet>((int)destroyedFleets[i]) as Fleet;
+            Fleet fleetToDestroy = GalaxyAtWarObject.GetById<Fleet>((int)destroyedFleets[i]);
             fleetToDestroy.Client_DestroyFleet(true);
         }
     }
@@ -650,7 +650,7 @@ public class PlanetInvasion : GalaxyAtWarObject
     {
         for(int i = 0; i < destroyedFleets.Count; ++i)
         {
-            Fleet fleetToDestroy = GalaxyAtWarObject.GetById<Fleet>((int)destroyedFleets[i]) as Fleet;
+            Fleet fleetToDestroy = GalaxyAtWarObject.GetById<Fleet>((int)destroyedFleets[i]);
             fleetToDestroy.Client_DestroyFleet(false);
         }
     }
@@ -658,8 +658,8 @@ public class PlanetInvasion : GalaxyAtWarObject
     [NetExport]
     public static void MultiPlanetInvasionFinished(int planetInvasionId)
     {
-        PlanetInvasion planetInvasion = GalaxyAtWarObject.GetById<PlanetInvasion>(planetInvasionId) as PlanetInvasion;
-        PlanetSystem planetSystem = GalaxyAtWarObject.GetById<PlanetSystem>(planetInvasion.planetSystemId) as PlanetSystem;
+        PlanetInvasion planetInvasion = GalaxyAtWarObject.GetById<PlanetInvasion>(planetInvasionId);
+        PlanetSystem planetSystem = GalaxyAtWarObject.GetById<PlanetSystem>(planetInvasion.planetSystemId);
         if(planetInvasion.onFinished != null)
         {
             planetInvasion.onFinished();
@@ -672,7 +672,7 @@ public class PlanetInvasion : GalaxyAtWarObject
         // or just lost. Heal all armies in planetSystem.armies list.
         foreach(int armyId in planetSystem.armies)
         {
-            Army abandonedArmy = GalaxyAtWarObject.GetById<Army>(armyId) as Army;
+            Army abandonedArmy = GalaxyAtWarObject.GetById<Army>(armyId);
             abandonedArmy.Condition = abandonedArmy.ConditionMax;
             abandonedArmy.chargeLevel = 0;
         }
@@ -684,8 +684,8 @@ public class PlanetInvasion : GalaxyAtWarObject
     [NetExport]
     public static void MultiPlanetInvasionAborted(int planetInvasionId)
     {
-        PlanetInvasion planetInvasion = GalaxyAtWarObject.GetById<PlanetInvasion>(planetInvasionId) as PlanetInvasion;
-        PlanetSystem planetSystem = GalaxyAtWarObject.GetById<PlanetSystem>(planetInvasion.planetSystemId) as PlanetSystem;
+        PlanetInvasion planetInvasion = GalaxyAtWarObject.GetById<PlanetInvasion>(planetInvasionId);
+        PlanetSystem planetSystem = GalaxyAtWarObject.GetById<PlanetSystem>(planetInvasion.planetSystemId);
 
         if(planetInvasion.onFinished != null)
         {
@@ -701,7 +701,7 @@ public class PlanetInvasion : GalaxyAtWarObject
     [NetExport]
     public static void MultiStartInvasion(int invasionId, int systemId, ArrayList armies)
     {
-        PlanetSystem system = GalaxyAtWarObject.GetById<PlanetSystem>(systemId) as PlanetSystem;
+        PlanetSystem system = GalaxyAtWarObject.GetById<PlanetSystem>(systemId);
         system.invasionId = PlanetInvasion.CreateInvasion(invasionId, systemId, armies).Id;
     }
 
@@ -709,7 +709,7 @@ public class PlanetInvasion : GalaxyAtWarObject
     public static void MultiOrderStartInvasion(ActorId ownerId, int systemId, ArrayList invasionFleets)
     {
         GalaxyAtWarClient.MasterClientAssertion();
-        PlanetSystem system = GalaxyAtWarObject.GetById<PlanetSystem>(systemId) as PlanetSystem;
+        PlanetSystem system = GalaxyAtWarObject.GetById<PlanetSystem>(systemId);
 
         // Check if we can be here at all
         if(system.CurrentSystemClass <= 0)
@@ -749,7 +749,7 @@ public class PlanetInvasion : GalaxyAtWarObject
             ArrayList newArmyIds = new ArrayList();
             foreach(int id in invasionFleets)
             {
-                Fleet invadingFleet = GalaxyAtWarObject.GetById<Fleet>(id) as Fleet;
+                Fleet invadingFleet = GalaxyAtWarObject.GetById<Fleet>(id);
 
                 // Remove fleet from their respective group
                 GalaxyAtWarClient.Instance.BroadcastMultiMessage(Utilities.Hash64bit("MultiFleetGroupRemoveFleet"),
@@ -787,7 +787,7 @@ public class PlanetInvasion : GalaxyAtWarObject
     public static void MultiOrderJoinInvasion(ActorId ownerId, int invasionId, int systemId, ArrayList fleetIds)
     {
         GalaxyAtWarClient.MasterClientAssertion();
-        PlanetSystem system = GalaxyAtWarObject.GetById<PlanetSystem>(systemId) as PlanetSystem;
+        PlanetSystem system = GalaxyAtWarObject.GetById<PlanetSystem>(systemId);
 
         // Make sure the system we are joining wasn't captured just now, if it was, abort.
         if(system.OwnerId == ownerId)
@@ -805,7 +805,7 @@ public class PlanetInvasion : GalaxyAtWarObject
 
         foreach(int fleetId in fleetIds)
         {
-            Fleet fleet = GalaxyAtWarObject.GetById<Fleet>(fleetId) as Fleet;
+            Fleet fleet = GalaxyAtWarObject.GetById<Fleet>(fleetId);
             // assert resources at system
             if(fleet.myFleetGroup == null)
             {
@@ -832,10 +832,10 @@ public class PlanetInvasion : GalaxyAtWarObject
     [NetExport]
     public static void MultiInvasionAddShots(int invasionId, ArrayList shots)
     {
-        PlanetInvasion invasion = GalaxyAtWarObject.GetById<PlanetInvasion>(invasionId) as PlanetInvasion;
+        PlanetInvasion invasion = GalaxyAtWarObject.GetById<PlanetInvasion>(invasionId);
         foreach(int armyId in shots)
         {
-            Army invadingArmy = GalaxyAtWarObject.GetById<Army>(armyId) as Army;
+            Army invadingArmy = GalaxyAtWarObject.GetById<Army>(armyId);
             invasion.shotTimeStamps[invadingArmy.OwnerId].Add(GalaxyAtWarTimer.time);
             invadingArmy.chargeLevel = 0;
         }

@@ -129,7 +129,7 @@ public class LogisticsManager
 
                     foreach (var casuality in instance.registeredCasualities)
                     {
-                        var system = GalaxyAtWarObject.GetById<PlanetSystem>(casuality.systemId) as PlanetSystem;
+                        var system = GalaxyAtWarObject.GetById<PlanetSystem>(casuality.systemId);
                         GUILayout.Label("System " + system.name + " blocked for transportation for " + (GalaxyAtWarRules.LogisticsPathFinding_SystemCasualityDuration - (GalaxyAtWarTimer.time - casuality.timestamp)));
                     }
 
@@ -139,7 +139,7 @@ public class LogisticsManager
                         foreach (var waitingTask in instance.tasksAssigned[actor.ID])
                         {
                             
-                            var system = GalaxyAtWarObject.GetById<PlanetSystem>(waitingTask.systemId) as PlanetSystem;
+                            var system = GalaxyAtWarObject.GetById<PlanetSystem>(waitingTask.systemId);
                             GUILayout.Label("\t" + system.name + " needs " + waitingTask.count + " resources. " + waitingTask.extractionTasks.Count + " systems assigned to extract resources.");
                         }
                     }
@@ -149,7 +149,7 @@ public class LogisticsManager
                         GUILayout.Label(actor.Name + (actor.ID == GalaxyAtWarClient.LocalHumanActorID ? "(me)" : string.Empty) + " waiting requests:");
                         foreach (var waitingTask in instance.tasksWaiting[actor.ID])
                         {
-                            var system = GalaxyAtWarObject.GetById<PlanetSystem>(waitingTask.systemId) as PlanetSystem;
+                            var system = GalaxyAtWarObject.GetById<PlanetSystem>(waitingTask.systemId);
                             GUILayout.Label("\t" + system.name + " needs " + waitingTask.count + " resources. " + waitingTask.extractionTasks.Count + " systems assigned to extract resources.");
                         }
                     }
@@ -165,7 +165,7 @@ public class LogisticsManager
                     if (planetSystem.myPlanetSystem.currentProductionTask == null)
                         return;
 
-                    var prodTask = GalaxyAtWarObject.GetById<ProductionTask>(planetSystem.myPlanetSystem.currentProductionTask.Id) as ProductionTask;
+                    var prodTask = GalaxyAtWarObject.GetById<ProductionTask>(planetSystem.myPlanetSystem.currentProductionTask.Id);
                     
                     foreach (var requestTask in instance.tasksAssigned[planetSystem.myPlanetSystem.OwnerId])
                     {
@@ -181,8 +181,8 @@ public class LogisticsManager
                             
                             foreach (int extractionTaskId in requestTask.extractionTasks)
                             {
-                                var extractionTask = GalaxyAtWarObject.GetById<ExtractionTask>(extractionTaskId) as ExtractionTask;
-                                var system = GalaxyAtWarObject.GetById<PlanetSystem>(extractionTask.systemId) as PlanetSystem;
+                                var extractionTask = GalaxyAtWarObject.GetById<ExtractionTask>(extractionTaskId);
+                                var system = GalaxyAtWarObject.GetById<PlanetSystem>(extractionTask.systemId);
 
                                 GUILayout.Label(" {"+system.name+"} N:" + extractionTask.neededResources + "|EX:" + extractionTask.extractedResources + "|W:" + extractionTask.resourcesWaitingToBeSent +
                                     "|S:" + extractionTask.sentResources);
@@ -317,8 +317,8 @@ public class LogisticsManager
             return true;
         }
 
-        var startPlanet = GalaxyAtWarObject.GetById<PlanetSystem>(fromSystemId) as PlanetSystem;
-        var endPlanet = GalaxyAtWarObject.GetById<PlanetSystem>(destinationId) as PlanetSystem;
+        var startPlanet = GalaxyAtWarObject.GetById<PlanetSystem>(fromSystemId);
+        var endPlanet = GalaxyAtWarObject.GetById<PlanetSystem>(destinationId);
         
         PathNode startNode = new PathNode(startPlanet, 0.0f, CalcCost(startPlanet, endPlanet), -1);
         instance.open.Add(instance.nodes.Count);
@@ -454,8 +454,8 @@ public class LogisticsManager
 
         for (int i = 0; i < path.Count-1; i++)
         {
-            var system = GalaxyAtWarObject.GetById<PlanetSystem>((int)path[i]) as PlanetSystem;
-            var nextSystem = GalaxyAtWarObject.GetById<PlanetSystem>((int)path[i + 1]) as PlanetSystem;
+            var system = GalaxyAtWarObject.GetById<PlanetSystem>((int)path[i]);
+            var nextSystem = GalaxyAtWarObject.GetById<PlanetSystem>((int)path[i + 1]);
 
             float connectionSpeed = system.GetConnectionSpeed(nextSystem);
             float ownerBonus = system.GetSpeedBonusForOwnershipTo(nextSystem, fleetGroup.OwnerId);
@@ -485,7 +485,7 @@ public class LogisticsManager
             productionTaskId,
             count);
 
-        var request = GalaxyAtWarObject.GetById<ResourceRequest>(requestId) as ResourceRequest;
+        var request = GalaxyAtWarObject.GetById<ResourceRequest>(requestId);
 
         return request;
     }
@@ -512,7 +512,7 @@ public class LogisticsManager
                     {
                         for (int k = 0; k < assignedTask.extractionTasks.Count; k++)
                         {
-                            var extractionTask = GalaxyAtWarObject.GetById<ExtractionTask>(assignedTask.extractionTasks[k]) as ExtractionTask;
+                            var extractionTask = GalaxyAtWarObject.GetById<ExtractionTask>(assignedTask.extractionTasks[k]);
 
                             GalaxyAtWarClient.Instance.BroadcastMultiMessage(
                                 Utilities.Hash64bit("MultiPlanetSystemAbortExtractionTask"),
@@ -546,7 +546,7 @@ public class LogisticsManager
                     {
                         for (int k = 0; k < waitingTask.extractionTasks.Count; k++)
                         {
-                            var extractionTask = GalaxyAtWarObject.GetById<ExtractionTask>(waitingTask.extractionTasks[k]) as ExtractionTask;
+                            var extractionTask = GalaxyAtWarObject.GetById<ExtractionTask>(waitingTask.extractionTasks[k]);
 
                             GalaxyAtWarClient.Instance.BroadcastMultiMessage(
                                 Utilities.Hash64bit("MultiPlanetSystemAbortExtractionTask"),
@@ -718,7 +718,7 @@ public class LogisticsManager
     {
         if (requestId != -1)
         {
-            var request = GalaxyAtWarObject.GetById<ResourceRequest>(requestId) as ResourceRequest;
+            var request = GalaxyAtWarObject.GetById<ResourceRequest>(requestId);
 
             if(request != null)
             {
@@ -730,15 +730,15 @@ public class LogisticsManager
                     request.transportFleets.RemoveAll((t) => { return t == transportFleetId; });
                 }
 
-                var requestingSystem = GalaxyAtWarObject.GetById<PlanetSystem>(request.systemId) as PlanetSystem;
+                var requestingSystem = GalaxyAtWarObject.GetById<PlanetSystem>(request.systemId);
                 requestingSystem.DeliverResources(request.Id, resourceCount);
             }
             else
             {
                 // the request is not needed anymore, but resources are still arriving somewhere. Deliver them to the fleet destination.
 
-                TransportFleet transportFleet = GalaxyAtWarObject.GetById<TransportFleet>(transportFleetId) as TransportFleet;
-                var destinationSystem = GalaxyAtWarObject.GetById<PlanetSystem>(transportFleet.destinationId) as PlanetSystem;
+                TransportFleet transportFleet = GalaxyAtWarObject.GetById<TransportFleet>(transportFleetId);
+                var destinationSystem = GalaxyAtWarObject.GetById<PlanetSystem>(transportFleet.destinationId);
 
                 if (destinationSystem != null)
                 {
@@ -770,7 +770,7 @@ public class LogisticsManager
 
         if (requestId != -1)
         {
-            var request = GalaxyAtWarObject.GetById<ResourceRequest>(requestId) as ResourceRequest;
+            var request = GalaxyAtWarObject.GetById<ResourceRequest>(requestId);
 
             if (request != null)
             {
@@ -787,7 +787,7 @@ public class LogisticsManager
 
         if (requestId != -1)
         {
-            var request = GalaxyAtWarObject.GetById<ResourceRequest>(requestId) as ResourceRequest;
+            var request = GalaxyAtWarObject.GetById<ResourceRequest>(requestId);
 
             if(request != null)
             {
@@ -804,20 +804,20 @@ public class LogisticsManager
     [NetExport]
     public static void MultiPlanetSystemExtractResources(int extractionSystemId, int targetSystemId, int resourceCount, int requestId, int taskId)
     {
-        PlanetSystem system = GalaxyAtWarObject.GetById<PlanetSystem>(extractionSystemId) as PlanetSystem;
+        PlanetSystem system = GalaxyAtWarObject.GetById<PlanetSystem>(extractionSystemId);
         system.ExtractResources(resourceCount, targetSystemId, requestId, taskId);
     }
 
     [NetExport]
     public static void MultiPlanetSystemScheduleProduction(int productionSystemId, int productionType, int resourceCount, int taskId)
     {
-        PlanetSystem system = GalaxyAtWarObject.GetById<PlanetSystem>(productionSystemId) as PlanetSystem;
+        PlanetSystem system = GalaxyAtWarObject.GetById<PlanetSystem>(productionSystemId);
         system.ScheduleProduction(productionType, resourceCount, taskId);
     }
 
     public static void HandleExtractionFinished(ExtractionTask task)
     {
-        var request = GalaxyAtWarObject.GetById<ResourceRequest>(task.requestId) as ResourceRequest;
+        var request = GalaxyAtWarObject.GetById<ResourceRequest>(task.requestId);
         if (request != null)
         {
             request.extractionTasks.Remove(task.Id);
@@ -882,7 +882,7 @@ public class LogisticsManager
     [NetExport]
     public static void MultiLogisticsRemoveWaitingResourceRequest(ActorId actorId, int resourceRequestId)
     {
-        var request = GalaxyAtWarObject.GetById<ResourceRequest>(resourceRequestId) as ResourceRequest;
+        var request = GalaxyAtWarObject.GetById<ResourceRequest>(resourceRequestId);
         var waitingQueue = instance.tasksWaiting[actorId];
 
         waitingQueue.RemoveWhere((r) => { return r.Id == resourceRequestId; });
@@ -893,7 +893,7 @@ public class LogisticsManager
     [NetExport]
     public static void MultiLogisticsRemoveAssignedResourceRequest(ActorId actorId, int resourceRequestId)
     {
-        var request = GalaxyAtWarObject.GetById<ResourceRequest>(resourceRequestId) as ResourceRequest;
+        var request = GalaxyAtWarObject.GetById<ResourceRequest>(resourceRequestId);
         var waitingQueue = instance.tasksAssigned[actorId];
 
         waitingQueue.RemoveWhere((r) => { return r.Id == resourceRequestId; });
@@ -904,7 +904,7 @@ public class LogisticsManager
     [NetExport]
     public static void MultiLogisticsAssignResourceTask(ActorId actorId, int resourceRequestId)
     {
-        var request = GalaxyAtWarObject.GetById<ResourceRequest>(resourceRequestId) as ResourceRequest;
+        var request = GalaxyAtWarObject.GetById<ResourceRequest>(resourceRequestId);
         
         var assignedQueue = instance.tasksAssigned[actorId];
         var waitingQueue = instance.tasksWaiting[actorId];
@@ -979,8 +979,8 @@ public class LogisticsManager
         
         if (bestCost != float.MaxValue)
         {
-            PlanetSystem startSystem = GalaxyAtWarObject.GetById<PlanetSystem>(systemId) as PlanetSystem;
-            PlanetSystem nextSystem = GalaxyAtWarObject.GetById<PlanetSystem>(bestPath[1]) as PlanetSystem;
+            PlanetSystem startSystem = GalaxyAtWarObject.GetById<PlanetSystem>(systemId);
+            PlanetSystem nextSystem = GalaxyAtWarObject.GetById<PlanetSystem>(bestPath[1]);
 
             float distance = startSystem.GetDistanceTo(nextSystem);
             float connectionBonus = startSystem.GetConnectionSpeed(nextSystem);

@@ -110,12 +110,12 @@ public class PlanetSystemVisualization : Visualization
     //public
     public bool IsConnectedToSystem( int id )
     {
-        return myPlanetSystem.HasConnectionTo(GalaxyAtWarObject.GetById<PlanetSystem>(id) as PlanetSystem);
+        return myPlanetSystem.HasConnectionTo(GalaxyAtWarObject.GetById<PlanetSystem>(id));
     }
     protected override void OnInitiallySynced()
     {
         base.OnInitiallySynced();
-        myPlanetSystem = GalaxyAtWarObject.GetById<PlanetSystem>(objectId) as PlanetSystem;
+        myPlanetSystem = GalaxyAtWarObject.GetById<PlanetSystem>(objectId);
 
         // take cached references
         battleMarker = transform.FindChild("BattleMarker").GetComponent<tk2dSprite>();
@@ -879,7 +879,7 @@ public class PlanetSystemVisualization : Visualization
                     {
                         List<Fleet> myFleetGroup = new List<Fleet>();
                         for( int i=0;i<myFleetGroupObject.Fleets.Length;i++ )
-                            myFleetGroup.Add(GalaxyAtWarObject.GetById<Fleet>(myFleetGroupObject.Fleets[i]) as Fleet);
+                            myFleetGroup.Add(GalaxyAtWarObject.GetById<Fleet>(myFleetGroupObject.Fleets[i]));
 
                         IEnumerable<Fleet> invasionFleets = myFleetGroup.Where(f=>f.FleetType==EFleetType.Invasion);
                         if( invasionFleets.Count() > 0 )
@@ -918,7 +918,7 @@ public class PlanetSystemVisualization : Visualization
                     for( int i=0;i<myPlanetSystem.fleetGroups[GalaxyAtWarClient.LocalHumanActorID].Fleets.Length;i++ )
                     {
                         int fleetId = myPlanetSystem.fleetGroups[GalaxyAtWarClient.LocalHumanActorID].Fleets[i];
-                        Fleet lf = GalaxyAtWarObject.GetById<Fleet>(fleetId) as Fleet;
+                        Fleet lf = GalaxyAtWarObject.GetById<Fleet>(fleetId);
                         if( lf.FleetType == EFleetType.Invasion )
                             invadeFleets.Add(lf);
 
@@ -960,7 +960,7 @@ public class PlanetSystemVisualization : Visualization
                 if( myPlanetSystem.armies.Count > i )
                 {
                     int armyId = myPlanetSystem.armies[i];
-                    army = GalaxyAtWarObject.GetById<Army>(armyId) as Army;
+                    army = GalaxyAtWarObject.GetById<Army>(armyId);
                 }
 
                 if( army != null && army.Condition > 0 )
@@ -1024,7 +1024,7 @@ public class PlanetSystemVisualization : Visualization
                 int[] fleets = fg.Fleets;
                 foreach( int fleetId in fleets )
                 {
-                    Fleet fl = GalaxyAtWarObject.GetById<Fleet>(fleetId) as Fleet;
+                    Fleet fl = GalaxyAtWarObject.GetById<Fleet>(fleetId);
 
                     if( fl.FleetType == EFleetType.Siege )
                         hasSiege = true;
@@ -1324,7 +1324,7 @@ public class PlanetSystemVisualization : Visualization
 
                             List<Fleet> myFleetGroup = new List<Fleet>();
                             for( int i=0;i<myPlanetSystem.fleetGroups[GalaxyAtWarClient.LocalHumanActorID].Fleets.Length;i++ )
-                                myFleetGroup.Add(GalaxyAtWarObject.GetById<Fleet>(myPlanetSystem.fleetGroups[GalaxyAtWarClient.LocalHumanActorID].Fleets[i]) as Fleet);
+                                myFleetGroup.Add(GalaxyAtWarObject.GetById<Fleet>(myPlanetSystem.fleetGroups[GalaxyAtWarClient.LocalHumanActorID].Fleets[i]));
 
                             IEnumerable<Fleet> repairingFleets = myFleetGroup.Where(f=>f.Condition<f.ConditionMax);
                             if( repairingFleets.Count() > 0 )
@@ -1377,7 +1377,7 @@ public class PlanetSystemVisualization : Visualization
                         if( myPlanetSystem.extractionTask != null )
                         {
                             float timeElapsed = GalaxyAtWarTimer.time - myPlanetSystem.extractionTask.extractionTimeStamp;
-                            PlanetSystem extractingFor = GalaxyAtWarObject.GetById<PlanetSystem>(myPlanetSystem.extractionTask.receiverSystemId) as PlanetSystem;
+                            PlanetSystem extractingFor = GalaxyAtWarObject.GetById<PlanetSystem>(myPlanetSystem.extractionTask.receiverSystemId);
                             statusLabel = Loc.get("extracting_resources_for") + " " + extractingFor.name;
                             float extractionTime = GalaxyAtWarRules.PlanetSystemSingleExtractionDuration;
                             timeElapsed *= myActor.CommandPointsEfficiency;
@@ -1578,7 +1578,7 @@ public class PlanetSystemVisualization : Visualization
                     {
                         List<Fleet> myFleets = new List<Fleet>();
                         for( int j=0;j<fleetGroup.Fleets.Length;j++ )
-                            myFleets.Add(GalaxyAtWarObject.GetById<Fleet>(fleetGroup.Fleets[j]) as Fleet);
+                            myFleets.Add(GalaxyAtWarObject.GetById<Fleet>(fleetGroup.Fleets[j]));
 
                         float renderHeight = iterationTop;
                         float renderTotalHeight = 33;
@@ -1686,7 +1686,7 @@ public class PlanetSystemVisualization : Visualization
                 for( int i=0;i<myPlanetSystem.siege.fleets.Count;i++ )
                 {
                     int fleetId = (int)myPlanetSystem.siege.fleets[i];
-                    Fleet fleet = GalaxyAtWarObject.GetById<Fleet>(fleetId) as Fleet;
+                    Fleet fleet = GalaxyAtWarObject.GetById<Fleet>(fleetId);
                     UnityEngine.Rect buttonWell = new UnityEngine.Rect(15+fleetIndex*30,yy,30,30);
                     TooltipSystem.OnGUI_TooltipListener(buttonWell, "ViewFleetInSiege", fleet);
                     UnityEngine.GUI.BeginGroup(buttonWell);
@@ -1821,7 +1821,7 @@ public class PlanetSystemVisualization : Visualization
                     List<Army> armies = new List<Army>();
                     for( int j=0;j<myPlanetSystem.invasion.armyIds.Count;j++ )
                     {
-                        Army army = GalaxyAtWarObject.GetById<Army>((int)myPlanetSystem.invasion.armyIds[j]) as Army;
+                        Army army = GalaxyAtWarObject.GetById<Army>((int)myPlanetSystem.invasion.armyIds[j]);
                         if( army.OwnerId == actor )
                             armies.Add(army);
                     }
@@ -1886,7 +1886,7 @@ public class PlanetSystemVisualization : Visualization
     void OrderStartInvasionWithAllFleets()
     {
         List<int> fleetList = new List<int>(myPlanetSystem.fleetGroups[GalaxyAtWarClient.LocalHumanActorID].Fleets);
-        ArrayList aList = new ArrayList(fleetList.Where((int fleetId)=>{ return (GalaxyAtWarObject.GetById<Fleet>(fleetId) as Fleet).FleetType == EFleetType.Invasion; }).ToArray());
+        ArrayList aList = new ArrayList(fleetList.Where((int fleetId)=>{ return GalaxyAtWarObject.GetById<Fleet>(fleetId).FleetType == EFleetType.Invasion; }).ToArray());
         GalaxyAtWarClient.Instance.SendMultiMessage( GalaxyAtWarClient.MasterClientId, Utilities.Hash64bit("MultiOrderStartInvasion"), GalaxyAtWarClient.LocalHumanActorID, myPlanetSystem.Id, aList );
     }
     void OrderStartSiege( int fleetId )
@@ -1899,7 +1899,7 @@ public class PlanetSystemVisualization : Visualization
     void OrderStartSiegeWithAllFleets()
     {
         List<int> fleetList = new List<int>(myPlanetSystem.fleetGroups[GalaxyAtWarClient.LocalHumanActorID].Fleets);
-        ArrayList aList = new ArrayList(fleetList.Where((int fleetId)=>{ return (GalaxyAtWarObject.GetById<Fleet>(fleetId) as Fleet).FleetType == EFleetType.Siege; }).ToArray());
+        ArrayList aList = new ArrayList(fleetList.Where((int fleetId)=>{ return GalaxyAtWarObject.GetById<Fleet>(fleetId).FleetType == EFleetType.Siege; }).ToArray());
         GalaxyAtWarClient.Instance.SendMultiMessage( GalaxyAtWarClient.MasterClientId, Utilities.Hash64bit("MultiOrderStartSiege"), GalaxyAtWarClient.LocalHumanActorID, myPlanetSystem.Id, aList );
     }
     void OrderJoinSiege( int fleetId )

@@ -102,7 +102,7 @@ public class FleetGroupVisualization : FleetVisualization
     protected override void OnInitiallySynced()
     {
         base.OnInitiallySynced();
-        myFleetGroupObject = GalaxyAtWarObject.GetById<FleetGroup>(objectId) as FleetGroup;
+        myFleetGroupObject = GalaxyAtWarObject.GetById<FleetGroup>(objectId);
 
         myFleetGroupObject.onDestroyed += OnDestroyed;
         myFleetGroupObject.onMovementStarted += OnMovementStarted;
@@ -151,21 +151,21 @@ public class FleetGroupVisualization : FleetVisualization
         fleetSelectController = new FleetSelectController(
             fleetId =>
             {
-                var fleet = GalaxyAtWarObject.GetById<Fleet>(fleetId) as Fleet;
+                var fleet = GalaxyAtWarObject.GetById<Fleet>(fleetId);
 
                 GalaxyAtWarInput.StartGUIAction();
                 GalaxyAtWarTacticalView.ToggleFleetSelection(fleet, true);
             },
             fleetId =>
             {
-                var fleet = GalaxyAtWarObject.GetById<Fleet>(fleetId) as Fleet;
+                var fleet = GalaxyAtWarObject.GetById<Fleet>(fleetId);
 
                 GalaxyAtWarInput.StartGUIAction();
 
                 var oldState = GalaxyAtWarTacticalView.IsFleetSelected(fleet);
                 for (var i = 0; i < myFleetGroupObject.Fleets.Length; i++)
                 {
-                    var otherFleet = GalaxyAtWarObject.GetById<Fleet>(myFleetGroupObject.Fleets[i]) as Fleet;
+                    var otherFleet = GalaxyAtWarObject.GetById<Fleet>(myFleetGroupObject.Fleets[i]);
 
                     var isSameType = otherFleet.FleetType == fleet.FleetType || Input.GetKey(KeyCode.LeftShift);
 
@@ -261,8 +261,8 @@ public class FleetGroupVisualization : FleetVisualization
         {
             int from = (int)myFleetGroupObject.travelPath[i];
             int to = (int)myFleetGroupObject.travelPath[i + 1];
-            PlanetSystem aFirstSystem = GalaxyAtWarObject.GetById<PlanetSystem>(from) as PlanetSystem;
-            PlanetSystem aSecondSystem = GalaxyAtWarObject.GetById<PlanetSystem>(to) as PlanetSystem;
+            PlanetSystem aFirstSystem = GalaxyAtWarObject.GetById<PlanetSystem>(from);
+            PlanetSystem aSecondSystem = GalaxyAtWarObject.GetById<PlanetSystem>(to);
 
             Vector3 pos1 = aFirstSystem.position;
             Vector3 pos2 = aSecondSystem.position;
@@ -309,8 +309,8 @@ public class FleetGroupVisualization : FleetVisualization
         {
             int from = (int)myFleetGroupObject.travelPath[i];
             int to = (int)myFleetGroupObject.travelPath[i + 1];
-            PlanetSystem aFirstSystem = GalaxyAtWarObject.GetById<PlanetSystem>(from) as PlanetSystem;
-            PlanetSystem aSecondSystem = GalaxyAtWarObject.GetById<PlanetSystem>(to) as PlanetSystem;
+            PlanetSystem aFirstSystem = GalaxyAtWarObject.GetById<PlanetSystem>(from);
+            PlanetSystem aSecondSystem = GalaxyAtWarObject.GetById<PlanetSystem>(to);
 
             Vector3 pos1 = aFirstSystem.position;
             Vector3 pos2 = aSecondSystem.position;
@@ -405,7 +405,7 @@ public class FleetGroupVisualization : FleetVisualization
             var hasCarrier = false;
             foreach (var id in myFleetGroupObject.Fleets)
             {
-                var aFleet = GalaxyAtWarObject.GetById<Fleet>(id) as Fleet;
+                var aFleet = GalaxyAtWarObject.GetById<Fleet>(id);
                 if (aFleet.FleetType == EFleetType.Battle)
                 {
                     hasBattleship = true;
@@ -439,7 +439,7 @@ public class FleetGroupVisualization : FleetVisualization
         if (myFleetGroupObject.homeSystemId != -1 && myFleetGroupObject.Fleets.Length > 0)
         {
             // stationary render (at parking lot)
-            var aHomeSystem = GalaxyAtWarObject.GetById<PlanetSystem>(myFleetGroupObject.homeSystemId) as PlanetSystem;
+            var aHomeSystem = GalaxyAtWarObject.GetById<PlanetSystem>(myFleetGroupObject.homeSystemId);
             var aSystemVisualization = Visualization.GetById<PlanetSystemVisualization>(aHomeSystem.Id) as PlanetSystemVisualization;
 
             Vector3 parkingLot = aSystemVisualization.FleetGroupParkingLot;
@@ -1134,7 +1134,7 @@ public class FleetGroupVisualization : FleetVisualization
         homeSystem = null;
         if (myFleetGroupObject.homeSystemId != -1)
         {
-            homeSystem = GalaxyAtWarObject.GetById<PlanetSystem>(myFleetGroupObject.homeSystemId) as PlanetSystem;
+            homeSystem = GalaxyAtWarObject.GetById<PlanetSystem>(myFleetGroupObject.homeSystemId);
         }
 
         fleetRects.Clear();
@@ -1150,7 +1150,7 @@ public class FleetGroupVisualization : FleetVisualization
         for (var i = 0; i < myFleetGroupObject.Fleets.Length; i++)
         {
             var fleetId = myFleetGroupObject.Fleets[i];
-            var aFleet = GalaxyAtWarObject.GetById<Fleet>(fleetId) as Fleet;
+            var aFleet = GalaxyAtWarObject.GetById<Fleet>(fleetId);
 
             allFleets.Add(aFleet);
 
@@ -1447,7 +1447,7 @@ public class FleetGroupVisualization : FleetVisualization
         else if (!GalaxyAtWarClient.IsSpectator && myFleetGroupObject.OwnerId != GalaxyAtWarClient.LocalHumanActorID && myFleetGroupObject.homeSystemId != -1 &&
             myFleetGroupObject.OwnerId != ActorId.Neutral)
         {
-            PlanetSystem taskForceDestination = GalaxyAtWarObject.GetById<PlanetSystem>(myFleetGroupObject.homeSystemId) as PlanetSystem;
+            PlanetSystem taskForceDestination = GalaxyAtWarObject.GetById<PlanetSystem>(myFleetGroupObject.homeSystemId);
             PlanetSystemVisualization taskForceDestinationVisualization = Visualization.GetById<PlanetSystemVisualization>(taskForceDestination.Id) as PlanetSystemVisualization;
             Notifications.PushRed(Loc.get("enemy_task_force_near") + " " + taskForceDestination.name, taskForceDestinationVisualization);
 

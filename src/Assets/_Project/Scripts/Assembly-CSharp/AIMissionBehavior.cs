@@ -190,7 +190,7 @@ public class AIMissionBehavior
         string newFleetName = GalaxyAtWarObject.GenerateName<Fleet>();
         GalaxyAtWarClient.Instance.BroadcastMultiMessage(Utilities.Hash64bit(msg), newFleetId, newFleetName, 1, botRef.actorId);
         
-        Fleet newFleet = GalaxyAtWarObject.GetById<Fleet>(newFleetId) as Fleet;
+        Fleet newFleet = GalaxyAtWarObject.GetById<Fleet>(newFleetId);
         system.MasterClient_AddFleets(new System.Collections.ArrayList { newFleet.Id });
         return newFleet;
     }
@@ -200,7 +200,7 @@ public class AIMissionBehavior
         PlanetSystem checkerSystem = null;
         foreach (int fleetId in dataSet.fleets)
         {
-            Fleet fleet = GalaxyAtWarObject.GetById<Fleet>(fleetId) as Fleet;
+            Fleet fleet = GalaxyAtWarObject.GetById<Fleet>(fleetId);
             if (fleet.myFleetGroup.homeSystemId == -1)
             {
                 continue;

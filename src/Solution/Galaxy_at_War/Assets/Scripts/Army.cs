@@ -85,7 +85,7 @@ public class Army : GalaxyAtWarObject
 	[NetExport]
 	public static void MultiBatchInstallArmiesInSystem(ArrayList armies, int systemId)
 	{
-		var system = GalaxyAtWarObject.GetById<PlanetSystem>(systemId) as PlanetSystem;
+		var system = GalaxyAtWarObject.GetById<PlanetSystem>(systemId);
 		if (system == null)
 		{
 			MCDebug.Logger.LogError("System " + systemId + " does not exist!");
@@ -98,7 +98,7 @@ public class Army : GalaxyAtWarObject
 		}
 		foreach (int armyId in armies)
 		{
-			var army = GalaxyAtWarObject.GetById<Army>(armyId) as Army;
+			var army = GalaxyAtWarObject.GetById<Army>(armyId);
 			if (army == null)
 			{
 				continue;
@@ -113,14 +113,14 @@ public class Army : GalaxyAtWarObject
 	{
 		foreach (int armyId in armies)
 		{
-			var army = GalaxyAtWarObject.GetById<Army>(armyId) as Army;
+			var army = GalaxyAtWarObject.GetById<Army>(armyId);
 			if (army == null)
 			{
 				continue;
 			}
 			if (army.stationingInSystemId != -1)
 			{
-				var system = GalaxyAtWarObject.GetById<PlanetSystem>(army.stationingInSystemId) as PlanetSystem;
+				var system = GalaxyAtWarObject.GetById<PlanetSystem>(army.stationingInSystemId);
 				if (system != null)
 				{
 					system.armies.RemoveAll(a => a == army.Id);
@@ -133,7 +133,7 @@ public class Army : GalaxyAtWarObject
 	[NetExport]
 	public static void MultiArmyApplyDamageAndReduceChargeLevel(int armyId, int damage, ActorId attackerId)
 	{
-		var army = GalaxyAtWarObject.GetById<Army>(armyId) as Army;
+		var army = GalaxyAtWarObject.GetById<Army>(armyId);
 		if (army != null)
 		{
 			army.Condition -= damage;
@@ -154,7 +154,7 @@ public class Army : GalaxyAtWarObject
 	{
 		foreach (int id in armyIds)
 		{
-			var planetSystemArmy = GalaxyAtWarObject.GetById<Army>(id) as Army;
+			var planetSystemArmy = GalaxyAtWarObject.GetById<Army>(id);
 			if (planetSystemArmy != null && planetSystemArmy.Rank < GalaxyAtWarRules.FleetMaxRank)
 			{
 				planetSystemArmy.Client_SetRank(planetSystemArmy.Rank + 1);

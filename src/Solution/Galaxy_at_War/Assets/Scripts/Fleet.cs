@@ -56,7 +56,7 @@ public class Fleet : GalaxyAtWarObject
 			else if ((cachedFleetGroup == null && myFleetGroupId != -1) || (cachedFleetGroup != null && cachedFleetGroup.Id != myFleetGroupId))
 			{
 				// Only look up object when the cached group is null OR the cached id and the actual cached value differ
-				cachedFleetGroup = GalaxyAtWarObject.GetById<FleetGroup>(myFleetGroupId) as FleetGroup;
+				cachedFleetGroup = GalaxyAtWarObject.GetById<FleetGroup>(myFleetGroupId);
 			}
 			return cachedFleetGroup;
 		}
@@ -258,7 +258,7 @@ public class Fleet : GalaxyAtWarObject
 	{
 		foreach (int fleetId in arrayList)
 		{
-			var fleet = GalaxyAtWarObject.GetById<Fleet>(fleetId) as Fleet;
+			var fleet = GalaxyAtWarObject.GetById<Fleet>(fleetId);
 			if (fleet == null)
 			{
 				continue;
@@ -271,7 +271,7 @@ public class Fleet : GalaxyAtWarObject
 	[NetExport]
 	public static void MultiFleetUpdateAttritionLevel(int fleetId, float newAttritionLevel)
 	{
-		var fleet = GalaxyAtWarObject.GetById<Fleet>(fleetId) as Fleet;
+		var fleet = GalaxyAtWarObject.GetById<Fleet>(fleetId);
 		if (fleet == null)
 		{
 			return;
@@ -288,13 +288,13 @@ public class Fleet : GalaxyAtWarObject
 			ActorId destroyerId = ActorId.Neutral;
 			if (fleetGroup.homeSystemId != -1)
 			{
-				var homeSystem = GalaxyAtWarObject.GetById<PlanetSystem>(fleetGroup.homeSystemId) as PlanetSystem;
+				var homeSystem = GalaxyAtWarObject.GetById<PlanetSystem>(fleetGroup.homeSystemId);
 				GalaxyAtWarAnalytics.GetForActor(homeSystem.OwnerId).AttritionDamageDealt += 1;
 				destroyerId = homeSystem.OwnerId;
 			}
 			else
 			{
-				var travelFromSystem = GalaxyAtWarObject.GetById<PlanetSystem>(fleetGroup.travelFromSystemId) as PlanetSystem;
+				var travelFromSystem = GalaxyAtWarObject.GetById<PlanetSystem>(fleetGroup.travelFromSystemId);
 				GalaxyAtWarAnalytics.GetForActor(travelFromSystem.OwnerId).AttritionDamageDealt += 1;
 				destroyerId = travelFromSystem.OwnerId;
 			}
@@ -307,7 +307,7 @@ public class Fleet : GalaxyAtWarObject
 				{
 					if (fleetGroup.homeSystemId != -1)
 					{
-						var homeSystem = GalaxyAtWarObject.GetById<PlanetSystem>(fleetGroup.homeSystemId) as PlanetSystem;
+						var homeSystem = GalaxyAtWarObject.GetById<PlanetSystem>(fleetGroup.homeSystemId);
 						homeSystem.Client_RemoveEmptyFleetGroups();
 					}
 					else
@@ -324,7 +324,7 @@ public class Fleet : GalaxyAtWarObject
 	{
 		foreach (int id in fleetIds)
 		{
-			var fleet = GalaxyAtWarObject.GetById<Fleet>(id) as Fleet;
+			var fleet = GalaxyAtWarObject.GetById<Fleet>(id);
 			if (fleet == null)
 			{
 				continue;

@@ -10,7 +10,7 @@ public class FleetIsAliveCheck : ScenarioObjective
 
 	public override ObjectiveResult Check()
 	{
-		Fleet fleet = GalaxyAtWarObject.GetById<Fleet>(fleetId) as Fleet;
+		Fleet fleet = GalaxyAtWarObject.GetById<Fleet>(fleetId);
 		if(fleet == null)
 			return ObjectiveResult.Failure;
 

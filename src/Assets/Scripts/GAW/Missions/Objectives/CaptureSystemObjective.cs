@@ -12,7 +12,7 @@ public class CaptureSystemObjective : ScenarioObjective
 
 	public override ObjectiveResult Check()
 	{
-		PlanetSystem system = GalaxyAtWarObject.GetById<PlanetSystem>(systemId) as PlanetSystem;
+		PlanetSystem system = GalaxyAtWarObject.GetById<PlanetSystem>(systemId);
 		return system.OwnerId == desiredOwnerId ? ObjectiveResult.Success : ObjectiveResult.InProgress;
 	}
 

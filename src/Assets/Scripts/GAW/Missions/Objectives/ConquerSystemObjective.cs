@@ -10,7 +10,7 @@ public class ConquerSystemObjective : ScenarioObjective
 
 	public override ObjectiveResult Check()
 	{
-		PlanetSystem system = GalaxyAtWarObject.GetById<PlanetSystem>(systemId) as PlanetSystem;
+		PlanetSystem system = GalaxyAtWarObject.GetById<PlanetSystem>(systemId);
 		if (system.CurrentSystemClass == 0 || system.OwnerId == GalaxyAtWarClient.LocalHumanActorID)
 			return ObjectiveResult.Success;
 

@@ -23,7 +23,7 @@ public class ConstructArmiesInSystemObjective : ScenarioObjective
 
 	public override ObjectiveResult Check()
 	{
-		PlanetSystem system = GalaxyAtWarObject.GetById<PlanetSystem>(systemId) as PlanetSystem;
+		PlanetSystem system = GalaxyAtWarObject.GetById<PlanetSystem>(systemId);
 		if(system == null)
 			return ObjectiveResult.Failure;
 

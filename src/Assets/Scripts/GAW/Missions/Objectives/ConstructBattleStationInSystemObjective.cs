@@ -21,7 +21,7 @@ public class ConstructBattleStationInSystemObjective : ScenarioObjective
 	
 	public override ObjectiveResult Check()
 	{
-		PlanetSystem system = GalaxyAtWarObject.GetById<PlanetSystem>(systemId) as PlanetSystem;
+		PlanetSystem system = GalaxyAtWarObject.GetById<PlanetSystem>(systemId);
 		if(system == null)
 			return ObjectiveResult.Failure;
 		

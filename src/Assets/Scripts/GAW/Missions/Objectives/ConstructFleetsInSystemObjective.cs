@@ -45,7 +45,7 @@ public class ConstructFleetsInSystemObjective : ScenarioObjective
 
 	public override ObjectiveResult Check()
 	{
-		PlanetSystem system = GalaxyAtWarObject.GetById<PlanetSystem>(systemId) as PlanetSystem;
+		PlanetSystem system = GalaxyAtWarObject.GetById<PlanetSystem>(systemId);
 		if(system == null)
 			return ObjectiveResult.Failure;
 

@@ -12,7 +12,7 @@ public class DestroyAllEnemyFleetsAtSystemObjective : ScenarioObjective
 
 	public override ObjectiveResult Check()
 	{
-		PlanetSystem system = GalaxyAtWarObject.GetById<PlanetSystem>(systemId) as PlanetSystem;
+		PlanetSystem system = GalaxyAtWarObject.GetById<PlanetSystem>(systemId);
 		if(system != null)
 		{
 			foreach (KeyValuePair<ActorId, FleetGroup> pair in system.fleetGroups)
@@ -35,7 +35,7 @@ public class DestroyAllEnemyFleetsAtSystemObjective : ScenarioObjective
 
 	public override bool IsPresentInContext (int objectId)
 	{
-		PlanetSystem system = GalaxyAtWarObject.GetById<PlanetSystem>(systemId) as PlanetSystem;
+		PlanetSystem system = GalaxyAtWarObject.GetById<PlanetSystem>(systemId);
 		if(system != null)
 		{
 			foreach (KeyValuePair<ActorId, FleetGroup> pair in system.fleetGroups)

@@ -10,7 +10,7 @@ public class DestroySystemObjective : ScenarioObjective
 
 	public override ObjectiveResult Check()
 	{
-		PlanetSystem system = GalaxyAtWarObject.GetById<PlanetSystem>(systemId) as PlanetSystem;
+		PlanetSystem system = GalaxyAtWarObject.GetById<PlanetSystem>(systemId);
 		return system.CurrentSystemClass == 0 ? ObjectiveResult.Success : ObjectiveResult.InProgress;
 	}
 

@@ -12,7 +12,7 @@ public class HaveAtLeastArmyCountInSystemObjective : ScenarioObjective
 
 	public override ObjectiveResult Check()
 	{
-		PlanetSystem system = GalaxyAtWarObject.GetById<PlanetSystem>(systemId) as PlanetSystem;
+		PlanetSystem system = GalaxyAtWarObject.GetById<PlanetSystem>(systemId);
 		if(system == null)
 			return ObjectiveResult.Failure;
 		

@@ -12,7 +12,7 @@ public class MoveFleetToSystemObjective : ScenarioObjective
 
 	public override ObjectiveResult Check()
 	{
-		Fleet fleet = GalaxyAtWarObject.GetById<Fleet>(fleetId) as Fleet;
+		Fleet fleet = GalaxyAtWarObject.GetById<Fleet>(fleetId);
 		if(fleet == null)
 			return ObjectiveResult.Failure;
 

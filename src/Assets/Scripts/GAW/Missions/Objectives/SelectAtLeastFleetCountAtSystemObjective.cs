@@ -14,7 +14,7 @@ public class SelectAtLeastFleetCountAtSystemObjective : ScenarioObjective
 
 	public override ObjectiveResult Check()
 	{
-		PlanetSystem system = GalaxyAtWarObject.GetById<PlanetSystem>(systemId) as PlanetSystem;
+		PlanetSystem system = GalaxyAtWarObject.GetById<PlanetSystem>(systemId);
 		if(system == null)
 			return ObjectiveResult.Failure;
 		
@@ -58,7 +58,7 @@ public class SelectAtLeastFleetCountAtSystemObjective : ScenarioObjective
 
 	public override bool IsPresentInContext(int objectId)
 	{
-		PlanetSystem system = GalaxyAtWarObject.GetById<PlanetSystem>(systemId) as PlanetSystem;
+		PlanetSystem system = GalaxyAtWarObject.GetById<PlanetSystem>(systemId);
 		if(system != null && system.fleetGroups.ContainsKey(GalaxyAtWarClient.LocalHumanActorID))
 		{
 			FleetGroup fleetGroup = system.fleetGroups[GalaxyAtWarClient.LocalHumanActorID];

@@ -12,7 +12,7 @@ public class SelectFleetGroupObjective : ScenarioObjective
 
 	public override ObjectiveResult Check()
 	{
-		FleetGroup fleetGroup = GalaxyAtWarObject.GetById<FleetGroup>(fleetGroupId) as FleetGroup;
+		FleetGroup fleetGroup = GalaxyAtWarObject.GetById<FleetGroup>(fleetGroupId);
 		if(fleetGroup == null)
 			return ObjectiveResult.Failure;
 

@@ -281,7 +281,7 @@ public class GalaxyAtWarVisualizator : MonoSingleton<GalaxyAtWarVisualizator>
 
     private void PopulationDestroyedFeedback(int systemId)
     {
-        var system = GalaxyAtWarObject.GetById<PlanetSystem>(systemId) as PlanetSystem;
+        var system = GalaxyAtWarObject.GetById<PlanetSystem>(systemId);
         FeedbackUI.PostSystemMessage(system.name + " " + Loc.get("reports_critical_damage"), Color.white);
         var viz = Visualization.GetById<PlanetSystemVisualization>(systemId) as PlanetSystemVisualization;
         viz.HandleSystemDestroyed();
@@ -290,8 +290,8 @@ public class GalaxyAtWarVisualizator : MonoSingleton<GalaxyAtWarVisualizator>
 
     private void SiegeStartedFeedback(int siegeId)
     {
-        var siege = GalaxyAtWarObject.GetById<PlanetSiege>(siegeId) as PlanetSiege;
-        var system = GalaxyAtWarObject.GetById<PlanetSystem>(siege.planetSystemId) as PlanetSystem;
+        var siege = GalaxyAtWarObject.GetById<PlanetSiege>(siegeId);
+        var system = GalaxyAtWarObject.GetById<PlanetSystem>(siege.planetSystemId);
         if (system.OwnerId == GalaxyAtWarClient.LocalHumanActorID)
         {
             FeedbackUI.PostSystemMessage(Loc.get("enemy_forces_besieging") + " " + system.name + " " + Loc.get("heavy_losses"), Color_Foe);
@@ -303,8 +303,8 @@ public class GalaxyAtWarVisualizator : MonoSingleton<GalaxyAtWarVisualizator>
 
     private void BattleStartedFeedback(int battleId)
     {
-        var battle = GalaxyAtWarObject.GetById<FleetBattle>(battleId) as FleetBattle;
-        var system = GalaxyAtWarObject.GetById<PlanetSystem>(battle.systemId) as PlanetSystem;
+        var battle = GalaxyAtWarObject.GetById<FleetBattle>(battleId);
+        var system = GalaxyAtWarObject.GetById<PlanetSystem>(battle.systemId);
         if (battle.playersInBattle.Contains(GalaxyAtWarClient.LocalHumanActorID))
         {
             FeedbackUI.PostSystemMessage(Loc.get("a_large_battle_in") + " " + system.name + ". " + Loc.get("substantial_task_forces"), Color_Foe);
@@ -316,8 +316,8 @@ public class GalaxyAtWarVisualizator : MonoSingleton<GalaxyAtWarVisualizator>
 
     private void InvasionStartedFeedback(int invasionId)
     {
-        var invasion = GalaxyAtWarObject.GetById<PlanetInvasion>(invasionId) as PlanetInvasion;
-        var system = GalaxyAtWarObject.GetById<PlanetSystem>(invasion.planetSystemId) as PlanetSystem;
+        var invasion = GalaxyAtWarObject.GetById<PlanetInvasion>(invasionId);
+        var system = GalaxyAtWarObject.GetById<PlanetSystem>(invasion.planetSystemId);
         if (system.OwnerId == GalaxyAtWarClient.LocalHumanActorID)
         {
             FeedbackUI.PostSystemMessage(Loc.get("enemy_invasion_forces") + " " + system.name + ", " + Loc.get("enemy_ground_forces_landing"), Color_Foe);
@@ -784,7 +784,7 @@ public class GalaxyAtWarVisualizator : MonoSingleton<GalaxyAtWarVisualizator>
 
     void UpdateFleetVisibility(int fleetId)
     {
-        FleetGroup fleet = GalaxyAtWarObject.GetById<FleetGroup>(fleetId) as FleetGroup;
+        FleetGroup fleet = GalaxyAtWarObject.GetById<FleetGroup>(fleetId);
 
         if (fleet == null)
         {
@@ -823,7 +823,7 @@ public class GalaxyAtWarVisualizator : MonoSingleton<GalaxyAtWarVisualizator>
             } //We can see it's home system
             else if(fleet.homeSystemId != -1) //Is stationed in a system
             {
-                PlanetSystem home_planetsystem = GalaxyAtWarObject.GetById<PlanetSystem>(fleet.homeSystemId) as PlanetSystem;
+                PlanetSystem home_planetsystem = GalaxyAtWarObject.GetById<PlanetSystem>(fleet.homeSystemId);
                 shouldBeInMap = systemVisibilityMap.Contains(home_planetsystem.Id);
             }
         }
@@ -855,7 +855,7 @@ public class GalaxyAtWarVisualizator : MonoSingleton<GalaxyAtWarVisualizator>
 
     void UpdateTransportVisibility(int fleetId)
     {
-        TransportFleet fleet = GalaxyAtWarObject.GetById<TransportFleet>(fleetId) as TransportFleet;
+        TransportFleet fleet = GalaxyAtWarObject.GetById<TransportFleet>(fleetId);
         if (fleet == null)
         {
             return;
@@ -881,8 +881,8 @@ public class GalaxyAtWarVisualizator : MonoSingleton<GalaxyAtWarVisualizator>
             }
             else
             {
-                PlanetSystem system = GalaxyAtWarObject.GetById<PlanetSystem>(fleet.SystemId) as PlanetSystem;
-                PlanetSystem nextWaypoint = GalaxyAtWarObject.GetById<PlanetSystem>(fleet.NextWaypointId) as PlanetSystem;
+                PlanetSystem system = GalaxyAtWarObject.GetById<PlanetSystem>(fleet.SystemId);
+                PlanetSystem nextWaypoint = GalaxyAtWarObject.GetById<PlanetSystem>(fleet.NextWaypointId);
                 shouldBeInMap =
                     (system != null && system.OwnerId == GalaxyAtWarClient.LocalHumanActorID)
                     || (nextWaypoint != null && nextWaypoint.OwnerId == GalaxyAtWarClient.LocalHumanActorID)

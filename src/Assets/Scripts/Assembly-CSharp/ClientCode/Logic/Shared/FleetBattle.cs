@@ -92,7 +92,7 @@ public class FleetBattle : GalaxyAtWarObject
 	public static FleetBattle StartBattle(int battleId, int systemId)
 	{
 		FleetBattle fleetBattle = new FleetBattle();
-		PlanetSystem planetSystem = GalaxyAtWarObject.GetById<PlanetSystem>(systemId) as PlanetSystem;
+		PlanetSystem planetSystem = GalaxyAtWarObject.GetById<PlanetSystem>(systemId);
 		foreach (KeyValuePair<ActorId, FleetGroup> fleetGroupPair in planetSystem.fleetGroups)
 		{
 			fleetBattle.playersInBattle.Add(fleetGroupPair.Key);
@@ -123,7 +123,7 @@ public class FleetBattle : GalaxyAtWarObject
 	protected override void Tick()
 	{
 		base.Tick();
-		PlanetSystem planetSystem = GalaxyAtWarObject.GetById<PlanetSystem>(this.systemId) as PlanetSystem;
+		PlanetSystem planetSystem = GalaxyAtWarObject.GetById<PlanetSystem>(this.systemId);
 		foreach (KeyValuePair<ActorId, FleetGroup> fleetGroupPair in planetSystem.fleetGroups)
 		{
 			if (!this.playersInBattle.Contains(fleetGroupPair.Key))
@@ -157,7 +157,7 @@ public class FleetBattle : GalaxyAtWarObject
 					{
 						foreach (int fleetId in fleetGroupPair.Value.Fleets)
 						{
-							Fleet fleet = GalaxyAtWarObject.GetById<Fleet>(fleetId) as Fleet;
+							Fleet fleet = GalaxyAtWarObject.GetById<Fleet>(fleetId);
 							if (fleet.Condition == 0)
 							{
 								destroyedFleets.Add(fleet);
@@ -203,7 +203,7 @@ public class FleetBattle : GalaxyAtWarObject
 					{
 						foreach (int fleetId in planetSystem.fleetGroups[player].Fleets)
 						{
-							Fleet fleet = GalaxyAtWarObject.GetById<Fleet>(fleetId) as Fleet;
+							Fleet fleet = GalaxyAtWarObject.GetById<Fleet>(fleetId);
 							if (fleet.Condition > 0 && !fightingPlayers.Contains(player))
 							{
 								fightingPlayers.Add(player);
@@ -232,7 +232,7 @@ public class FleetBattle : GalaxyAtWarObject
 			{
 				foreach (int fleetId in fleetGroupPair.Value.Fleets)
 				{
-					Fleet fleet = GalaxyAtWarObject.GetById<Fleet>(fleetId) as Fleet;
+					Fleet fleet = GalaxyAtWarObject.GetById<Fleet>(fleetId);
 					if (this.withdrawCounters.ContainsKey(fleetId))
 					{
 						this.withdrawCounters[fleetId] = Mathf.Clamp(this.withdrawCounters[fleetId] - GalaxyAtWarTimer.deltaTime, 0f, GalaxyAtWarRules.BattleWithdrawDuration);
@@ -387,7 +387,7 @@ public class FleetBattle : GalaxyAtWarObject
 					for (int i = 0; i < fleets.Length; i++)
 					{
 						int fleetId = fleets[i];
-						Fleet fleet = GalaxyAtWarObject.GetById<Fleet>(fleetId) as Fleet;
+						Fleet fleet = GalaxyAtWarObject.GetById<Fleet>(fleetId);
 						playerFleets.Add(fleet);
 						if (fleet.Condition > 0 && !activePlayers.Contains(player))
 						{
@@ -582,7 +582,7 @@ public class FleetBattle : GalaxyAtWarObject
 	public void OrderWithdrawFromBattle(ActorId playerId)
 	{
 		GalaxyAtWarClient.MasterClientAssertion();
-		PlanetSystem planetSystem = GalaxyAtWarObject.GetById<PlanetSystem>(this.systemId) as PlanetSystem;
+		PlanetSystem planetSystem = GalaxyAtWarObject.GetById<PlanetSystem>(this.systemId);
 		bool canRetreat = false;
 		foreach (SpaceConnection connection in planetSystem.connections)
 		{
@@ -599,7 +599,7 @@ public class FleetBattle : GalaxyAtWarObject
 			for (int i = 0; i < fleets.Length; i++)
 			{
 				int id = fleets[i];
-				Fleet fleet = GalaxyAtWarObject.GetById<Fleet>(id) as Fleet;
+				Fleet fleet = GalaxyAtWarObject.GetById<Fleet>(id);
 				if (!this.withdrawCounters.ContainsKey(fleet.Id))
 				{
 					GalaxyAtWarClient.Instance.BroadcastMultiMessage(Utilities.Hash64bit("MultiFleetBattleFleetWithdrawing"), new object[]
@@ -617,14 +617,14 @@ public class FleetBattle : GalaxyAtWarObject
 	[NetExport]
 	public static void MultiFleetBattleFleetWithdrawing(int battleId, int fleetId)
 	{
-		FleetBattle fleetBattle = GalaxyAtWarObject.GetById<FleetBattle>(battleId) as FleetBattle;
+		FleetBattle fleetBattle = GalaxyAtWarObject.GetById<FleetBattle>(battleId);
 		if (fleetBattle.withdrawCounters.ContainsKey(fleetId))
 		{
 			Debug.LogError("Fleet " + fleetId + " is already withdrawing!");
 			return;
 		}
 		fleetBattle.withdrawCounters.Add(fleetId, GalaxyAtWarRules.BattleWithdrawDuration);
-		Fleet fleet = GalaxyAtWarObject.GetById<Fleet>(fleetId) as Fleet;
+		Fleet fleet = GalaxyAtWarObject.GetById<Fleet>(fleetId);
 		fleet.chargeLevel = 0f;
 		fleet.withdrawCounter = GalaxyAtWarRules.BattleWithdrawDuration;
 	}
@@ -632,19 +632,19 @@ public class FleetBattle : GalaxyAtWarObject
 	[NetExport]
 	public static void MultiFleetBattleFleetLeft(int battleId, int fleetId)
 	{
-		FleetBattle fleetBattle = GalaxyAtWarObject.GetById<FleetBattle>(battleId) as FleetBattle;
+		FleetBattle fleetBattle = GalaxyAtWarObject.GetById<FleetBattle>(battleId);
 		if (fleetBattle.withdrawCounters.ContainsKey(fleetId))
 		{
 			fleetBattle.withdrawCounters.Remove(fleetId);
 		}
-		Fleet fleet = GalaxyAtWarObject.GetById<Fleet>(fleetId) as Fleet;
+		Fleet fleet = GalaxyAtWarObject.GetById<Fleet>(fleetId);
 		fleet.Client_BattleLeft();
 	}
 
 	[NetExport]
 	public static void MultiOrderLeaveBattle(ActorId playerId, int battleId)
 	{
-		FleetBattle fleetBattle = GalaxyAtWarObject.GetById<FleetBattle>(battleId) as FleetBattle;
+		FleetBattle fleetBattle = GalaxyAtWarObject.GetById<FleetBattle>(battleId);
 		fleetBattle.OrderWithdrawFromBattle(playerId);
 	}
 
@@ -652,8 +652,8 @@ public class FleetBattle : GalaxyAtWarObject
 	public static void MultiFleetApplyDamageAndReduceChargeLevel(int fleetId, int battleId, int damage, ActorId attackerId)
 	{
 		float maxChargeLevel = GalaxyAtWarRules.BattleFleetChargeLevelRequiredToShoot;
-		Fleet fleet = GalaxyAtWarObject.GetById<Fleet>(fleetId) as Fleet;
-		FleetBattle fleetBattle = GalaxyAtWarObject.GetById<FleetBattle>(battleId) as FleetBattle;
+		Fleet fleet = GalaxyAtWarObject.GetById<Fleet>(fleetId);
+		FleetBattle fleetBattle = GalaxyAtWarObject.GetById<FleetBattle>(battleId);
 		if (fleet != null)
 		{
 			fleet.Condition -= damage;
@@ -675,7 +675,7 @@ public class FleetBattle : GalaxyAtWarObject
 				{
 					GalaxyAtWarAnalytics.GetForActor(attackerId).DestroyedSiegeFleets++;
 				}
-				PlanetSystem planetSystem = GalaxyAtWarObject.GetById<PlanetSystem>(fleetBattle.systemId) as PlanetSystem;
+				PlanetSystem planetSystem = GalaxyAtWarObject.GetById<PlanetSystem>(fleetBattle.systemId);
 				if (fleet.OwnerId == GalaxyAtWarClient.LocalHumanActorID && FleetBattle.GameplayEvent_FleetLost != null)
 				{
 					FleetBattle.GameplayEvent_FleetLost(planetSystem);
@@ -689,12 +689,12 @@ public class FleetBattle : GalaxyAtWarObject
 	public static void MultiApplyDamageToOrbitalStation(int systemId, int battleId, int damage, ActorId attackerId)
 	{
 		float maxChargeLevel = GalaxyAtWarRules.PlanetSystemBattleStationChargeLevelRequiredToShoot;
-		PlanetSystem planetSystem = GalaxyAtWarObject.GetById<PlanetSystem>(systemId) as PlanetSystem;
+		PlanetSystem planetSystem = GalaxyAtWarObject.GetById<PlanetSystem>(systemId);
 		planetSystem.battleStationHitPoints -= damage;
 		planetSystem.battleStationHitTimeStamp = GalaxyAtWarTimer.time;
 		GalaxyAtWarAnalytics.GetForActor(planetSystem.OwnerId).SpaceDamageReceived += damage;
 		GalaxyAtWarAnalytics.GetForActor(attackerId).SpaceDamageDealt += damage;
-		FleetBattle fleetBattle = GalaxyAtWarObject.GetById<FleetBattle>(battleId) as FleetBattle;
+		FleetBattle fleetBattle = GalaxyAtWarObject.GetById<FleetBattle>(battleId);
 		fleetBattle.chargeLevels[systemId] = Mathf.Clamp(fleetBattle.chargeLevels[systemId] - (float)damage * GalaxyAtWarRules.BattleFleetShotChargeLevelReductionOnHit, 0f, maxChargeLevel);
 		if (planetSystem.battleStationHitPoints <= 0 && FleetBattle.GameplayEvent_StationDestroyed != null)
 		{
@@ -705,7 +705,7 @@ public class FleetBattle : GalaxyAtWarObject
 	[NetExport]
 	public static void MultiApplyDamageToKineticShields(int systemId, int battleId, int damage, ActorId attackerId)
 	{
-		PlanetSystem planetSystem = GalaxyAtWarObject.GetById<PlanetSystem>(systemId) as PlanetSystem;
+		PlanetSystem planetSystem = GalaxyAtWarObject.GetById<PlanetSystem>(systemId);
 		planetSystem.kineticShieldsHitPoints -= damage;
 		planetSystem.kineticShieldsHitTimeStamp = GalaxyAtWarTimer.time;
 		GalaxyAtWarAnalytics.GetForActor(planetSystem.OwnerId).SpaceDamageReceived += damage;
@@ -719,7 +719,7 @@ public class FleetBattle : GalaxyAtWarObject
 	[NetExport]
 	public static void MultiStartBattle(int battleId, int systemId)
 	{
-		PlanetSystem planetSystem = GalaxyAtWarObject.GetById<PlanetSystem>(systemId) as PlanetSystem;
+		PlanetSystem planetSystem = GalaxyAtWarObject.GetById<PlanetSystem>(systemId);
 		FleetBattle fleetBattle = FleetBattle.StartBattle(battleId, systemId);
 		planetSystem.battleId = fleetBattle.Id;
 		CollectorAchievements.OnBattle(battleId, true);
@@ -728,7 +728,7 @@ public class FleetBattle : GalaxyAtWarObject
 	[NetExport]
 	public static void MultiBattleChangeSubPhase(int battleId, int subPhase)
 	{
-		FleetBattle fleetBattle = GalaxyAtWarObject.GetById<FleetBattle>(battleId) as FleetBattle;
+		FleetBattle fleetBattle = GalaxyAtWarObject.GetById<FleetBattle>(battleId);
 		fleetBattle.battleSubPhase = (FleetBattle.SubPhase)subPhase;
 		fleetBattle.battleSubPhaseSwitchTime = GalaxyAtWarTimer.time;
 	}
@@ -736,10 +736,10 @@ public class FleetBattle : GalaxyAtWarObject
 	[NetExport]
 	public static void MultiBattleAddShots(int battleId, ArrayList shots)
 	{
-		FleetBattle fleetBattle = GalaxyAtWarObject.GetById<FleetBattle>(battleId) as FleetBattle;
+		FleetBattle fleetBattle = GalaxyAtWarObject.GetById<FleetBattle>(battleId);
 		foreach (int current in shots)
 		{
-			Fleet fleet = GalaxyAtWarObject.GetById<Fleet>(current) as Fleet;
+			Fleet fleet = GalaxyAtWarObject.GetById<Fleet>(current);
 			fleetBattle.shotTimeStamps[fleet.OwnerId].Add(GalaxyAtWarTimer.time);
 			fleetBattle.chargeLevels[fleet.Id] = 0f;
 			fleet.chargeLevel = 0f;
@@ -749,8 +749,8 @@ public class FleetBattle : GalaxyAtWarObject
 	[NetExport]
 	public static void MultiBattleAddStationShot(int battleId, int systemId)
 	{
-		FleetBattle fleetBattle = GalaxyAtWarObject.GetById<FleetBattle>(battleId) as FleetBattle;
-		PlanetSystem planetSystem = GalaxyAtWarObject.GetById<PlanetSystem>(systemId) as PlanetSystem;
+		FleetBattle fleetBattle = GalaxyAtWarObject.GetById<FleetBattle>(battleId);
+		PlanetSystem planetSystem = GalaxyAtWarObject.GetById<PlanetSystem>(systemId);
 		fleetBattle.shotTimeStamps[planetSystem.OwnerId].Add(GalaxyAtWarTimer.time);
 		fleetBattle.chargeLevels[planetSystem.Id] = 0f;
 	}
@@ -758,8 +758,8 @@ public class FleetBattle : GalaxyAtWarObject
 	[NetExport]
 	public static void MultiBattleFinished(int battleId)
 	{
-		FleetBattle fleetBattle = GalaxyAtWarObject.GetById<FleetBattle>(battleId) as FleetBattle;
-		PlanetSystem planetSystem = GalaxyAtWarObject.GetById<PlanetSystem>(fleetBattle.systemId) as PlanetSystem;
+		FleetBattle fleetBattle = GalaxyAtWarObject.GetById<FleetBattle>(battleId);
+		PlanetSystem planetSystem = GalaxyAtWarObject.GetById<PlanetSystem>(fleetBattle.systemId);
 		CollectorAchievements.OnBattle(battleId, false);
 		if (FleetBattle.FeedbackBattleFinished != null)
 		{
@@ -779,7 +779,7 @@ public class FleetBattle : GalaxyAtWarObject
 			{
 				foreach (int fleetId in fleetGroupPair.Value.Fleets)
 				{
-					Fleet fleet = GalaxyAtWarObject.GetById<Fleet>(fleetId) as Fleet;
+					Fleet fleet = GalaxyAtWarObject.GetById<Fleet>(fleetId);
 					fleet.Client_BattleLeft();
 				}
 			}
