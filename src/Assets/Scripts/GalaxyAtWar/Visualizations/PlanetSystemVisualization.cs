@@ -1087,7 +1087,7 @@ public class PlanetSystemVisualization : Visualization
                 if( UnityEngine.GUI.Button( new UnityEngine.Rect(left,top,44,44), new UnityEngine.GUIContent(GalaxyAtWarVisualizator.Instance.systemPanel_icon_ProduceDefence,TooltipSystem.GuiTooltip), GalaxyAtWarVisualizator.GenericButtonStyle ) )
                 {
                     SoundsManager.TriggerOneShotEvent("GUI:Click");
-                    OrderScheduleProduction(4);
+                    OrderScheduleProduction((int)ProductionTask.ProductionType.ConstructBattleStation);
                 }
             }, "CommandProduce", 
                 ProductionTask.ProductionType.ConstructBattleStation, 
@@ -1110,7 +1110,7 @@ public class PlanetSystemVisualization : Visualization
                 if( UnityEngine.GUI.Button( new UnityEngine.Rect(left+49,top,44,44), new UnityEngine.GUIContent(GalaxyAtWarVisualizator.Instance.systemPanel_icon_ConstructKineticShields,TooltipSystem.GuiTooltip), GalaxyAtWarVisualizator.GenericButtonStyle ) )
                 {
                     SoundsManager.TriggerOneShotEvent("GUI:Click");
-                    OrderScheduleProduction(5);
+                    OrderScheduleProduction((int)ProductionTask.ProductionType.ConstructKineticShield);
                 }
             }, "CommandProduce", 
                 ProductionTask.ProductionType.ConstructKineticShield, 
@@ -1136,7 +1136,7 @@ public class PlanetSystemVisualization : Visualization
                 if( UnityEngine.GUI.Button( new UnityEngine.Rect(left+49+49,top,44,44), new UnityEngine.GUIContent(GalaxyAtWarVisualizator.Instance.systemPanel_icon_RecruitTroops,TooltipSystem.GuiTooltip), GalaxyAtWarVisualizator.GenericButtonStyle ) )
                 {
                     SoundsManager.TriggerOneShotEvent("GUI:Click");
-                    OrderScheduleProduction(3);
+                    OrderScheduleProduction((int)ProductionTask.ProductionType.RecruitTroops);
                 }
             }, "CommandProduce", 
                 ProductionTask.ProductionType.RecruitTroops, 
@@ -1157,7 +1157,7 @@ public class PlanetSystemVisualization : Visualization
                     if( UnityEngine.GUI.Button( new UnityEngine.Rect(left,top,44,44), new UnityEngine.GUIContent(GalaxyAtWarVisualizator.Instance.fleetPanel_icon_BattleFleet,TooltipSystem.GuiTooltip), GalaxyAtWarVisualizator.GenericButtonStyle ) )
                     {
                         SoundsManager.TriggerOneShotEvent("GUI:Click");
-                        OrderScheduleProduction(0);
+                        OrderScheduleProduction((int)ProductionTask.ProductionType.BuildBattleFleet);
                     }
                 }, "CommandProduceFleet", 
                     ProductionTask.ProductionType.BuildBattleFleet, 
@@ -1168,7 +1168,7 @@ public class PlanetSystemVisualization : Visualization
                     if( UnityEngine.GUI.Button( new UnityEngine.Rect(left+49,top,44,44), new UnityEngine.GUIContent(GalaxyAtWarVisualizator.Instance.fleetPanel_icon_InvasionFleet,TooltipSystem.GuiTooltip), GalaxyAtWarVisualizator.GenericButtonStyle ) )
                     {
                         SoundsManager.TriggerOneShotEvent("GUI:Click");
-                        OrderScheduleProduction(1);
+                        OrderScheduleProduction((int)ProductionTask.ProductionType.BuildInvasionFleet);
                     }
                 }, "CommandProduceFleet", 
                     ProductionTask.ProductionType.BuildInvasionFleet, 
@@ -1179,7 +1179,7 @@ public class PlanetSystemVisualization : Visualization
                     if( UnityEngine.GUI.Button( new UnityEngine.Rect(left+98,top,44,44), new UnityEngine.GUIContent(GalaxyAtWarVisualizator.Instance.fleetPanel_icon_SiegeFleet,TooltipSystem.GuiTooltip), GalaxyAtWarVisualizator.GenericButtonStyle ) )
                     {
                         SoundsManager.TriggerOneShotEvent("GUI:Click");
-                        OrderScheduleProduction(2);
+                        OrderScheduleProduction((int)ProductionTask.ProductionType.BuildSiegeFleet);
                     }
                 }, "CommandProduceFleet", 
                     ProductionTask.ProductionType.BuildSiegeFleet, 
