@@ -76,16 +76,8 @@ public class AICaptureOrDestroySystemBehavior : AIMissionBehavior
                 homeSystem = systemQuery.ElementAt( UnityEngine.Random.Range( 0, systemQuery.Count() ) );
                 targetSystem = null;
 
-                var targetQueury = from sys in dataSet.systems where homeSystem != sys && sys.CurrentSystemClass > 0 && sys.OwnerId != botRef.actorId select sys;
-
-                if( targetQueury.Count() > 0 )
-                    targetSystem = targetQueury.ElementAt( UnityEngine.Random.Range( 0, targetQueury.Count() ) );
-                else
-                {
-                    MCDebug.Logger.LogWarning<AI>( "AICaptureOrDestroySystemBehavior: Could not find appriopriate target system. " );
-                    stateMachine.SwitchState( state_Wait );
+                if( !PickTargetSystem( homeSystem ) )
                     return;
-                }
 
                 for( int i = 0; i < definition.fleets.Count; i++ )
                 {
@@ -116,17 +108,8 @@ public class AICaptureOrDestroySystemBehavior : AIMissionBehavior
                     homeSystem = fleet.myFleetGroup.homeSystem;
                 }
 
-                if( targetSystem == null || targetSystem.OwnerId == botRef.actorId )
-                {
-                    var retargetQuery = from sys in dataSet.systems where homeSystem != sys && sys.CurrentSystemClass > 0 && sys.OwnerId != botRef.actorId select sys;
-                    if( retargetQuery.Count() == 0 )
-                    {
-                        MCDebug.Logger.LogWarning<AI>( "AICaptureOrDestroySystemBehavior: Could not find appriopriate target system. " );
-                        stateMachine.SwitchState( state_Wait );
-                        return;
-                    }
-                    targetSystem = retargetQuery.ElementAt( UnityEngine.Random.Range( 0, retargetQuery.Count() ) );
-                }
+                if( ( targetSystem == null || targetSystem.OwnerId == botRef.actorId ) && !PickTargetSystem( homeSystem ) )
+                    return;
             }
 
             if( homeSystem != targetSystem )
@@ -223,6 +206,22 @@ public class AICaptureOrDestroySystemBehavior : AIMissionBehavior
         {
             stateMachine.SwitchState( state_Wait );
         }
+    }
+
+    // picks a target among the behaviour's systems that is not the home system, not destroyed and not ours; else waits
+    bool PickTargetSystem( PlanetSystem homeSystem )
+    {
+        var targetQueury = from sys in dataSet.systems where homeSystem != sys && sys.CurrentSystemClass > 0 && sys.OwnerId != botRef.actorId select sys;
+
+        if( targetQueury.Count() > 0 )
+        {
+            targetSystem = targetQueury.ElementAt( UnityEngine.Random.Range( 0, targetQueury.Count() ) );
+            return true;
+        }
+
+        MCDebug.Logger.LogWarning<AI>( "AICaptureOrDestroySystemBehavior: Could not find appriopriate target system. " );
+        stateMachine.SwitchState( state_Wait );
+        return false;
     }
 
     void state_invasionOrSiege()
