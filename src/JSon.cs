@@ -85,6 +85,8 @@ public class JSon : object {
                 array.Add((double)reader.Value);
             } else if (reader.Token == JsonToken.Boolean) {
                 array.Add((bool)reader.Value);
+            } else if (reader.Token == JsonToken.Null) {
+                array.Add(null);
             } else if (reader.Token == JsonToken.ArrayEnd) {
                 return;
             } else {

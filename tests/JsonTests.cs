@@ -7,9 +7,9 @@ public class JsonTests
     public void ParsesNestedValuesAndWritesThemBack()
     {
         var json = new JSon();
-        Assert.True(json.ParseJson("{\"Music\": {\"Menu\": {\"Clips\": [\"a\", \"b\"], \"Decorators\": {\"c\": -6}}}, \"big\": 5000000000, \"on\": true}"));
+        Assert.True(json.ParseJson("{\"Music\": {\"Menu\": {\"Clips\": [\"a\", null, \"b\"], \"Decorators\": {\"c\": -6}}}, \"big\": 5000000000, \"on\": true}"));
         var menu = (Hashtable)((Hashtable)json.Table["Music"])["Menu"];
-        Assert.Equal(new ArrayList { "a", "b" }, (ArrayList)menu["Clips"]);
+        Assert.Equal(new ArrayList { "a", null, "b" }, (ArrayList)menu["Clips"]);
         Assert.Equal(-6, ((Hashtable)menu["Decorators"])["c"]);
         Assert.Equal(5000000000L, json.Table["big"]);
 
